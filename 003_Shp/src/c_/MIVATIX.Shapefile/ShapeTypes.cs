@@ -1,0 +1,426 @@
+namespace Mivatix.Shp
+{
+    using System;
+    using System.IO;
+
+    /*
+        shp          shx          Shape Type            Value  Dimensions  Documented in spec?
+        ======================================================================================
+        .shp          .shx	       Null Shape              0   -           Yes
+        .shp          .shx	       Point                   1   XY          Yes
+        N/A*          N/A*     PointM                  21   XYM         No
+        N/A*          N/A*     PointZ                  11   XYZM        No
+        .shp          .shx    	   PolyLine                3   XY          Yes
+        N/A*          N/A*     PolylineM               23   XYM         No
+        N/A*          N/A*     PolylineZ               13   XYZM        No
+        .shp          .shx	       Polygon                 5   XY          Yes
+        N/A*          N/A*     PolygonM                25   XYM         No
+        N/A*          N/A*     PolygonZ                15   XYZM        No
+        .shp          .shx     	MultiPoint              8   XY          Yes
+        N/A*          N/A*     MultiPointM             28   XYM         No
+        N/A*          N/A*     MultiPointZ             18   XYZM        No
+        .shp          .shx     	MultiPatch             31   XY          No
+    */
+
+    public enum ShapeType : int
+    {
+        NullShape = 0,
+
+        Point = 1,
+        PointM = 21,
+        PointZ = 11,
+
+        Polyline = 3,
+        PolylineM = 23,
+        PolylineZ = 13,
+
+        Polygon = 5,
+        PolygonM = 25,
+        PolygonZ = 15,
+
+        MultiPoint = 8,
+        MultiPointM = 28,
+        MultiPointZ = 18,
+
+        MultiPatch = 31
+    }
+
+    public struct BoundingBox
+    {
+        public Double Xmin;
+        public Double Xmax;
+        public Double Ymin;
+        public Double Ymax;
+        public Double Zmin;
+        public Double Zmax;
+        public Double Mmin;
+        public Double Mmax;
+
+        public void Init()
+        {
+            this.Xmin = this.Ymin = this.Zmin = this.Mmin = 20000000000d;
+            this.Xmax = this.Ymax = this.Zmax = this.Mmax = -20000000000d;
+        }
+    }
+
+    public struct Record
+    {
+        public Int32 RecordNumber;          // big endian
+        public Int32 ContentLength;         // big endian
+        public Byte[] Content;
+
+        public void Read(byte[] header)
+        {
+            if (header.Length != 8) return;
+            Array.Reverse(header, 0, 4);
+            RecordNumber = BitConverter.ToInt32(header, 0);
+
+            Array.Reverse(header, 4, 4);
+            ContentLength = BitConverter.ToInt32(header, 4);
+        }
+
+        public Byte[] Write()
+        {
+            Int32 length = 8 + ContentLength * 2;
+            Byte[] data = new Byte[length];
+            Array.Copy(BitConverter.GetBytes(RecordNumber), 0, data, 0, 4);
+            Array.Reverse(data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(ContentLength), 0, data, 4, 4);
+            Array.Reverse(data, 4, 4);
+            Array.Copy(Content, 0, data, 8, ContentLength * 2);
+
+            return data;
+        }
+    }
+
+    public struct Point
+    {
+        public Double X;                                 // double little endian
+        public Double Y;                                 // double little endian
+
+        public Point(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public void Read(Byte[] data)
+        {
+            if (data.Length == 16)
+            {
+                X = BitConverter.ToDouble(data, 0);
+                Y = BitConverter.ToDouble(data, 8);
+            }
+            else if (data.Length == 20)
+            {
+                var stype = (ShapeType)BitConverter.ToInt32(data, 0);
+                X = BitConverter.ToDouble(data, 4);
+                Y = BitConverter.ToDouble(data, 12);
+            }
+            else { }
+        }
+
+        public Byte[] Write()
+        {
+            Byte[] data = new Byte[20];
+            Array.Copy(BitConverter.GetBytes(1), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(X), 0, data, 4, 8);
+            Array.Copy(BitConverter.GetBytes(Y), 0, data, 12, 8);
+            return data;
+        }
+    }
+
+    public struct PointM
+    {
+        public Double X;                                 // double little endian
+        public Double Y;                                 // double little endian
+        public Double M;
+
+        public PointM(double x, double y, Double m)
+        {
+            X = x;
+            Y = y;
+            M = m;
+        }
+
+        public void Read(Byte[] data)
+        {
+            if (data.Length == 24)
+            {
+                X = BitConverter.ToDouble(data, 0);
+                Y = BitConverter.ToDouble(data, 8);
+                M = BitConverter.ToDouble(data, 16);
+            }
+            else if (data.Length == 28)
+            {
+                var stype = (ShapeType)BitConverter.ToInt32(data, 0);
+                X = BitConverter.ToDouble(data, 4);
+                Y = BitConverter.ToDouble(data, 12);
+                M = BitConverter.ToDouble(data, 20);
+            }
+            else { }
+        }
+
+        public Byte[] Write()
+        {
+            Byte[] data = new Byte[28];
+            Array.Copy(BitConverter.GetBytes(21), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(X), 0, data, 4, 8);
+            Array.Copy(BitConverter.GetBytes(Y), 0, data, 12, 8);
+            Array.Copy(BitConverter.GetBytes(M), 0, data, 20, 8);
+            return data;
+        }
+    }
+
+    public struct PointZ
+    {
+        public Double X;                                 // double little endian
+        public Double Y;                                 // double little endian
+        public Double Z;
+        public Double M;
+
+        public PointZ(double x, double y, Double z, Double m)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+            M = m;
+        }
+
+        public void Read(Byte[] data)
+        {
+            if (data.Length == 16)
+            {
+                X = BitConverter.ToDouble(data, 0);
+                Y = BitConverter.ToDouble(data, 8);
+            }
+            else if (data.Length == 32)
+            {
+                X = BitConverter.ToDouble(data, 0);
+                Y = BitConverter.ToDouble(data, 8);
+                Z = BitConverter.ToDouble(data, 16);
+                M = BitConverter.ToDouble(data, 24);
+            }
+            else if (data.Length == 36)
+            {
+                var stype = (ShapeType)BitConverter.ToInt32(data, 0);
+                X = BitConverter.ToDouble(data, 4);
+                Y = BitConverter.ToDouble(data, 12);
+                Z = BitConverter.ToDouble(data, 20);
+                M = BitConverter.ToDouble(data, 28);
+            }
+            else { }
+        }
+
+        public Byte[] Write()
+        {
+            Byte[] data = new Byte[36];
+            Array.Copy(BitConverter.GetBytes(11), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(X), 0, data, 4, 8);
+            Array.Copy(BitConverter.GetBytes(Y), 0, data, 12, 8);
+            Array.Copy(BitConverter.GetBytes(Z), 0, data, 20, 8);
+            Array.Copy(BitConverter.GetBytes(M), 0, data, 28, 8);
+            return data;
+        }
+    }
+
+    public struct MultiPoint
+    {
+        public Double[] Box;                            // double little endian
+        public Int32 NumPoints;                         // int little endian
+        public Point[] Points;                          // points[NumPoints]
+
+        public void Read(Byte[] data)
+        {
+            var stype = (ShapeType)BitConverter.ToInt32(data, 0);
+
+            Box = new Double[4];
+            Box[0] = BitConverter.ToDouble(data, 4);
+            Box[1] = BitConverter.ToDouble(data, 12);
+            Box[2] = BitConverter.ToDouble(data, 20);
+            Box[3] = BitConverter.ToDouble(data, 28);
+
+            this.NumPoints = BitConverter.ToInt32(data, 36);
+            if (this.NumPoints < 0 || 40L + 16L * this.NumPoints > data.Length)
+                throw new InvalidDataException("MultiPoint record point count exceeds record size.");
+            this.Points = new Point[this.NumPoints];
+            var point = new Byte[16];
+            for (Int32 i = 0; i < this.NumPoints; i++)
+            {
+                Array.Copy(data, 40 + 16 * i, point, 0, 16);
+                Points[i].Read(point);
+            }
+        }
+
+        public Byte[] Write()
+        {
+            Int32 length = 40 + 16 * NumPoints;
+            var data = new Byte[length];
+            Array.Copy(BitConverter.GetBytes(8), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(Box[0]), 0, data, 4, 8);
+            Array.Copy(BitConverter.GetBytes(Box[1]), 0, data, 12, 8);
+            Array.Copy(BitConverter.GetBytes(Box[2]), 0, data, 20, 8);
+            Array.Copy(BitConverter.GetBytes(Box[3]), 0, data, 28, 8);
+            Array.Copy(BitConverter.GetBytes(NumPoints), 0, data, 36, 4);
+            for (var i = 0; i < NumPoints; i++)
+            {
+                Array.Copy(BitConverter.GetBytes(Points[i].X), 0, data, 40 + 2 * 8 * i, 8);
+                Array.Copy(BitConverter.GetBytes(Points[i].Y), 0, data, 40 + 2 * 8 * i + 8, 8);
+            }
+            return data;
+        }
+    }
+
+    public struct Polyline
+    {
+        public Double[] Box;                                // double little endian
+        public Int32 NumParts;                              // int little endian
+        public Int32 NumPoints;                             // int little endian
+        public Int32[] Parts;                               // Parts [NumParts]
+        public Point[] Points;                              // Points [NumPoints]
+
+        public Polyline(Int32 nParts, Int32 nPoints)
+        {
+            NumParts = nParts;
+            NumPoints = nPoints;
+            Parts = new Int32[nParts];
+            Points = new Point[nPoints];
+            Box = new Double[4];
+        }
+
+        public void Read(Byte[] data)
+        {
+            var stype = (ShapeType)BitConverter.ToInt32(data, 0);
+            this.Box = new Double[4];
+            Box[0] = BitConverter.ToDouble(data, 4);
+            Box[1] = BitConverter.ToDouble(data, 12);
+            Box[2] = BitConverter.ToDouble(data, 20);
+            Box[3] = BitConverter.ToDouble(data, 28);
+            this.NumParts = BitConverter.ToInt32(data, 36);
+            this.NumPoints = BitConverter.ToInt32(data, 40);
+            if (this.NumParts < 0 || this.NumPoints < 0 ||
+                44L + 4L * this.NumParts + 16L * this.NumPoints > data.Length)
+                throw new InvalidDataException("Polyline record part or point count exceeds record size.");
+            this.Parts = new Int32[this.NumParts];
+            this.Points = new Point[this.NumPoints];
+
+            for (Int32 i = 0; i < this.NumParts; i++)
+            {
+                Parts[i] = BitConverter.ToInt32(data, 44 + 4 * i);
+            }
+            byte[] pointdata = new byte[16];
+            for (Int32 i = 0; i < this.NumPoints; i++)
+            {
+                Array.Copy(data, 44 + 4 * NumParts + 16 * i, pointdata, 0, 16);
+                Points[i].Read(pointdata);
+            }
+        }
+
+        public Byte[] Write()
+        {
+            Int32 length = 44 + 4 * NumParts + 16 * NumPoints;
+            Byte[] data = new Byte[length];
+            Array.Copy(BitConverter.GetBytes(3), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(Box[0]), 0, data, 4, 8);
+            Array.Copy(BitConverter.GetBytes(Box[1]), 0, data, 12, 8);
+            Array.Copy(BitConverter.GetBytes(Box[2]), 0, data, 20, 8);
+            Array.Copy(BitConverter.GetBytes(Box[3]), 0, data, 28, 8);
+            Array.Copy(BitConverter.GetBytes(NumParts), 0, data, 36, 4);
+            Array.Copy(BitConverter.GetBytes(NumPoints), 0, data, 40, 4);
+            for (int i = 0; i < NumParts; i++)
+            {
+                Array.Copy(BitConverter.GetBytes(Parts[i]), 0, data, 44 + 4 * i, 4);
+            }
+            int offset = 44 + 4 * NumParts;
+            for (int i = 0; i < NumPoints; i++)
+            {
+                Array.Copy(BitConverter.GetBytes(Points[i].X), 0, data, offset + 2 * 8 * i, 8);
+                Array.Copy(BitConverter.GetBytes(Points[i].Y), 0, data, offset + 2 * 8 * i + 8, 8);
+            }
+            return data;
+        }
+    }
+
+    public struct PolylineZ
+    {
+        public Double[] Box;                                // double little endian
+        public Int32 NumParts;                              // int little endian
+        public Int32 NumPoints;                             // int little endian
+        public Int32[] Parts;                               // Parts [NumParts]
+        public PointZ[] Points;                             // Points [NumPoints]
+
+        public PolylineZ(Int32 nParts, Int32 nPoints)
+        {
+            NumParts = nParts;
+            NumPoints = nPoints;
+            Parts = new Int32[nParts];
+            Points = new PointZ[nPoints];
+            Box = new Double[4];
+        }
+
+        public void Read(Byte[] data)
+        {
+            var stype = (ShapeType)BitConverter.ToInt32(data, 0);
+            this.Box = new Double[4];
+            Box[0] = BitConverter.ToDouble(data, 4);
+            Box[1] = BitConverter.ToDouble(data, 12);
+            Box[2] = BitConverter.ToDouble(data, 20);
+            Box[3] = BitConverter.ToDouble(data, 28);
+            this.NumParts = BitConverter.ToInt32(data, 36);
+            this.NumPoints = BitConverter.ToInt32(data, 40);
+            if (this.NumParts < 0 || this.NumPoints < 0 ||
+                44L + 4L * this.NumParts + 16L * this.NumPoints + 16L + 8L * this.NumPoints > data.Length)
+                throw new InvalidDataException("PolylineZ record part or point count exceeds record size.");
+            this.Parts = new Int32[this.NumParts];
+            this.Points = new PointZ[this.NumPoints];
+
+            for (Int32 i = 0; i < this.NumParts; i++)
+            {
+                Parts[i] = BitConverter.ToInt32(data, 44 + 4 * i);
+            }
+            byte[] pointdata = new byte[16];
+            for (Int32 i = 0; i < this.NumPoints; i++)
+            {
+                Array.Copy(data, 44 + 4 * NumParts + 16 * i, pointdata, 0, 16);
+                Points[i].Read(pointdata);
+            }
+
+            // read z values
+            int zoffset = 44 + 4 * NumParts + 16 * NumPoints;
+            int moffset = zoffset + 16 + 8 * NumPoints;
+
+            double mmin = BitConverter.ToDouble(data, zoffset);
+            double mmax = BitConverter.ToDouble(data, zoffset + 8);
+            for (Int32 i = 0; i < this.NumPoints; i++)
+            {
+                Points[i].Z = BitConverter.ToDouble(data, zoffset + 16 + i * 8);
+            }
+        }
+
+        public Byte[] Write()
+        {
+            Int32 length = 44 + 4 * NumParts + 16 * NumPoints + 16 + 8 * NumPoints;
+            Byte[] data = new Byte[length];
+            Array.Copy(BitConverter.GetBytes(13), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(Box[0]), 0, data, 4, 8);
+            Array.Copy(BitConverter.GetBytes(Box[1]), 0, data, 12, 8);
+            Array.Copy(BitConverter.GetBytes(Box[2]), 0, data, 20, 8);
+            Array.Copy(BitConverter.GetBytes(Box[3]), 0, data, 28, 8);
+            Array.Copy(BitConverter.GetBytes(NumParts), 0, data, 36, 4);
+            Array.Copy(BitConverter.GetBytes(NumPoints), 0, data, 40, 4);
+            for (int i = 0; i < NumParts; i++)
+            {
+                Array.Copy(BitConverter.GetBytes(Parts[i]), 0, data, 44 + 4 * i, 4);
+            }
+            int offset = 44 + 4 * NumParts;
+            int zoffset = offset + 16 * NumPoints;
+            for (int i = 0; i < NumPoints; i++)
+            {
+                Array.Copy(BitConverter.GetBytes(Points[i].X), 0, data, offset + 2 * 8 * i, 8);
+                Array.Copy(BitConverter.GetBytes(Points[i].Y), 0, data, offset + 2 * 8 * i + 8, 8);
+                Array.Copy(BitConverter.GetBytes(Points[i].Z), 0, data, zoffset + 16 + 8 * i, 8);
+            }
+            return data;
+        }
+    }
+}
