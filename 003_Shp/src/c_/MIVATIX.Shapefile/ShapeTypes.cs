@@ -341,6 +341,95 @@ namespace Mivatix.Shp
         }
     }
 
+    public struct Polygon
+    {
+        public Double[] Box;                                // double little endian
+        public Int32 NumParts;                              // int little endian
+        public Int32 NumPoints;                             // int little endian
+        public Int32[] Parts;                               // Parts [NumParts]
+        public Point[] Points;                              // Points [NumPoints]
+
+        public Polygon(Int32 nParts, Int32 nPoints)
+        {
+            NumParts = nParts;
+            NumPoints = nPoints;
+            Parts = new Int32[nParts];
+            Points = new Point[nPoints];
+            Box = new Double[4];
+        }
+
+        /// <summary>
+        /// True when the ring runs clockwise (x east, y north): negative shoelace area
+        /// </summary>
+        public bool IsClockwise
+        {
+            get
+            {
+                Double area = 0;
+                for (Int32 i = 0; i < NumPoints; i++)
+                {
+                    Point p1 = Points[i];
+                    Point p2 = Points[(i + 1) % NumPoints];
+                    area += p1.X * p2.Y - p2.X * p1.Y;
+                }
+                return area < 0;
+            }
+        }
+
+        /// <summary>
+        /// True when two edges that are not neighbours cross
+        /// </summary>
+        public bool IsSelfintersecting
+        {
+            get
+            {
+                Int32 n = NumPoints - 1;
+                bool closed = n > 2 && Points[0].X == Points[n].X && Points[0].Y == Points[n].Y;
+                for (Int32 i = 0; i < n; i++)
+                {
+                    for (Int32 j = i + 2; j < n; j++)
+                    {
+                        if (closed && i == 0 && j == n - 1)
+                            continue;
+                        if (EdgesCross(Points[i], Points[i + 1], Points[j], Points[j + 1]))
+                            return true;
+                    }
+                }
+                return false;
+            }
+        }
+
+        private static bool EdgesCross(Point p1, Point p2, Point q1, Point q2)
+        {
+            Double d = (p2.X - p1.X) * (q2.Y - q1.Y) - (p2.Y - p1.Y) * (q2.X - q1.X);
+            if (d == 0)
+                return false;
+            Double a = ((q1.X - p1.X) * (q2.Y - q1.Y) - (q1.Y - p1.Y) * (q2.X - q1.X)) / d;
+            Double b = ((q1.X - p1.X) * (p2.Y - p1.Y) - (q1.Y - p1.Y) * (p2.X - p1.X)) / d;
+            return a >= 0 && a <= 1 && b >= 0 && b <= 1;
+        }
+
+        // same record layout as Polyline, shape type 5
+        public void Read(Byte[] data)
+        {
+            var polyline = new Polyline();
+            polyline.Read(data);
+            Box = polyline.Box;
+            NumParts = polyline.NumParts;
+            NumPoints = polyline.NumPoints;
+            Parts = polyline.Parts;
+            Points = polyline.Points;
+        }
+
+        public Byte[] Write()
+        {
+            var polyline = new Polyline { Box = Box, NumParts = NumParts, NumPoints = NumPoints, Parts = Parts, Points = Points };
+            Byte[] data = polyline.Write();
+            Array.Copy(BitConverter.GetBytes(5), 0, data, 0, 4);
+            return data;
+        }
+    }
+
     public struct PolylineZ
     {
         public Double[] Box;                                // double little endian
