@@ -37,10 +37,18 @@ namespace PerceelManager2009.Forms
 
         private void panel1_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
         {
+            PaintGradient(panel1, e, Controller.UseSelvodexLayout);
+        }
+
+        /// <summary>
+        /// The blue (red for Selvodex) gradient of the panels of every window
+        /// </summary>
+        internal static void PaintGradient(Control panel1, PaintEventArgs e, bool selvodexLayout)
+        {
             Color dark = Color.MidnightBlue;
             Color light = Color.DodgerBlue;
 
-            if (Controller.UseSelvodexLayout)
+            if (selvodexLayout)
             {
                 dark = Color.Maroon;
                 light = Color.Red;
