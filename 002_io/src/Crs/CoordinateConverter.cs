@@ -461,7 +461,7 @@ namespace Mivatix.Crs
         /// <param name="R">Rotation</param>
         /// <param name="D">Scale</param>
         /// <returns></returns>
-        private static Cartesian HelmertTransform(Cartesian input, double[] T, double[] R, double D)
+        internal static Cartesian HelmertTransform(Cartesian input, double[] T, double[] R, double D)
         {
             Cartesian output = new Cartesian();
             Matrix v1=new Matrix(3,1);
@@ -502,7 +502,7 @@ namespace Mivatix.Crs
         /// <param name="A">Earth's radius</param>
         /// <param name="f">Earth's flattening factor</param>
         /// <returns>resultig cartesian coordinates</returns>
-        private static Cartesian GeodeticToCartesian(Geodetic input, double A, double f)
+        internal static Cartesian GeodeticToCartesian(Geodetic input, double A, double f)
         {
             Cartesian output = new Cartesian();
             double lat = input.Latitude * Constants.DEG2RAD;
@@ -527,7 +527,7 @@ namespace Mivatix.Crs
         /// <param name="A">Earth's radius</param>
         /// <param name="f">Earth's flattening factor</param>
         /// <returns>resultig geodectic coordinates</returns>
-        private static Geodetic CartesianToGeodetic(Cartesian input, double A, double f)
+        internal static Geodetic CartesianToGeodetic(Cartesian input, double A, double f)
         {
             Geodetic output = new Geodetic();
             f = 1.0 / f;
