@@ -12,16 +12,6 @@ namespace PerceelManager2009
         [STAThread]
         static void Main(string[] args)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(CreateMainForm(args));
-        }
-
-        /// <summary>
-        /// The Controller of the arguments, joined to its main window
-        /// </summary>
-        public static frmMain CreateMainForm(string[] args)
-        {
             bool isSelvodex = false;
             bool isTerminal = false;
             string usbFolder = null;
@@ -43,12 +33,15 @@ namespace PerceelManager2009
                 }
             }
 
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
             Controller controller = new(isSelvodex)
             {
                 IsTerminal = isTerminal,
                 UsbFolder = usbFolder
             };
-            return new frmMain(controller);
+            Application.Run(new frmMain(controller));
         }
     }
 }

@@ -92,11 +92,6 @@ namespace PerceelManager2009.Forms
             e.Graphics.DrawString(area, e.Font, brush, e.Bounds.X + lblArea.Left - lstFields.Left, e.Bounds.Y);
         }
 
-        private void panel1_Paint(object sender, PaintEventArgs e)
-        {
-            frmSetup.PaintGradient(panel1, e, Controller.UseSelvodexLayout);
-        }
-
         private CustomLabel AddHeader(string resourceName, int x, int width)
         {
             CustomLabel label = new()
@@ -115,13 +110,7 @@ namespace PerceelManager2009.Forms
 
         private void InitializeComponent()
         {
-            panel1 = new Panel
-            {
-                Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
-                Location = new Point(8, 8),
-                Size = new Size(784, 584)
-            };
-            panel1.Paint += new PaintEventHandler(panel1_Paint);
+            panel1 = frmSetup.GradientPanel(new Size(784, 584), Controller.UseSelvodexLayout);
             lblName = AddHeader("lblName", 12, 380);
             lblDate = AddHeader("lblDate", 400, 200);
             lblArea = AddHeader("lblArea", 610, 150);

@@ -17,13 +17,11 @@ namespace PerceelManager2009.Forms
         private Button btnText2;
         private Button btnText3;
 
-        private readonly bool selvodexLayout;
         private bool textButtons;
 
         public frmMessageBox(string message, bool showCancel, bool selvodexLayout, string applyToAllText = null)
         {
-            InitializeComponent();
-            this.selvodexLayout = selvodexLayout;
+            InitializeComponent(selvodexLayout);
 
             lblMessage.Text = message;
             btnCancel.Visible = showCancel;
@@ -68,11 +66,6 @@ namespace PerceelManager2009.Forms
             set { btnText3.Text = value; }
         }
 
-        private void panel1_Paint(object sender, PaintEventArgs e)
-        {
-            frmSetup.PaintGradient(panel1, e, selvodexLayout);
-        }
-
         private Button AddButton(int x, int width, DialogResult result, bool visible)
         {
             Button button = new()
@@ -89,15 +82,9 @@ namespace PerceelManager2009.Forms
             return button;
         }
 
-        private void InitializeComponent()
+        private void InitializeComponent(bool selvodexLayout)
         {
-            panel1 = new Panel
-            {
-                Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
-                Location = new Point(8, 8),
-                Size = new Size(562, 224)
-            };
-            panel1.Paint += new PaintEventHandler(panel1_Paint);
+            panel1 = frmSetup.GradientPanel(new Size(562, 224), selvodexLayout);
             lblMessage = new Label
             {
                 Name = "lblMessage",

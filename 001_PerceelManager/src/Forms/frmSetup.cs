@@ -41,6 +41,21 @@ namespace PerceelManager2009.Forms
         }
 
         /// <summary>
+        /// A panel with the gradient, inside the 8 pixel border of a window
+        /// </summary>
+        internal static Panel GradientPanel(Size size, bool selvodexLayout)
+        {
+            Panel panel = new()
+            {
+                Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
+                Location = new Point(8, 8),
+                Size = size
+            };
+            panel.Paint += (sender, e) => PaintGradient(panel, e, selvodexLayout);
+            return panel;
+        }
+
+        /// <summary>
         /// The blue (red for Selvodex) gradient of the panels of every window
         /// </summary>
         internal static void PaintGradient(Control panel1, PaintEventArgs e, bool selvodexLayout)

@@ -1,0 +1,71 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using PerceelManager2009;
+using PerceelManager2009.Classes;
+using PerceelManager2009.Forms;
+using Xunit;
+
+namespace PerceelManager.Tests
+{
+    public class ProgramStartTests
+    {
+        [Fact]
+        public void StartListsThePcFieldsSortedAsTheSettingsSay()
+        {
+            using var app = new ProgramFixture();
+            // file, name and date order all differ; the settings made at start sort by name
+            ProgramFixture.WriteField(app.PcFolder, "1.kml", "Zeta", new DateTime(2021, 5, 1), 1.5f);
+            ProgramFixture.WriteField(app.PcFolder, "2.kml", "Alpha", new DateTime(2019, 5, 1), 2.25f, "Spraying", "Seeding");
+            ProgramFixture.WriteField(app.PcFolder, "3.kml", "Midden", new DateTime(2020, 5, 1), 30000f);
+
+            app.Start(terminal: true);
+
+            string[] rows = app.List.Items.Cast<object>().Select(i => i is KMLField f ? f.Name : "  " + ((KMLOperation)i).Name).ToArray();
+            Assert.Equal(new[] { "Alpha", "  Spraying", "  Seeding", "Midden", "Zeta" }, rows);
+            Assert.Equal(3f, ((KMLField)app.List.Items[3]).Area, 3); // m2 read as ha
+            Assert.Equal(SortMode.Name, new Settings(Path.Combine(app.SettingsFolder, "settings.xml")).Sort);
+            Assert.Contains("----Application startup----", app.Log());
+            Assert.Equal(Screen.GetBounds(app.Window).Size, app.Window.Size);
+        }
+
+        [Fact]
+        public void SetupOpensAndMessageBoxAnswersTheButtonPressed()
+        {
+            using var app = new ProgramFixture();
+            app.Start();
+            using (var setup = new frmSetup(app.Controller))
+            {
+                setup.Show();
+                var images = (ImageList)typeof(frmSetup).GetField("imgLanguages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(setup);
+                Assert.Equal(6, images.Images.Count);
+                Assert.Equal("Sort fields by:", setup.Controls.Find("lblSortMessage", true)[0].Text);
+            }
+
+            // OK / Cancel: Controller's delete confirmation
+            var worker = new BackgroundWorker { WorkerReportsProgress = true };
+            app.Answer("Cancel");
+            Assert.False(app.Controller.ProcessKMLFiles(worker, ProcessAction.Delete));
+            app.Answer("OK");
+            Assert.True(app.Controller.ProcessKMLFiles(worker, ProcessAction.Delete));
+            Assert.Equal(new[] { "Delete the selected fields?", "Delete the selected fields?" }, app.Messages);
+
+            // text buttons Overwrite / Copy / Cancel answer OK / Cancel / Abort; apply to all stops asking
+            string file = ProgramFixture.WriteField(app.PcFolder, "a.kml", "A", DateTime.Now, 1f);
+            app.Answer("Overwrite");
+            Assert.Equal(ImportOption.Overwrite, app.Controller.ImportField(file));
+            app.Answer("Cancel");
+            Assert.Equal(ImportOption.Abort, app.Controller.ImportField(file));
+            app.Answer("Copy", applyToAll: true);
+            Assert.Equal(ImportOption.Copy, app.Controller.ImportField(file));
+            Assert.True(Controller.ApplyToAll);
+            Assert.Equal(ImportOption.Copy, app.Controller.ImportField(file));
+            Controller.ApplyToAll = false;
+            Assert.Equal($"'{file}' already exists.", app.Messages.Last());
+            Assert.Equal(5, app.Messages.Count);
+        }
+    }
+}
