@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
+using Mivatix.Common;
 using PerceelManager2009.Classes;
 using PerceelManager2009.Components;
 
@@ -18,6 +20,15 @@ namespace PerceelManager2009.Forms
         private CustomLabel lblDate;
         private CustomLabel lblArea;
         private CustomListbox lstFields;
+        private TextBox txtName;
+        private CustomLabel lblDropbox;
+        private ProgressBar progressBar;
+        private Button btnSourcePC;
+        private Button btnSourceUSB;
+        private readonly BackgroundWorker worker = new() { WorkerReportsProgress = true };
+        private readonly Dropbox dropbox = new();
+        private bool updatingSelection;
+        private Guid renameGuid;
 
         public frmMain(Controller controller)
         {
@@ -42,6 +53,13 @@ namespace PerceelManager2009.Forms
         private void frmMain_Load(object sender, EventArgs e)
         {
             FillFieldList();
+            dropbox.DropboxStatusChanged += status => DoOnUIThread(() => ShowDropboxStatus(status));
+            dropbox.Start(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Common));
+        }
+
+        private void ShowDropboxStatus(DropboxStatus status)
+        {
+            lblDropbox.Text = string.Format("{0}: {1}", Constants.NAME_DROPBOX, Controller.GetResourceString("lblDropbox" + status));
         }
 
         /// <summary>
@@ -49,19 +67,164 @@ namespace PerceelManager2009.Forms
         /// </summary>
         private void FillFieldList()
         {
+            btnSourcePC.BackColor = controller.CurrentSource == Source.PC ? Color.LightSkyBlue : SystemColors.Control;
+            btnSourceUSB.BackColor = controller.CurrentSource == Source.USB ? Color.LightSkyBlue : SystemColors.Control;
             controller.KmlFields = new List<KMLField>();
-            controller.GetKMLFiles();
-
             lstFields.BeginUpdate();
             lstFields.Items.Clear();
-            foreach (KMLField field in controller.KmlFields)
+            if (controller.IsKmlCollection)
             {
-                lstFields.Items.Add(field);
+                controller.GetKMLFiles();
+                foreach (KMLField field in controller.KmlFields)
+                {
+                    lstFields.Items.Add(field);
+                    if (field.Operations != null)
+                        foreach (KMLOperation operation in field.Operations)
+                            lstFields.Items.Add(operation);
+                }
+            }
+            // else: the files of the setup's other import modes on the stick (Controller.GetImportFiles)
+            lstFields.EndUpdate();
+
+            if (controller.corruptedFiles != null && controller.corruptedFiles.Count > 0)
+            {
+                string message = Controller.GetResourceString("msgCorruptedFiles") + Environment.NewLine + string.Join(Environment.NewLine, controller.corruptedFiles);
+                using (frmMessageBox messageBox = new(message, false, Controller.UseSelvodexLayout))
+                    messageBox.ShowDialog();
+                controller.corruptedFiles.Clear();
+            }
+        }
+
+        /// <summary>
+        /// A field row (de)selects the field with its operations; an operation row the operation, and selects its field
+        /// </summary>
+        private void lstFields_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (updatingSelection)
+                return;
+            int i = 0;
+            while (i < lstFields.Items.Count && lstFields.GetSelected(i) == IsSelected(lstFields.Items[i]))
+                i++;
+            object item = i < lstFields.Items.Count ? lstFields.Items[i] : null;
+            bool select = item != null && lstFields.GetSelected(i);
+            if (item is KMLField field)
+            {
+                controller.UpdateKMLFile(field.Guid, select);
                 if (field.Operations != null)
                     foreach (KMLOperation operation in field.Operations)
-                        lstFields.Items.Add(operation);
+                        controller.UpdateKMLOperation(operation.Guid, select);
+                SetRenameItem(select, field.Guid, field.Name);
             }
-            lstFields.EndUpdate();
+            else if (item is KMLOperation operation)
+            {
+                controller.UpdateKMLOperation(operation.Guid, select);
+                if (select)
+                    controller.UpdateKMLFile(operation.ParentGuid, true);
+                SetRenameItem(select, operation.Guid, operation.Name);
+            }
+
+            updatingSelection = true;
+            for (i = 0; i < lstFields.Items.Count; i++)
+                lstFields.SetSelected(i, IsSelected(lstFields.Items[i]));
+            updatingSelection = false;
+        }
+
+        private static bool IsSelected(object item)
+        {
+            return item is KMLField field ? field.Selected : ((KMLOperation)item).Selected;
+        }
+
+        private void SetRenameItem(bool select, Guid guid, string name)
+        {
+            if (!select)
+                return;
+            renameGuid = guid;
+            txtName.Text = name;
+        }
+
+        private void btnSource_Click(object sender, EventArgs e)
+        {
+            controller.CurrentSource = sender == btnSourcePC ? Source.PC : Source.USB;
+            FillFieldList();
+        }
+
+        private void btnCopy_Click(object sender, EventArgs e)
+        {
+            if (!worker.IsBusy)
+                worker.RunWorkerAsync(ProcessAction.Copy);
+        }
+
+        private void btnDelete_Click(object sender, EventArgs e)
+        {
+            if (!worker.IsBusy)
+                worker.RunWorkerAsync(ProcessAction.Delete);
+        }
+
+        /// <summary>
+        /// Delete, copy to the other source, or from the PC the export of the setup's mode
+        /// </summary>
+        private void worker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            ProcessAction action = (ProcessAction)e.Argument;
+            if (!controller.IsKmlCollection)
+                return; // the setup's other import modes from the stick: Controller.ProcessImportFiles
+            if (action == ProcessAction.Delete || controller.CurrentSource == Source.USB || controller.MySettings.Export == ExportMode.SBGuidanceKml)
+            {
+                controller.ProcessKMLFiles(worker, action);
+                return;
+            }
+
+            switch (controller.MySettings.Export)
+            {
+                case ExportMode.TrimbleFmX:
+                    controller.ProcessFmXFiles(worker);
+                    break;
+                case ExportMode.RavenGFF:
+                    controller.ProcessRavenGFFFiles(worker);
+                    break;
+                case ExportMode.RavenEnvisio:
+                    controller.ProcessRavenEnvisioFiles(worker);
+                    break;
+                default:
+                    controller.ProcessShapeFiles(worker);
+                    break;
+            }
+        }
+
+        private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            progressBar.Value = e.ProgressPercentage;
+        }
+
+        private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+                controller.ErrorHandler(e.Error);
+            progressBar.Value = 0;
+            FillFieldList();
+        }
+
+        private void btnRename_Click(object sender, EventArgs e)
+        {
+            if (renameGuid == Guid.Empty || txtName.Text.Trim().Length == 0)
+                return;
+            controller.UpdateName(renameGuid, txtName.Text.Trim());
+            renameGuid = Guid.Empty;
+            FillFieldList();
+        }
+
+        private void btnSetup_Click(object sender, EventArgs e)
+        {
+            using (frmSetup setup = new(controller))
+                setup.ShowDialog();
+            controller.MySettings.Save();
+            FillFieldList();
+        }
+
+        private void btnExit_Click(object sender, EventArgs e)
+        {
+            controller.LeaveFullScreen(this);
+            controller.Terminate();
         }
 
         private void lstFields_DrawItem(object sender, DrawItemEventArgs e)
@@ -108,6 +271,23 @@ namespace PerceelManager2009.Forms
             return label;
         }
 
+        private Button AddButton(string resourceName, int x, int y, int width, EventHandler click)
+        {
+            Button button = new()
+            {
+                Name = resourceName,
+                Anchor = AnchorStyles.Bottom | AnchorStyles.Left,
+                BackColor = SystemColors.Control,
+                Font = new Font("Trebuchet MS", 11F),
+                Location = new Point(x, y),
+                Size = new Size(width, 50),
+                Text = Controller.GetResourceString(resourceName)
+            };
+            button.Click += click;
+            panel1.Controls.Add(button);
+            return button;
+        }
+
         private void InitializeComponent()
         {
             panel1 = frmSetup.GradientPanel(new Size(784, 584), Controller.UseSelvodexLayout);
@@ -123,10 +303,43 @@ namespace PerceelManager2009.Forms
                 IntegralHeight = false,
                 ItemHeight = 26,
                 Location = new Point(8, 44),
-                Size = new Size(768, 532)
+                SelectionMode = SelectionMode.MultiSimple,
+                Size = new Size(768, 400)
             };
             lstFields.DrawItem += new DrawItemEventHandler(lstFields_DrawItem);
+            lstFields.SelectedIndexChanged += new EventHandler(lstFields_SelectedIndexChanged);
             panel1.Controls.Add(lstFields);
+            txtName = new TextBox
+            {
+                Name = "txtName",
+                Anchor = AnchorStyles.Bottom | AnchorStyles.Left,
+                Font = new Font("Trebuchet MS", 14F),
+                Location = new Point(8, 458),
+                Size = new Size(300, 30)
+            };
+            panel1.Controls.Add(txtName);
+            AddButton("btnRename", 316, 452, 124, btnRename_Click);
+            lblDropbox = AddHeader(null, 460, 316);
+            lblDropbox.Name = "lblDropbox";
+            lblDropbox.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            lblDropbox.Location = new Point(460, 462);
+            ShowDropboxStatus(DropboxStatus.NotRunning);
+            progressBar = new ProgressBar
+            {
+                Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
+                Location = new Point(8, 508),
+                Size = new Size(768, 14)
+            };
+            panel1.Controls.Add(progressBar);
+            btnSourcePC = AddButton("btnSourcePC", 8, 528, 124, btnSource_Click);
+            btnSourceUSB = AddButton("btnSourceUSB", 136, 528, 124, btnSource_Click);
+            AddButton("btnCopy", 264, 528, 124, btnCopy_Click);
+            AddButton("btnDelete", 392, 528, 124, btnDelete_Click);
+            AddButton("btnSetup", 520, 528, 124, btnSetup_Click);
+            AddButton("btnExit", 652, 528, 124, btnExit_Click).Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            worker.DoWork += new DoWorkEventHandler(worker_DoWork);
+            worker.ProgressChanged += new ProgressChangedEventHandler(worker_ProgressChanged);
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(worker_RunWorkerCompleted);
 
             BackColor = Color.White;
             ClientSize = new Size(800, 600);

@@ -2308,7 +2308,7 @@ namespace PerceelManager2009
             foreach (string filename in files)
             {
                 DirectoryInfo directoryInfo = new(filename);
-                string parent = directoryInfo.Parent.ToString();
+                string parent = directoryInfo.Parent.Name;
                 string newDestFolder = Path.Combine(destFolder, parent);
                 string fullPath = Path.Combine(newDestFolder, directoryInfo.Name);
 
