@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Text;
@@ -152,7 +154,8 @@ namespace PerceelManager2009
                     if ((int)mySettings.Import == (int)ImportMode.TrimbleBoundary
                         || (int)mySettings.Import == (int)ImportMode.AmazoneBoundary
                         || (int)mySettings.Import == (int)ImportMode.ShapefileBoundary
-                        || (int)mySettings.Import == (int)ImportMode.IsoXmlBoundary)
+                        || (int)mySettings.Import == (int)ImportMode.IsoXmlBoundary
+                        || (int)mySettings.Import == (int)ImportMode.BundesKataster)
                         return true;
                     return false;
                 }
@@ -346,6 +349,20 @@ namespace PerceelManager2009
 
         public void GetKMLFiles()
         {
+            if (!SetSourceAndTargetFolder())
+                return;
+
+            corruptedFiles = new List<string>();
+
+            DirectoryInfo directoryInfo = new(SourceFolder);
+            foreach (FileInfo fileInfo in directoryInfo.GetFiles("*.kml"))
+                AddKMLFileToList(fileInfo);
+
+            SortKMLFiles();
+        }
+
+        bool SetSourceAndTargetFolder()
+        {
             string pmDataFolder = MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Common);
             switch (currentSource)
             {
@@ -376,16 +393,97 @@ namespace PerceelManager2009
             {
                 WriteLogMessage(GetResourceString("msgUSBNotFound"));
                 ShowUserMessage1("msgUSBNotFound", MessageBoxButtons.OK);
-                return;
+                return false;
             }
+            return true;
+        }
 
-            corruptedFiles = new List<string>();
+        public void GetImportFiles()
+        {
+            if (!SetSourceAndTargetFolder())
+                return;
 
-            DirectoryInfo directoryInfo = new(SourceFolder);
-            foreach (FileInfo fileInfo in directoryInfo.GetFiles("*.kml"))
-                AddKMLFileToList(fileInfo);
+            switch (MySettings.Import)
+            {
+                case ImportMode.ShapefileBoundary:
+                    BoundaryFiles = FindImportFiles<BoundaryFile>("*.shp", f => new[] { new ShapefileBoundary { MyFileInfo = f } });
+                    break;
+                case ImportMode.AmazoneBoundary:
+                    BoundaryFiles = FindImportFiles<BoundaryFile>("*.shp", f => new[] { new AmazoneBoundary { MyFileInfo = f } });
+                    break;
+                case ImportMode.TrimbleBoundary:
+                    BoundaryFiles = FindImportFiles<BoundaryFile>("Boundary.shp", f => new[] { new TrimbleBoundary { MyFileInfo = f } });
+                    break;
+                case ImportMode.IsoXmlBoundary:
+                    BoundaryFiles = FindImportFiles<BoundaryFile>("TASKDATA.XML", f => GetXmlElements(f, "PFD", "")
+                        .Select(e => new IsoXmlBoundary { MyFileInfo = f, ID = e.GetAttribute("A"), Name = e.GetAttribute("C") }));
+                    break;
+                case ImportMode.BundesKataster:
+                    BoundaryFiles = FindImportFiles<BoundaryFile>("*.xml", f => GetXmlElements(f, "AX_Flurstueck", "http://www.adv-online.de/namespaces/adv/gid/6.0")
+                        .Select(e => new KatasterFile { MyFileInfo = f, Name = e.GetAttribute("id", "http://www.opengis.net/gml/3.2") }));
+                    break;
+                case ImportMode.TrimbleSwaths:
+                    SwathFiles = FindImportFiles("Swaths.shp", f => new[] { new SwathFile { MyFileInfo = f } });
+                    break;
+                case ImportMode.GuidanceLines:
+                    PolylineFiles = FindImportFiles("*.shp", f => new[] { new PolylineFile { MyFileInfo = f } });
+                    break;
+                case ImportMode.JohnDeereGS2GS3:
+                    JohnDeereGS2GS3Files = FindImportFiles("*.xml", f => new[] { new JohnDeereGS2GS3File { MyFileInfo = f } }.Where(j => j.RefCount > 0));
+                    break;
+                case ImportMode.RavenIniFile:
+                    RavenIniFiles = FindImportFiles("*.ini", f => new[] { new RavenIniFile { MyFileInfo = f } }.Where(r => r.IsABLine));
+                    break;
+                case ImportMode.RavenABFile:
+                    RavenABFiles = FindImportFiles("*.ab", f => new[] { new RavenABFile { MyFileInfo = f } });
+                    break;
+                case ImportMode.FendtVarioGuide:
+                    FendtFiles = FindImportFiles("*.zip", ExtractFendtFiles);
+                    break;
+                case ImportMode.MiniGIS:
+                case ImportMode.KWS:
+                    List<MiniGISFile> miniGisFiles = FindImportFiles("LineFeature.shp", f => new[] { new MiniGISFile { Folder = f.DirectoryName, Creator = MySettings.Import.ToString(), UseLongFileNames = IsKWSCollection } }
+                        .Where(m => File.Exists(Path.Combine(m.Folder, "AreaFeature.shp"))));
+                    if (IsKWSCollection)
+                        KwsFiles = miniGisFiles;
+                    else
+                        MiniGisFiles = miniGisFiles;
+                    break;
+            }
+        }
 
-            SortKMLFiles();
+        // Files of the pattern on the stick (the parent of the USB folder) and its subfolders
+        List<T> FindImportFiles<T>(string pattern, Func<FileInfo, IEnumerable<T>> create)
+        {
+            List<T> files = new();
+            foreach (FileInfo fileInfo in Directory.GetParent(SourceFolder).GetFiles(pattern, SearchOption.AllDirectories))
+                files.AddRange(create(fileInfo));
+            return files;
+        }
+
+        static IEnumerable<XmlElement> GetXmlElements(FileInfo fileInfo, string localName, string namespaceUri)
+        {
+            XmlDocument xmlDocument = new() { XmlResolver = null };
+            xmlDocument.Load(fileInfo.FullName);
+            return xmlDocument.GetElementsByTagName(localName, namespaceUri).Cast<XmlElement>();
+        }
+
+        // Each .kml in the zip is extracted to a work folder
+        static IEnumerable<FendtFile> ExtractFendtFiles(FileInfo zipFile)
+        {
+            string workFolder = Path.Combine(Path.GetTempPath(), "PerceelManager", Path.GetFileNameWithoutExtension(zipFile.Name));
+            Directory.CreateDirectory(workFolder);
+            List<FendtFile> files = new();
+            using (ZipArchive archive = ZipFile.OpenRead(zipFile.FullName))
+            {
+                foreach (ZipArchiveEntry entry in archive.Entries.Where(e => e.Name.EndsWith(".kml", StringComparison.OrdinalIgnoreCase)))
+                {
+                    string path = Path.Combine(workFolder, entry.Name);
+                    entry.ExtractToFile(path, true);
+                    files.Add(new FendtFile { MyFileInfo = new FileInfo(path) });
+                }
+            }
+            return files;
         }
 
         public void ErrorHandler(Exception ex)
@@ -439,6 +537,66 @@ namespace PerceelManager2009
                 ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
             }
             return true;
+        }
+
+        public bool ProcessImportFiles(System.ComponentModel.BackgroundWorker worker, System.Collections.IList selection)
+        {
+            WriteLogMessage("Processing import files...");
+            int count = 0;
+            int written = 0;
+            ApplyToAll = false;
+            foreach (object file in selection)
+            {
+                if (ImportFile(file))
+                    written++;
+                count++;
+                float percent = (float)count / (float)selection.Count;
+                worker.ReportProgress((int)(percent * 100));
+            }
+            if (written > 0)
+            {
+                ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
+            }
+            return true;
+        }
+
+        // Parses the file and writes it as KML into TargetFolder; one its own code finds invalid is skipped
+        bool ImportFile(object file)
+        {
+            switch (file)
+            {
+                case BoundaryFile boundary:
+                    boundary.ParseInfo();
+                    boundary.ParseData();
+                    return boundary.ValidBoundary ? boundary.ConvertToKmlFile(this, TargetFolder) : SkipImportFile(boundary.Name);
+                case SwathFile swath:
+                    swath.ParseDbfFile();
+                    swath.ParseShpFile();
+                    return swath.ValidSwath ? swath.ConvertToKmlFile(this, TargetFolder) : SkipImportFile(swath.Name);
+                case PolylineFile polyline:
+                    polyline.ParseInfo();
+                    polyline.ParseData();
+                    return polyline.Polylines != null ? polyline.ConvertToKmlFile(this, TargetFolder) : SkipImportFile(polyline.Name);
+                case RavenIniFile ravenIni:
+                    return ravenIni.ConvertToKmlFile(this, TargetFolder);
+                case RavenABFile ravenAB:
+                    ravenAB.ParseData();
+                    return ravenAB.ToKmlFile(this, TargetFolder);
+                case FendtFile fendt:
+                    fendt.ParseData();
+                    return fendt.ConvertToKmlFile(this, TargetFolder);
+                case JohnDeereGS2GS3File johnDeere:
+                    return johnDeere.ConvertToKmlFile(this, TargetFolder);
+                case MiniGISFile miniGis:
+                    return miniGis.ConvertToKmlFile();
+            }
+            return false;
+        }
+
+        bool SkipImportFile(string name)
+        {
+            WriteLogMessage(string.Format("Skipped invalid file: {0}", name));
+            return false;
         }
         
         
