@@ -398,58 +398,51 @@ namespace PerceelManager2009
             return true;
         }
 
-        public void GetImportFiles()
+        public System.Collections.IList GetImportFiles()
         {
+            CurrentSource = Source.USB;
             if (!SetSourceAndTargetFolder())
-                return;
+                return null;
 
             switch (MySettings.Import)
             {
                 case ImportMode.ShapefileBoundary:
-                    BoundaryFiles = FindImportFiles<BoundaryFile>("*.shp", f => new[] { new ShapefileBoundary { MyFileInfo = f } });
-                    break;
+                    return BoundaryFiles = FindImportFiles<BoundaryFile>("*.shp", f => new[] { new ShapefileBoundary { MyFileInfo = f } });
                 case ImportMode.AmazoneBoundary:
-                    BoundaryFiles = FindImportFiles<BoundaryFile>("*.shp", f => new[] { new AmazoneBoundary { MyFileInfo = f } });
-                    break;
+                    return BoundaryFiles = FindImportFiles<BoundaryFile>("*.shp", f => new[] { new AmazoneBoundary { MyFileInfo = f } });
                 case ImportMode.TrimbleBoundary:
-                    BoundaryFiles = FindImportFiles<BoundaryFile>("Boundary.shp", f => new[] { new TrimbleBoundary { MyFileInfo = f } });
-                    break;
+                    return BoundaryFiles = FindImportFiles<BoundaryFile>("Boundary.shp", f => new[] { new TrimbleBoundary { MyFileInfo = f } });
                 case ImportMode.IsoXmlBoundary:
-                    BoundaryFiles = FindImportFiles<BoundaryFile>("TASKDATA.XML", f => GetXmlElements(f, "PFD", "")
+                    return BoundaryFiles = FindImportFiles<BoundaryFile>("TASKDATA.XML", f => GetXmlElements(f, "PFD", "")
                         .Select(e => new IsoXmlBoundary { MyFileInfo = f, ID = e.GetAttribute("A"), Name = e.GetAttribute("C") }));
-                    break;
                 case ImportMode.BundesKataster:
-                    BoundaryFiles = FindImportFiles<BoundaryFile>("*.xml", f => GetXmlElements(f, "AX_Flurstueck", "http://www.adv-online.de/namespaces/adv/gid/6.0")
+                    return BoundaryFiles = FindImportFiles<BoundaryFile>("*.xml", f => GetXmlElements(f, "AX_Flurstueck", "http://www.adv-online.de/namespaces/adv/gid/6.0")
                         .Select(e => new KatasterFile { MyFileInfo = f, Name = e.GetAttribute("id", "http://www.opengis.net/gml/3.2") }));
-                    break;
                 case ImportMode.TrimbleSwaths:
-                    SwathFiles = FindImportFiles("Swaths.shp", f => new[] { new SwathFile { MyFileInfo = f } });
-                    break;
+                    return SwathFiles = FindImportFiles("Swaths.shp", f => new[] { new SwathFile { MyFileInfo = f } });
                 case ImportMode.GuidanceLines:
-                    PolylineFiles = FindImportFiles("*.shp", f => new[] { new PolylineFile { MyFileInfo = f } });
-                    break;
+                    return PolylineFiles = FindImportFiles("*.shp", f => new[] { new PolylineFile { MyFileInfo = f } });
                 case ImportMode.JohnDeereGS2GS3:
-                    JohnDeereGS2GS3Files = FindImportFiles("*.xml", f => new[] { new JohnDeereGS2GS3File { MyFileInfo = f } }.Where(j => j.RefCount > 0));
-                    break;
+                    return JohnDeereGS2GS3Files = FindImportFiles("*.xml", f => new[] { new JohnDeereGS2GS3File { MyFileInfo = f } }.Where(j => j.RefCount > 0));
                 case ImportMode.RavenIniFile:
-                    RavenIniFiles = FindImportFiles("*.ini", f => new[] { new RavenIniFile { MyFileInfo = f } }.Where(r => r.IsABLine));
-                    break;
+                    return RavenIniFiles = FindImportFiles("*.ini", f => new[] { new RavenIniFile { MyFileInfo = f } }.Where(r => r.IsABLine));
                 case ImportMode.RavenABFile:
-                    RavenABFiles = FindImportFiles("*.ab", f => new[] { new RavenABFile { MyFileInfo = f } });
-                    break;
+                    return RavenABFiles = FindImportFiles("*.ab", f => new[] { new RavenABFile { MyFileInfo = f } });
                 case ImportMode.FendtVarioGuide:
-                    FendtFiles = FindImportFiles("*.zip", ExtractFendtFiles);
-                    break;
+                    return FendtFiles = FindImportFiles("*.zip", ExtractFendtFiles);
                 case ImportMode.MiniGIS:
+                    return MiniGisFiles = FindMiniGisFolders();
                 case ImportMode.KWS:
-                    List<MiniGISFile> miniGisFiles = FindImportFiles("LineFeature.shp", f => new[] { new MiniGISFile { Folder = f.DirectoryName, Creator = MySettings.Import.ToString(), UseLongFileNames = IsKWSCollection } }
-                        .Where(m => File.Exists(Path.Combine(m.Folder, "AreaFeature.shp"))));
-                    if (IsKWSCollection)
-                        KwsFiles = miniGisFiles;
-                    else
-                        MiniGisFiles = miniGisFiles;
-                    break;
+                    return KwsFiles = FindMiniGisFolders();
             }
+            return null;
+        }
+
+        // Each folder that holds LineFeature.shp and AreaFeature.shp; KWS saves by the long file names
+        List<MiniGISFile> FindMiniGisFolders()
+        {
+            return FindImportFiles("LineFeature.shp", f => new[] { new MiniGISFile { Folder = f.DirectoryName, Creator = MySettings.Import.ToString(), UseLongFileNames = IsKWSCollection } }
+                .Where(m => File.Exists(Path.Combine(m.Folder, "AreaFeature.shp"))));
         }
 
         // Files of the pattern on the stick (the parent of the USB folder) and its subfolders
