@@ -150,34 +150,27 @@ namespace PerceelManager.Tests
             AssertField(Path.Combine(app.PcFolder, "Zuid.kml"), "Zuid", 5.001, 52.001, 2, 2, 2, 2);
         }
 
-        [Fact]
-        public void CadastreParcelBecomesAField()
+        // A cadastre parcel in 3GK3 (Rechtswert 3500100 lies 100 m east of 9 degrees; DHDN to WGS84 shifts it west)
+        // and a John Deere setup with two AB lines, the one shorter than 20 m left out
+        [Theory]
+        [InlineData(ImportMode.BundesKataster, "alkis/flur.xml", "<wfs:FeatureCollection xmlns:wfs=\"http://www.adv-online.de/namespaces/adv/gid/wfs\" " +
+            "xmlns:gml=\"http://www.opengis.net/gml/3.2\" xmlns:gid=\"http://www.adv-online.de/namespaces/adv/gid/6.0\"><gml:featureMember><gid:AX_Flurstueck gml:id=\"DENI0001\">" +
+            "<gid:position><gml:Surface srsName=\"urn:adv:crs:DE_DHDN_3GK3_NI000\"><gml:posList>500000 5800000 500200 5800000 500200 5800200 500000 5800200 500000 5800000</gml:posList>" +
+            "</gml:Surface></gid:position></gid:AX_Flurstueck></gml:featureMember></wfs:FeatureCollection>", "DENI0001", 9.000407, 52.334286, 2, 2, 2, 2)]
+        [InlineData(ImportMode.JohnDeereGS2GS3, "GS3/setup.xml", "<Setup xmlns:rcdsetup=\"urn:setup\" xmlns:rcdscbase=\"urn:base\">" +
+            "<rcdsetup:Field created=\"2020-05-01T10:00:00\" a=\"1\" b=\"2\" name=\"Deere Veld\">" +
+            "<ABLine name=\"long\"><rcdscbase:APoint lat=\"52\" lon=\"5\"/><rcdscbase:BPoint lat=\"52.001\" lon=\"5\"/></ABLine>" +
+            "<ABLine name=\"short\"><rcdscbase:APoint lat=\"52\" lon=\"5.002\"/><rcdscbase:BPoint lat=\"52.0001\" lon=\"5.002\"/></ABLine></rcdsetup:Field></Setup>",
+            "Deere Veld", 5.001, 52.0005, 2)]
+        public void XmlFileBecomesAField(ImportMode mode, string file, string xml, string name, double lon, double lat, params int[] linePoints)
         {
             using var app = new ProgramFixture();
-            Write(Path.Combine(app.Home, "usb", "alkis", "flur.xml"), "<wfs:FeatureCollection xmlns:wfs=\"http://www.adv-online.de/namespaces/adv/gid/wfs\" " +
-                "xmlns:gml=\"http://www.opengis.net/gml/3.2\" xmlns:gid=\"http://www.adv-online.de/namespaces/adv/gid/6.0\"><gml:featureMember><gid:AX_Flurstueck gml:id=\"DENI0001\">" +
-                "<gid:position><gml:Surface srsName=\"urn:adv:crs:DE_DHDN_3GK3_NI000\"><gml:posList>500000 5800000 500200 5800000 500200 5800200 500000 5800200 500000 5800000</gml:posList>" +
-                "</gml:Surface></gid:position></gid:AX_Flurstueck></gml:featureMember></wfs:FeatureCollection>");
+            Write(Path.Combine(app.Home, "usb", file), xml);
 
-            Import(app, ImportMode.BundesKataster);
+            Import(app, mode);
 
-            // 3GK3: Rechtswert 3500100 lies on 9 degrees east and 100 m; DHDN to WGS84 shifts it west
-            Assert.True(app.Controller.IsBoundaryCollection);
-            AssertField(Path.Combine(app.PcFolder, "DENI0001.kml"), "DENI0001", 9.000407, 52.334286, 2, 2, 2, 2);
-        }
-
-        [Fact]
-        public void JohnDeereAbLinesBecomeAField()
-        {
-            using var app = new ProgramFixture();
-            Write(Path.Combine(app.Home, "usb", "GS3", "setup.xml"), "<Setup xmlns:rcdsetup=\"urn:setup\" xmlns:rcdscbase=\"urn:base\">" +
-                "<rcdsetup:Field created=\"2020-05-01T10:00:00\" a=\"1\" b=\"2\" name=\"Deere Veld\">" +
-                "<ABLine name=\"long\"><rcdscbase:APoint lat=\"52\" lon=\"5\"/><rcdscbase:BPoint lat=\"52.001\" lon=\"5\"/></ABLine>" +
-                "<ABLine name=\"short\"><rcdscbase:APoint lat=\"52\" lon=\"5.002\"/><rcdscbase:BPoint lat=\"52.0001\" lon=\"5.002\"/></ABLine></rcdsetup:Field></Setup>");
-
-            Import(app, ImportMode.JohnDeereGS2GS3);
-
-            AssertField(Path.Combine(app.PcFolder, "Deere Veld.kml"), "Deere Veld", 5.001, 52.0005, 2);
+            Assert.Equal(mode == ImportMode.BundesKataster, app.Controller.IsBoundaryCollection);
+            AssertField(Path.Combine(app.PcFolder, name + ".kml"), name, lon, lat, linePoints);
         }
 
         [Fact]
