@@ -43,13 +43,13 @@ namespace PerceelManager.Tests
             Assert.Equal(linePoints, field.SelectNodes("Placemark/LineString/coordinates").Cast<XmlNode>().Select(n => n.InnerText.Trim().Split(' ').Length));
         }
 
-        static Point[] Square(double lon, double lat, double size) =>
+        internal static Point[] Square(double lon, double lat, double size) =>
             new[] { new Point(lon, lat), new Point(lon, lat + size), new Point(lon + size, lat + size), new Point(lon + size, lat), new Point(lon, lat) };
 
         static Point[] Line(params double[] lonLat) => Enumerable.Range(0, lonLat.Length / 2).Select(i => new Point(lonLat[2 * i], lonLat[2 * i + 1])).ToArray();
 
         /// <summary>A polygon or polyline shapefile with a dbf holding each shape's TYPE</summary>
-        static void WriteShapes(string folder, string name, bool polygons, params (int type, Point[] points)[] shapes)
+        internal static void WriteShapes(string folder, string name, bool polygons, params (int type, Point[] points)[] shapes)
         {
             Directory.CreateDirectory(folder);
             var shapeFile = new ShapeFile();

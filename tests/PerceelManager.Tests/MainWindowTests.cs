@@ -237,6 +237,25 @@ namespace PerceelManager.Tests
         }
 
         [Fact]
+        public void StickFilesOfTheImportModeAreListedAndTheSelectedOnesConverted()
+        {
+            using var app = new ProgramFixture();
+            string folder = Path.Combine(app.Home, "usb", "shapes");
+            ImportTests.WriteShapes(folder, "NorthGrenze", true, (0, ImportTests.Square(5, 52, 0.002)));
+            ImportTests.WriteShapes(folder, "SouthGrenze", true, (0, ImportTests.Square(5, 51, 0.002)));
+            app.Start();
+            app.Controller.MySettings.Import = ImportMode.ShapefileBoundary;
+
+            Press(app, "btnSourceUSB");
+            Assert.Equal(new[] { "NorthGrenze", "SouthGrenze" }, app.List.Items.Cast<BoundaryFile>().Select(f => f.Name).OrderBy(n => n));
+            app.List.SetSelected(app.List.Items.Cast<BoundaryFile>().ToList().FindIndex(f => f.Name == "SouthGrenze"), true);
+            Press(app, "btnCopy");
+
+            Assert.Equal(new[] { "SouthGrenze.kml" }, Directory.GetFiles(app.PcFolder).Select(Path.GetFileName));
+            Assert.Contains("Copying finished.", app.Messages);
+        }
+
+        [Fact]
         public void CloudSyncShowsItsStatusAndExitEndsTheSession()
         {
             using var app = new ProgramFixture();

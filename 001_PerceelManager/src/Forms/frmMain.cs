@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -29,6 +30,7 @@ namespace PerceelManager2009.Forms
         private readonly Dropbox dropbox = new();
         private bool updatingSelection;
         private Guid renameGuid;
+        private ArrayList importSelection;
 
         public frmMain(Controller controller)
         {
@@ -83,7 +85,13 @@ namespace PerceelManager2009.Forms
                             lstFields.Items.Add(operation);
                 }
             }
-            // else: the files of the setup's other import modes on the stick (Controller.GetImportFiles)
+            else
+            {
+                IList importFiles = controller.GetImportFiles();
+                if (importFiles != null)
+                    foreach (object file in importFiles)
+                        lstFields.Items.Add(file);
+            }
             lstFields.EndUpdate();
 
             if (controller.corruptedFiles != null && controller.corruptedFiles.Count > 0)
@@ -100,7 +108,7 @@ namespace PerceelManager2009.Forms
         /// </summary>
         private void lstFields_SelectedIndexChanged(object sender, EventArgs e)
         {
-            if (updatingSelection)
+            if (updatingSelection || !controller.IsKmlCollection)
                 return;
             int i = 0;
             while (i < lstFields.Items.Count && lstFields.GetSelected(i) == IsSelected(lstFields.Items[i]))
@@ -150,6 +158,7 @@ namespace PerceelManager2009.Forms
 
         private void btnCopy_Click(object sender, EventArgs e)
         {
+            importSelection = new ArrayList(lstFields.SelectedItems);
             if (!worker.IsBusy)
                 worker.RunWorkerAsync(ProcessAction.Copy);
         }
@@ -167,7 +176,12 @@ namespace PerceelManager2009.Forms
         {
             ProcessAction action = (ProcessAction)e.Argument;
             if (!controller.IsKmlCollection)
-                return; // the setup's other import modes from the stick: Controller.ProcessImportFiles
+            {
+                // the files of the setup's other import modes on the stick
+                if (action == ProcessAction.Copy)
+                    controller.ProcessImportFiles(worker, importSelection);
+                return;
+            }
             if (action == ProcessAction.Delete || controller.CurrentSource == Source.USB || controller.MySettings.Export == ExportMode.SBGuidanceKml)
             {
                 controller.ProcessKMLFiles(worker, action);
@@ -241,18 +255,61 @@ namespace PerceelManager2009.Forms
                 date = field.CreationDate.ToString("g");
                 area = string.Format("{0:F2} ha", field.Area);
             }
-            else
+            else if (lstFields.Items[e.Index] is KMLOperation operation)
             {
-                KMLOperation operation = (KMLOperation)lstFields.Items[e.Index];
                 name = operation.Name;
                 date = operation.CreationDate.ToString("g");
                 indent = 24;
+            }
+            else
+            {
+                ImportFileText(lstFields.Items[e.Index], out name, out DateTime created);
+                date = created == DateTime.MinValue ? "" : created.ToString("g");
             }
 
             using Brush brush = new SolidBrush(e.ForeColor);
             e.Graphics.DrawString(name, e.Font, brush, e.Bounds.X + lblName.Left - lstFields.Left + indent, e.Bounds.Y);
             e.Graphics.DrawString(date, e.Font, brush, e.Bounds.X + lblDate.Left - lstFields.Left, e.Bounds.Y);
             e.Graphics.DrawString(area, e.Font, brush, e.Bounds.X + lblArea.Left - lstFields.Left, e.Bounds.Y);
+        }
+
+        /// <summary>
+        /// Name and date (where the class has one) of a file of the setup's import mode
+        /// </summary>
+        private static void ImportFileText(object file, out string name, out DateTime created)
+        {
+            created = DateTime.MinValue;
+            switch (file)
+            {
+                case BoundaryFile boundary:
+                    name = boundary.Name;
+                    break;
+                case SwathFile swath:
+                    name = swath.Name;
+                    break;
+                case PolylineFile polyline:
+                    name = polyline.Name;
+                    break;
+                case RavenIniFile ravenIni:
+                    name = ravenIni.JobName;
+                    created = ravenIni.Created;
+                    break;
+                case RavenABFile ravenAB:
+                    name = ravenAB.JobName;
+                    break;
+                case FendtFile fendt:
+                    name = fendt.JobName;
+                    break;
+                case JohnDeereGS2GS3File johnDeere:
+                    name = johnDeere.JobName;
+                    created = johnDeere.Created;
+                    break;
+                default:
+                    MiniGISFile miniGis = (MiniGISFile)file;
+                    name = miniGis.FieldName;
+                    created = miniGis.Created;
+                    break;
+            }
         }
 
         private CustomLabel AddHeader(string resourceName, int x, int width)

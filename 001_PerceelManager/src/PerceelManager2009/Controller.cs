@@ -2365,7 +2365,7 @@ namespace PerceelManager2009
             }
 
             // copy also physical overlap file
-            overlapDest = new FileInfo(TargetFolder + "overlap\\" + sourceOv.SelectSingleNode("snippet").InnerText);
+            overlapDest = new FileInfo(Path.Combine(TargetFolder, "overlap", sourceOv.SelectSingleNode("snippet").InnerText));
             if (!Directory.Exists(overlapDest.Directory.ToString()))
             {
                 Directory.CreateDirectory(overlapDest.Directory.ToString());
