@@ -134,8 +134,10 @@ namespace PerceelManager.Tests
             string pc = ProgramFixture.WriteField(app.PcFolder, "a.kml", "A", Created, 1f, "Spraying");
             AddFolders(pc, $"<Folder><name>points</name><Placemark id=\"1\"><name>Stone</name></Placemark></Folder><Folder><name>lines</name><Placemark id=\"1\"><name>Ditch</name><TimeStamp><when>2020-06-05T10:00:00Z</when></TimeStamp></Placemark></Folder><Folder><name>tasks</name>{Task("T1")}</Folder>");
             string usb = ProgramFixture.WriteField(app.UsbFolder, "a.kml", "A", Created, 1f, "Seeding");
-            AddFolders(usb, $"<Folder><name>points</name><Placemark id=\"2\"><name>Pole</name></Placemark></Folder><Folder><name>lines</name><Placemark id=\"2\"><name>Hedge</name><TimeStamp><when>2020-06-05T10:00:00Z</when></TimeStamp></Placemark></Folder><Folder><name>tasks</name>{Task("T2")}</Folder>");
+            AddFolders(usb, $"<Folder><name>points</name><Placemark id=\"2\"><name>Pole</name></Placemark></Folder><Folder><name>lines</name><Placemark id=\"2\"><name>Hedge</name><TimeStamp><when>2020-06-05T10:00:00Z</when></TimeStamp></Placemark></Folder><Folder><name>tasks</name>{Task("T2")}</Folder><Folder><name>overlap</name><snippet>ov2.xml</snippet></Folder>");
             TaskData(Path.Combine(app.UsbFolder, "TaskData"), "T2.xml");
+            Directory.CreateDirectory(Path.Combine(app.UsbFolder, "Overlap"));
+            File.WriteAllText(Path.Combine(app.UsbFolder, "Overlap", "ov2.xml"), "<scu/>");
             string pcText = File.ReadAllText(pc);
             app.Start();
             Press(app, "btnSourceUSB");
@@ -153,6 +155,8 @@ namespace PerceelManager.Tests
             Assert.Equal(new[] { "T1", "T2" }, Names(pc, "kml/Document/Folder[name='tasks']/Task/@id"));
             Assert.Equal(new[] { "Spraying", "Seeding" }, Names(pc, "kml/Document/Folder[name='operations']/Operation/name"));
             Assert.True(File.Exists(Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData), "2020", "T2.xml")));
+            Assert.Equal(new[] { "ov2.xml" }, Names(pc, "kml/Document/Folder[name='overlap']/snippet"));
+            Assert.True(File.Exists(Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap), "ov2.xml")));
 
             app.Answer("Overwrite");
             Select(app, "A");

@@ -2308,7 +2308,7 @@ namespace PerceelManager2009
             XmlNode destOv = destDocument.SelectSingleNode("kml/Document/Folder[name='overlap']");
             if (sourceOv == null)
                 return;
-            string path = Path.Combine(SourceFolder, "overlap");
+            string path = OverlapFolder(SourceFolder);
             string sourceFileName = Path.Combine(path, sourceOv.SelectSingleNode("snippet").InnerText);
             FileInfo overlapSource = new(sourceFileName);
 
@@ -2318,7 +2318,7 @@ namespace PerceelManager2009
             FileInfo overlapDest;
             if (destOv != null)
             {
-                path = Path.Combine(TargetFolder, "overlap");
+                path = OverlapFolder(TargetFolder);
                 string destFilename = Path.Combine(path, destOv.SelectSingleNode("snippet").InnerText);
                 overlapDest = new(destFilename);
 
@@ -2365,7 +2365,7 @@ namespace PerceelManager2009
             }
 
             // copy also physical overlap file
-            overlapDest = new FileInfo(Path.Combine(TargetFolder, "overlap", sourceOv.SelectSingleNode("snippet").InnerText));
+            overlapDest = new FileInfo(Path.Combine(OverlapFolder(TargetFolder), sourceOv.SelectSingleNode("snippet").InnerText));
             if (!Directory.Exists(overlapDest.Directory.ToString()))
             {
                 Directory.CreateDirectory(overlapDest.Directory.ToString());
@@ -2373,6 +2373,12 @@ namespace PerceelManager2009
             File.Copy(overlapSource.ToString(), overlapDest.ToString(), true);
 
             WriteLogMessage("Overlap merged");
+        }
+
+        // The overlap folder of the stick (beside its fields) or of the PC, as CopyOverlapFile uses them
+        string OverlapFolder(string folder)
+        {
+            return folder == UsbFolder ? Path.Combine(folder, "Overlap") : MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap);
         }
 
         void MergeTask()
