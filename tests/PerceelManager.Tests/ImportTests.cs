@@ -184,7 +184,7 @@ namespace PerceelManager.Tests
             Write(Path.Combine(folder, "pivot.ini"), "swath.pattern=PIVOT\n");
             new RavenABFile { Name = "Lijn", Reference = Degrees(52.0005, 5), Coords = new List<Geodetic> { Degrees(52, 5), Degrees(52, 5.002) } }.ToRavenFile(folder, "Lijn_ab1");
 
-            Assert.Equal(1, Import(app, ImportMode.RavenIniFile).Count);
+            Assert.Single(Import(app, ImportMode.RavenIniFile));
             AssertField(Path.Combine(app.PcFolder, "ePro.kml"), "ePro", 5, 52.0005, 2);
             Import(app, ImportMode.RavenABFile);
             AssertField(Path.Combine(app.PcFolder, "Lijn_ab1.kml"), "Lijn_ab1", 5.001, 52, 2);
