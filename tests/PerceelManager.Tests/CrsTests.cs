@@ -33,6 +33,8 @@ namespace PerceelManager.Tests
             // PROJ 9 (cs2cs EPSG:4326 to EPSG:31370, 31467, 32632); the GK datum shift uses other parameters than PROJ
             Near(148799.17, 171100.16, Convert(CoordinateType.MIVATIX_CRS_LAMBERT, 50.8503, 4.3517), 0.1);
             Near(3464975.56, 5651764.33, Convert(CoordinateType.MIVATIX_CRS_GK, 51.0, 8.5), 2.0);
+            // the strip of the nearest central meridian: Stuttgart (9.18 E) lies in strip 3 (9 E)
+            Assert.Equal(3, (int)(Convert(CoordinateType.MIVATIX_CRS_GK, 48.78, 9.18).X / 1000000));
             Near(464915.29, 5649943.86, Convert(CoordinateType.MIVATIX_CRS_UTM, 51.0, 8.5), 0.1);
 
             var local = new CoordinateConverter(CoordinateType.C_2D);

@@ -82,8 +82,9 @@ namespace PerceelManager.Tests
             Polygon polygon = Shapes(path).Polygons.Single();
             Assert.Equal(5, polygon.NumPoints);
             Assert.Equal(polygon.Points[0], polygon.Points[4]);
+            Assert.True(polygon.IsClockwise); // the square is drawn counter-clockwise
             object[][] dbf = Dbase(path);
-            Assert.Equal(new object[] { 2f }, dbf[0]);
+            Assert.Equal(new object[] { 2 }, dbf[0]);
             Assert.Equal(new object[] { "square" }, dbf[1]);
             Assert.Equal(1.004, (float)dbf[2][0], 3);
             Assert.Equal(new[] { "'Apart'\r\nThe reference lines do not connect.", "'Open'\r\nThe reference lines do not form a closed boundary.", "Copying finished." }, app.Messages);
@@ -98,7 +99,7 @@ namespace PerceelManager.Tests
                 string path = Path.Combine(app.UsbFolder, "shapefiles", "polylines", "Square");
                 Assert.Equal(new[] { 2, 4 }, Shapes(path).Polylines.Select(l => l.NumPoints));
                 object[][] dbf = Dbase(path);
-                Assert.Equal(new object[] { 1f, 2f }, dbf[0]);
+                Assert.Equal(new object[] { 1, 2 }, dbf[0]);
                 Assert.Equal(new object[] { "AB", "CURVE" }, dbf[1]);
                 Assert.Equal(100.27, (float)dbf[2][0], 2); // length in m
                 Assert.Equal(300.55, (float)dbf[2][1], 2);
@@ -108,7 +109,7 @@ namespace PerceelManager.Tests
             {
                 string path = Path.Combine(app.UsbFolder, "shapefiles", "points", "Square");
                 Assert.Equal(new PointM(5.0007, 52.0004, 3.5), Shapes(path).PointMs.Single());
-                Assert.Equal(new[] { new object[] { 7f }, new object[] { "Stone" }, new object[] { "big" } }, Dbase(path));
+                Assert.Equal(new[] { new object[] { 7 }, new object[] { "Stone" }, new object[] { "big" } }, Dbase(path));
             }
         }
 
@@ -121,10 +122,12 @@ namespace PerceelManager.Tests
             string swaths = Path.Combine(folder, "Square", "Swaths");
             Assert.Equal(new[] { 2, 4 }, Shapes(swaths).Polylines.Select(l => l.NumPoints));
             object[][] dbf = Dbase(swaths);
-            Assert.Equal(new object[] { 0f, 1f }, dbf[3]); // Id: 0 AB line, 1 curve
+            Assert.Equal(new object[] { 0, 1 }, dbf[3]); // Id: 0 AB line, 1 curve
             Assert.Equal(100.27, (float)dbf[5][0], 2);
             string boundary = Path.Combine(folder, "Square", "Boundary");
-            Assert.Equal(5, Shapes(boundary).Polygons.Single().NumPoints);
+            Polygon ring = Shapes(boundary).Polygons.Single();
+            Assert.Equal(5, ring.NumPoints);
+            Assert.True(ring.IsClockwise);
             dbf = Dbase(boundary);
             Assert.Equal(1.0041, (float)dbf[5][0], 4); // ha
             Assert.Equal(400.82, (float)dbf[6][0], 1); // perimeter in m

@@ -166,9 +166,12 @@ namespace PerceelManager.Tests
         {
             using var app = new ProgramFixture();
             Write(Path.Combine(app.Home, "usb", file), xml);
+            string broken = Write(Path.Combine(app.Home, "usb", "broken.xml"), ""); // named and skipped, as a corrupted KML is
 
             Import(app, mode);
 
+            Assert.Equal(new[] { broken }, app.Controller.corruptedFiles);
+            Assert.Contains("Failed to load broken.xml", app.Log());
             Assert.Equal(mode == ImportMode.BundesKataster, app.Controller.IsBoundaryCollection);
             AssertField(Path.Combine(app.PcFolder, name + ".kml"), name, lon, lat, linePoints);
         }

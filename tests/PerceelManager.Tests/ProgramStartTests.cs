@@ -1,11 +1,13 @@
 using System;
 using System.ComponentModel;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using PerceelManager2009;
 using PerceelManager2009.Classes;
+using PerceelManager2009.Components;
 using PerceelManager2009.Forms;
 using Xunit;
 
@@ -66,6 +68,24 @@ namespace PerceelManager.Tests
             Controller.ApplyToAll = false;
             Assert.Equal($"'{file}' already exists.", app.Messages.Last());
             Assert.Equal(5, app.Messages.Count);
+        }
+
+        [Fact]
+        public void KeyboardButtonKeptPressedComesUpAtTheNextPress()
+        {
+            using var button = new KeyboardButton("Shift", 50, 50, null) { KeepPressed = true };
+            void Mouse(string handler) => typeof(KeyboardButton).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(button, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+            Image up = button.BackgroundImage;
+            Mouse("OnMouseDown");
+            Image down = button.BackgroundImage;
+            Assert.NotNull(up);
+            Assert.NotSame(up, down);
+            Mouse("OnMouseUp");
+            Assert.Same(down, button.BackgroundImage);
+            Mouse("OnMouseDown");
+            Mouse("OnMouseUp");
+            Assert.Same(up, button.BackgroundImage);
         }
     }
 }

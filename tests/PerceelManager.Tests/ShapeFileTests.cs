@@ -50,15 +50,15 @@ namespace PerceelManager.Tests
             Assert.Equal(10, index.FileRecords[1].ContentLength);
 
             var dbase = new DbaseFile();
-            dbase.Fields = new[] { new DbaseFile.FieldDescriptor("Id", "N", 4, 0), new DbaseFile.FieldDescriptor("Name", "C", 8, 0), new DbaseFile.FieldDescriptor("Area", "N", 9, 3) };
-            foreach (string[] row in new[] { new[] { "1", "field1", "12.500" }, new[] { "2", "field2", "3.250" } })
-                dbase.Records.Add(new DbaseFile.Record { RecordData = Encoding.ASCII.GetBytes(" " + row[0].PadRight(4) + row[1].PadRight(8) + row[2].PadRight(9)) });
+            dbase.Fields = new[] { new DbaseFile.FieldDescriptor("Id", "N", 9, 0), new DbaseFile.FieldDescriptor("Name", "C", 8, 0), new DbaseFile.FieldDescriptor("Area", "N", 9, 3) };
+            foreach (string[] row in new[] { new[] { "20000001", "field1", "12.500" }, new[] { "2", "field2", "3.250" } })
+                dbase.Records.Add(new DbaseFile.Record { RecordData = Encoding.ASCII.GetBytes(" " + row[0].PadRight(9) + row[1].PadRight(8) + row[2].PadRight(9)) });
             dbase.Save(folder, "table");
             var readBase = new DbaseFile();
             readBase.Load(Path.Combine(folder, "table.dbf"));
             Assert.Equal(2, readBase.RecordCount);
             Assert.Equal(3, readBase.FieldCount);
-            Assert.Equal(new object[] { 1f, 2f }, readBase.GetRecords(0)); // the ?: makes every "N" value a float
+            Assert.Equal(new object[] { 20000001, 2 }, readBase.GetRecords(0)); // an int where the field has no decimals
             Assert.Equal(new object[] { "field1", "field2" }, readBase.GetRecords(1));
             Assert.Equal(new object[] { 12.5f, 3.25f }, readBase.GetRecords(2));
             Directory.Delete(folder, true);

@@ -109,7 +109,7 @@ namespace PerceelManager2009.Forms
             btnOK = AddButton(500, 50, DialogResult.OK, true);
             btnOK.Image = global::PerceelManager2009.Properties.Resources.confirm;
             btnOK.Text = "OK";
-            btnCancel = AddButton(444, 50, DialogResult.Cancel, true);
+            btnCancel = AddButton(404, 90, DialogResult.Cancel, true);
             btnText1 = AddButton(272, 90, DialogResult.OK, false);
             btnText2 = AddButton(366, 90, DialogResult.Cancel, false);
             btnText3 = AddButton(460, 90, DialogResult.Abort, false);

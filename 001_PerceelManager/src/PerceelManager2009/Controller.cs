@@ -404,6 +404,8 @@ namespace PerceelManager2009
             if (!SetSourceAndTargetFolder())
                 return null;
 
+            corruptedFiles = new List<string>();
+
             switch (MySettings.Import)
             {
                 case ImportMode.ShapefileBoundary:
@@ -450,7 +452,17 @@ namespace PerceelManager2009
         {
             List<T> files = new();
             foreach (FileInfo fileInfo in Directory.GetParent(SourceFolder).GetFiles(pattern, SearchOption.AllDirectories))
-                files.AddRange(create(fileInfo));
+            {
+                try
+                {
+                    files.AddRange(create(fileInfo));
+                }
+                catch (Exception ex)
+                {
+                    corruptedFiles.Add(fileInfo.FullName);
+                    WriteLogMessage(string.Format("Failed to load {0} ({1})", fileInfo.Name, ex.Message));
+                }
+            }
             return files;
         }
 
@@ -994,7 +1006,7 @@ namespace PerceelManager2009
 
                 // WORKAROUND: sort, clockwise (for exotic shapes)
                 // SBGuidance needs polygons strictly clockwise
-                if (polygon.IsClockwise)
+                if (!polygon.IsClockwise)
                     Array.Reverse(polygon.Points);
 
                 // calculate bounding box
@@ -1572,7 +1584,7 @@ namespace PerceelManager2009
 
                 // WORKAROUND: sort, clockwise (for exotic shapes)
                 // SBGuidance needs polygons strictly clockwise
-                if (polygon.IsClockwise)
+                if (!polygon.IsClockwise)
                     Array.Reverse(polygon.Points);
 
                 // calculate bounding box
@@ -1842,7 +1854,7 @@ namespace PerceelManager2009
                 poly[i] = conv.Convert(ltpGeodetic);
             }            
             perimeter = CrsDefs.LineLength(poly);
-            area = CrsDefs.SignedPolygonArea(poly) * 0.0001f; // ha
+            area = Math.Abs(CrsDefs.SignedPolygonArea(poly)) * 0.0001f; // ha
         }
 
         static float CalculatePolylineLength(Polyline polyline)

@@ -329,7 +329,7 @@ namespace Mivatix.Crs
             int lon_zone = (int)(Math.Floor(ret.Longitude));
             if (iGKZone == 0)
             {
-                iGKZone = 1 + (lon_zone - lon_zone % 3) / 3;
+                iGKZone = (int)Math.Floor(ret.Longitude / 3.0 + 0.5);
             }
             // Get central meridian from zone and converting in radians
             double cml = iGKZone * 3;

@@ -187,8 +187,8 @@ namespace Mivatix.Shp {
           if (string.IsNullOrEmpty(v)) v = "0";
           try {
             result[i] = Fields[FieldIndex].DecimalCount > 0 ?
-              Convert.ToSingle(v, (CultureInfo.InvariantCulture)) :
-              Convert.ToInt32(v);
+              (object)Convert.ToSingle(v, (CultureInfo.InvariantCulture)) :
+              (object)Convert.ToInt32(v);
           } catch (Exception) {
             result[i] = 0;
           }
