@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -259,17 +260,51 @@ namespace PerceelManager.Tests
             Assert.Contains("Copying finished.", app.Messages);
         }
 
+        /// <summary>Starts the Dropbox client's stand-in, stubs/dropbox/dropbox.py, on the Dropbox folder</summary>
+        static Process StartDropbox(string dropboxFolder)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+                root = Path.GetDirectoryName(root);
+            return Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(root, "stubs", "dropbox", "dropbox.py")}\" \"{dropboxFolder}\"") { UseShellExecute = false });
+        }
+
+        /// <summary>Pumps the window until the Cloud Sync label shows the status; the Dropbox polls every 500 ms</summary>
+        static void AssertCloudSync(ProgramFixture app, string status)
+        {
+            Control label = app.Window.Controls.Find("lblDropbox", true)[0];
+            for (int i = 0; i < 500 && label.Text != "Cloud Sync: " + status; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.Equal("Cloud Sync: " + status, label.Text);
+        }
+
         [Fact]
         public void CloudSyncShowsItsStatusAndExitEndsTheSession()
         {
             using var app = new ProgramFixture();
             app.Start();
-            for (int i = 0; i < 60; i++) // the Dropbox polls every 500 ms; its kernel32 calls fail under Mono
+            Process dropbox = StartDropbox(app.Home);
+            try
             {
-                Application.DoEvents();
-                Thread.Sleep(20);
+                AssertCloudSync(app, "up to date");
             }
-            Assert.Equal("Cloud Sync: not running", app.Window.Controls.Find("lblDropbox", true)[0].Text);
+            finally
+            {
+                dropbox.Kill();
+            }
+            dropbox = StartDropbox(app.UsbFolder);
+            try
+            {
+                AssertCloudSync(app, "folder not in Dropbox");
+            }
+            finally
+            {
+                dropbox.Kill();
+            }
+            AssertCloudSync(app, "not running");
 
             Press(app, "btnExit");
             Assert.Contains("End of session", app.Log());
