@@ -286,23 +286,17 @@ namespace PerceelManager.Tests
         {
             using var app = new ProgramFixture();
             app.Start();
-            Process dropbox = StartDropbox(app.Home);
-            try
+            foreach ((string dropboxFolder, string status) in new[] { (app.Home, "up to date"), (app.UsbFolder, "folder not in Dropbox") })
             {
-                AssertCloudSync(app, "up to date");
-            }
-            finally
-            {
-                dropbox.Kill();
-            }
-            dropbox = StartDropbox(app.UsbFolder);
-            try
-            {
-                AssertCloudSync(app, "folder not in Dropbox");
-            }
-            finally
-            {
-                dropbox.Kill();
+                Process dropbox = StartDropbox(dropboxFolder);
+                try
+                {
+                    AssertCloudSync(app, status);
+                }
+                finally
+                {
+                    dropbox.Kill();
+                }
             }
             AssertCloudSync(app, "not running");
 

@@ -326,7 +326,6 @@ namespace Mivatix.Crs
             // Converting WGS84 to Potsdam
             Geodetic ret = gPotsdam;
             // Get zone from longitute
-            int lon_zone = (int)(Math.Floor(ret.Longitude));
             if (iGKZone == 0)
             {
                 iGKZone = (int)Math.Floor(ret.Longitude / 3.0 + 0.5);
