@@ -143,9 +143,10 @@ namespace PerceelManager.Tests
             using var app = new ProgramFixture();
             const string ring = "<PLN A=\"1\"><LSG A=\"1\"><PNT C=\"52\" D=\"5\"/><PNT C=\"52\" D=\"5.002\"/><PNT C=\"52.002\" D=\"5.002\"/><PNT C=\"52.002\" D=\"5\"/></LSG></PLN>";
             Write(Path.Combine(app.Home, "usb", "TASKDATA", "TASKDATA.XML"),
-                $"<ISO11783_TaskData><PFD A=\"PFD1\" C=\"Noord\"><PNT C=\"52.0015\" D=\"5.0005\"/>{ring}</PFD><PFD A=\"PFD2\" C=\"Zuid\">{ring}</PFD></ISO11783_TaskData>");
+                $"<ISO11783_TaskData><PFD A=\"PFD1\" C=\"Noord\"><PNT C=\"52.0015\" D=\"5.0005\"/>{ring}</PFD><PFD A=\"PFD2\" C=\"Zuid\">{ring}</PFD><PFD A=\"PFD3\" C=\"Leeg\"/></ISO11783_TaskData>");
 
-            Assert.Equal(2, Import(app, ImportMode.IsoXmlBoundary).Count);
+            Assert.Equal(3, Import(app, ImportMode.IsoXmlBoundary).Count);
+            Assert.Contains("Skipped invalid file: Leeg", app.Log()); // a field without boundary points
             AssertField(Path.Combine(app.PcFolder, "Noord.kml"), "Noord", 5.0005, 52.0015, 2, 2, 2, 2);
             AssertField(Path.Combine(app.PcFolder, "Zuid.kml"), "Zuid", 5.001, 52.001, 2, 2, 2, 2);
         }
@@ -189,7 +190,8 @@ namespace PerceelManager.Tests
 
             Assert.Single(Import(app, ImportMode.RavenIniFile));
             AssertField(Path.Combine(app.PcFolder, "ePro.kml"), "ePro", 5, 52.0005, 2);
-            Import(app, ImportMode.RavenABFile);
+            using (File.Open(Path.Combine(folder, "Lijn_ab1.ab"), FileMode.Open, FileAccess.Read, FileShare.Read)) // open in another program
+                Import(app, ImportMode.RavenABFile);
             AssertField(Path.Combine(app.PcFolder, "Lijn_ab1.kml"), "Lijn_ab1", 5.001, 52, 2);
         }
 

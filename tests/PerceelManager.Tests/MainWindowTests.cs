@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -104,7 +105,7 @@ namespace PerceelManager.Tests
             AddFolders(field, $"<Folder><name>tasks</name>{Task("T1")}</Folder><Folder><name>overlap</name><snippet>ov1.xml</snippet></Folder><Folder><name>coverage</name><snippet>cov1</snippet></Folder>");
             TaskData(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData), "T1.shp");
             File.WriteAllText(Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap), "ov1.xml"),
-                "<scu><overlapArea>12340</overlapArea><polygon><coordsLeft>0.0872,0.9076 0.0873,0.9077 </coordsLeft><coordsRight>0.0872,0.9075 0.0873,0.9076 </coordsRight></polygon></scu>");
+                "<scu><overlapArea>12340.4</overlapArea><polygon><coordsLeft>0.0872,0.9076 0.0873,0.9077 </coordsLeft><coordsRight>0.0872,0.9075 0.0873,0.9076 </coordsRight></polygon></scu>");
             foreach (string extension in new[] { ".xml", ".shp", ".shx", ".dbf" })
                 File.WriteAllText(Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage), "cov1" + extension), extension);
             ProgramFixture.WriteField(app.PcFolder, "b.kml", "B", Created, 1f, "One", "Two", "Three");
@@ -112,7 +113,16 @@ namespace PerceelManager.Tests
 
             Select(app, "A");
             Select(app, "Two");
-            Press(app, "btnCopy");
+            CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("nl-NL"); // a decimal comma on the worker's thread
+            try
+            {
+                Press(app, "btnCopy");
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
 
             Assert.Equal("Copying finished.", app.Messages.Single());
             Assert.Equal(File.ReadAllText(field), File.ReadAllText(Path.Combine(app.UsbFolder, "a.kml")));
@@ -122,8 +132,8 @@ namespace PerceelManager.Tests
             // the overlap report: the field and the overlap polygon in degrees, its area in ha
             XmlDocument report = LoadXml(Path.Combine(app.UsbFolder, "Overlap", "ov1.kml"));
             Assert.Equal("A", report.SelectSingleNode("kml/Document/name").InnerText);
-            Assert.Contains("1.234 ha", report.SelectSingleNode("kml/Document/Placemark[name='Coverage']/description").InnerText);
-            Assert.StartsWith("52.0", report.SelectSingleNode("//LinearRing/coordinates").InnerText);
+            Assert.Contains("1,234 ha", report.SelectSingleNode("kml/Document/Placemark[name='Coverage']/description").InnerText);
+            Assert.StartsWith("4.99", report.SelectSingleNode("//LinearRing/coordinates").InnerText); // longitude first
 
             Assert.Equal(new[] { "Two" }, Names(Path.Combine(app.UsbFolder, "b.kml"), "kml/Document/Folder[name='operations']/Operation/name"));
         }
@@ -164,6 +174,21 @@ namespace PerceelManager.Tests
             Press(app, "btnCopy");
             Assert.Equal(File.ReadAllText(usb), File.ReadAllText(pc));
             Assert.Equal(new[] { "'A' already exists.", "Copying finished." }, app.Messages.Skip(4));
+
+            // another date: the field and its task data are copied under the stick's next free number
+            ProgramFixture.WriteField(app.UsbFolder, "c.kml", "C", Created.AddDays(1), 1f);
+            ProgramFixture.WriteField(app.UsbFolder, "c-1.kml", "C-1", Created, 1f);
+            AddFolders(ProgramFixture.WriteField(app.PcFolder, "c.kml", "C", Created, 1f), $"<Folder><name>tasks</name>{Task("T3")}</Folder>");
+            foreach (string extension in new[] { ".dbf", ".shp", ".shx", ".xml" })
+                TaskData(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData), "T3" + extension);
+            string copy = File.ReadAllText(Path.Combine(app.UsbFolder, "c-1.kml"));
+            Press(app, "btnSourcePC");
+            app.Answer("Merge");
+            Select(app, "C");
+            Press(app, "btnCopy");
+            Assert.Equal(copy, File.ReadAllText(Path.Combine(app.UsbFolder, "c-1.kml")));
+            Assert.Equal(new[] { "C-2" }, Names(Path.Combine(app.UsbFolder, "c-2.kml"), "kml/Document/Folder[name='field']/snippet"));
+            Assert.Equal(new[] { "x-2" }, Names(Path.Combine(app.UsbFolder, "TaskData", "2020", "T3-2.xml"), "Task/@ID"));
         }
 
         [Fact]
@@ -178,6 +203,8 @@ namespace PerceelManager.Tests
 
             Select(app, "A");
             Select(app, "One");
+            app.Answer("OK");
+            app.Answer("OK", applyToAll: true); // for A; B, with only one operation selected, keeps its file
             Press(app, "btnDelete");
 
             Assert.Equal(new[] { "Delete the selected fields?", "Delete field 'A'?" }, app.Messages);
@@ -185,6 +212,32 @@ namespace PerceelManager.Tests
             Assert.False(File.Exists(task));
             Assert.Equal(new[] { "Two" }, Names(b, "kml/Document/Folder[name='operations']/Operation/name"));
             Assert.Equal(new[] { "B", "  Two" }, Rows(app));
+
+            // Cancel for all: each field keeps its file, without the selected operations
+            string d = ProgramFixture.WriteField(app.PcFolder, "d.kml", "D", Created, 1f, "Three");
+            string e = ProgramFixture.WriteField(app.PcFolder, "e.kml", "E", Created, 1f, "Four");
+            Press(app, "btnSourcePC");
+            Select(app, "D");
+            Select(app, "E");
+            app.Answer("OK");
+            app.Answer("Cancel", applyToAll: true);
+            Press(app, "btnDelete");
+            Assert.Equal(new[] { "B", "  Two", "D", "E" }, Rows(app));
+
+            // a field on the stick takes the stick's overlap and coverage files, not the PC's of the same name
+            string c = ProgramFixture.WriteField(app.UsbFolder, "c.kml", "C", Created, 1f);
+            AddFolders(c, "<Folder><name>overlap</name><snippet>ov.xml</snippet></Folder><Folder><name>coverage</name><snippet>cov</snippet></Folder>");
+            string[] files = { Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap), "ov.xml"), Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage), "cov.shp"),
+                Path.Combine(app.UsbFolder, "Overlap", "ov.xml"), Path.Combine(app.UsbFolder, "Coverage", "cov.shp") };
+            foreach (string file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, "");
+            }
+            Press(app, "btnSourceUSB");
+            Select(app, "C");
+            Press(app, "btnDelete");
+            Assert.Equal(new[] { true, true, false, false }, files.Select(File.Exists));
         }
 
         [Fact]

@@ -19,10 +19,11 @@ namespace PerceelManager.Tests
         public void StartListsThePcFieldsSortedAsTheSettingsSay()
         {
             using var app = new ProgramFixture();
-            // file, name and date order all differ; the settings made at start sort by name
+            // file, name and date order all differ; the default settings sort by name
             ProgramFixture.WriteField(app.PcFolder, "1.kml", "Zeta", new DateTime(2021, 5, 1), 1.5f);
             ProgramFixture.WriteField(app.PcFolder, "2.kml", "Alpha", new DateTime(2019, 5, 1), 2.25f, "Spraying", "Seeding");
             ProgramFixture.WriteField(app.PcFolder, "3.kml", "Midden", new DateTime(2020, 5, 1), 30000f);
+            File.WriteAllText(Path.Combine(app.SettingsFolder, "settings.xml"), "<settings><user>"); // can't be read: named, and made again
 
             app.Start(terminal: true);
 
@@ -32,6 +33,7 @@ namespace PerceelManager.Tests
             Assert.Equal(SortMode.Name, new Settings(Path.Combine(app.SettingsFolder, "settings.xml")).Sort);
             Assert.Contains("----Application startup----", app.Log());
             Assert.Equal(Screen.GetBounds(app.Window).Size, app.Window.Size);
+            Assert.Contains("Error loading settings file: ", app.Log());
         }
 
         [Fact]

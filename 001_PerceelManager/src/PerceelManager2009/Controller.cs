@@ -293,7 +293,10 @@ namespace PerceelManager2009
             catch (Exception ex)
             {
                 string message =  string.Format("Error loading settings file: {0}", ex.Message);
-                ShowUserMessage1(message, MessageBoxButtons.OK);
+                WriteLogMessage(message);
+                new frmMessageBox(message, false, UseSelvodexLayout).ShowDialog(); // before the main window and the resources
+                File.Delete(Path.Combine(logPath, "settings.xml")); // made again with the default settings
+                MySettings = new Settings(Path.Combine(logPath, "settings.xml"));
             }
 
             ResourceManager = new ResourceManager("PerceelManager2009.Resources.AssemblyResources", Assembly.GetExecutingAssembly());
@@ -451,7 +454,7 @@ namespace PerceelManager2009
         List<T> FindImportFiles<T>(string pattern, Func<FileInfo, IEnumerable<T>> create)
         {
             List<T> files = new();
-            foreach (FileInfo fileInfo in Directory.GetParent(SourceFolder).GetFiles(pattern, SearchOption.AllDirectories))
+            foreach (FileInfo fileInfo in GetFiles(Directory.GetParent(SourceFolder), pattern))
             {
                 try
                 {
@@ -464,6 +467,19 @@ namespace PerceelManager2009
                 }
             }
             return files;
+        }
+
+        // The files of the pattern in the folder and its subfolders; a folder that may not be read (a stick's System Volume Information) is left out
+        static IEnumerable<FileInfo> GetFiles(DirectoryInfo folder, string pattern)
+        {
+            try
+            {
+                return folder.GetFiles(pattern).Concat(folder.GetDirectories().SelectMany(f => GetFiles(f, pattern))).ToList();
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return Enumerable.Empty<FileInfo>();
+            }
         }
 
         static IEnumerable<XmlElement> GetXmlElements(FileInfo fileInfo, string localName, string namespaceUri)
@@ -2019,7 +2035,7 @@ namespace PerceelManager2009
                 string filename;
                 filename = string.Format("{0}-{1}", oldFilePath.Replace(SourceFolder, "").Replace(".kml", ""), i);
 
-                if (!File.Exists(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Common) + filename + ".kml"))
+                if (!File.Exists(TargetFolder + filename + ".kml"))
                 {
                     nr = i;
                     break;
@@ -2036,9 +2052,12 @@ namespace PerceelManager2009
             nl = doc.SelectNodes("kml/Document/Folder[name='tasks']/Task");
 
             char dirsepchar = Path.DirectorySeparatorChar;
+            // the task data folders of source and target, as CopyTaskDataFiles has them
+            string oldTaskData = CurrentSource == Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData) : Path.Combine(SourceFolder, "TaskData");
+            string newTaskData = CurrentSource == Source.PC ? Path.Combine(TargetFolder, "TaskData") : MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData);
 
             // create the new folder first
-            Directory.CreateDirectory(newFilePath.Split(dirsepchar)[0] + dirsepchar + newFilePath.Split(dirsepchar)[1] + dirsepchar + "TaskData" + dirsepchar);
+            Directory.CreateDirectory(newTaskData + dirsepchar);
 
             // task data
             for (int i = 0; i < nl.Count; i++)
@@ -2047,11 +2066,11 @@ namespace PerceelManager2009
                 DateTime tmpDate = DateTime.Parse(nl[i].SelectSingleNode("created").InnerText);
 
                 string taskYear = tmpDate.Year.ToString();
-                string oldPath = oldFilePath.Split(dirsepchar)[0] + dirsepchar + oldFilePath.Split(dirsepchar)[1] + dirsepchar + "TaskData" + dirsepchar + taskYear + dirsepchar + taskId;
-                string newPath = newFilePath.Split(dirsepchar)[0] + dirsepchar + newFilePath.Split(dirsepchar)[1] + dirsepchar + "TaskData" + dirsepchar + taskYear + dirsepchar + taskId + extra;
+                string oldPath = oldTaskData + dirsepchar + taskYear + dirsepchar + taskId;
+                string newPath = newTaskData + dirsepchar + taskYear + dirsepchar + taskId + extra;
 
                 // create the .svy (year) folder
-                Directory.CreateDirectory(newFilePath.Split(dirsepchar)[0] + dirsepchar + newFilePath.Split(dirsepchar)[1] + dirsepchar + "TaskData" + dirsepchar + taskYear + dirsepchar);
+                Directory.CreateDirectory(newTaskData + dirsepchar + taskYear + dirsepchar);
 
                 try
                 {
@@ -2512,12 +2531,12 @@ namespace PerceelManager2009
                     if (field.Operations.FindAll(IsSelected).Count == field.Operations.Count)
                     {
                         string message = string.Format(GetResourceString("msgDeleteField"), field.Name);
-                        DialogResult result = ShowUserMessage2(message, MessageBoxButtons.OKCancel);
-                        delete = result == DialogResult.OK;
+                        dialogResult = ShowUserMessage2(message, MessageBoxButtons.OKCancel);
+                        delete = dialogResult == DialogResult.OK;
                     }
                 }
                 else
-                    delete = true;
+                    delete = dialogResult == DialogResult.OK && field.Operations.FindAll(IsSelected).Count == field.Operations.Count;
             }
 
             if (delete)
@@ -2773,7 +2792,7 @@ namespace PerceelManager2009
             if (node == null)
                 return;
             string filename = node.InnerText;
-            string file = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap), filename);
+            string file = Path.Combine((int)CurrentSource == (int)Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap) : Path.Combine(SourceFolder, "Overlap"), filename);
             if (File.Exists(file))
             {
                 WriteLogMessage("Delete " + file);
@@ -2790,10 +2809,11 @@ namespace PerceelManager2009
             if (node == null)
                 return;
             string filename = node.InnerText;
-            string xmlFile = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage), filename + ".xml");
-            string dbfFile = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage), filename + ".dbf");
-            string shapeFile = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage), filename + ".shp");
-            string indexFile = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage), filename + ".shx");
+            string folder = (int)CurrentSource == (int)Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage) : Path.Combine(SourceFolder, "Coverage");
+            string xmlFile = Path.Combine(folder, filename + ".xml");
+            string dbfFile = Path.Combine(folder, filename + ".dbf");
+            string shapeFile = Path.Combine(folder, filename + ".shp");
+            string indexFile = Path.Combine(folder, filename + ".shx");
             if (File.Exists(xmlFile))
             {
                 WriteLogMessage("Delete " + xmlFile);

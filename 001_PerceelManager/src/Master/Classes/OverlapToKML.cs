@@ -55,7 +55,7 @@ namespace PerceelManager2009.Classes
             Xml.XmlResolver = null;
             Xml.Load(sourceFile);
 
-            area = Math.Round(Convert.ToDouble(Xml.SelectSingleNode("//scu/overlapArea").InnerText) / 10000, 3).ToString();
+            area = Math.Round(Convert.ToDouble(Xml.SelectSingleNode("//scu/overlapArea").InnerText, CultureInfo.InvariantCulture) / 10000, 3).ToString();
 
             XmlNodeList Polygons = Xml.SelectNodes("//scu/polygon");
 
@@ -316,7 +316,7 @@ namespace PerceelManager2009.Classes
             {
                 string lat = polygon.Coordinates[i].Y.ToString("R", CultureInfo.InvariantCulture);
                 string lon = polygon.Coordinates[i].X.ToString("R", CultureInfo.InvariantCulture);
-                node.InnerText += string.Format("{0},{1},0 ", lat, lon);
+                node.InnerText += string.Format("{0},{1},0 ", lon, lat);
             }
             element.AppendChild(node);
             return element;

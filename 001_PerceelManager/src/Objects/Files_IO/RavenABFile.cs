@@ -43,7 +43,7 @@ namespace PerceelManager2009.Classes
         {
             try
             {
-                using (BinaryReader reader = new BinaryReader(File.Open(MyFileInfo.FullName, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.Open(MyFileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     for (int i = 0; i < (int)reader.BaseStream.Length; i += 8)
                     {
@@ -62,7 +62,7 @@ namespace PerceelManager2009.Classes
                     }
                 }
 
-                using (BinaryReader reader = new BinaryReader(File.Open(MyFileInfo.FullName, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.Open(MyFileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     for (int i = 0; i < (int)reader.BaseStream.Length; )
                     {

@@ -26,7 +26,7 @@ namespace PerceelManager2009.Classes
                 XmlNode root = doc.SelectSingleNode(pfdXpath);
                 if (root != null) {
                     XmlNodeList lines = root.SelectNodes("PLN/LSG[@A='1']/PNT");
-                    if (lines != null) {
+                    if (lines.Count > 0) {
                         Polygon = new List<Geodetic>();
                         for (int i = 0; i < lines.Count; i++) {
                             Polygon.Add(ParsePNT(lines[i]));
