@@ -114,6 +114,7 @@ namespace Mivatix.Crs
 				catch (Exception ex)
 				{
 					Console.WriteLine(String.Format("Error in RemoveWhiskers(): {0}", ex.Message));
+					throw;
 				}
 
 				try
@@ -123,6 +124,7 @@ namespace Mivatix.Crs
 				catch (Exception ex)
 				{
 					Console.WriteLine(String.Format("Error in ConnectTranslatedSegments(): {0}", ex.Message));
+					throw;
 				}
 				newCoords = RemoveCusps(newCoords, false);
 			}
@@ -137,6 +139,7 @@ namespace Mivatix.Crs
 				catch (Exception ex)
 				{
 					Console.WriteLine(String.Format("Error in RemoveWhiskers(): {0}", ex.Message));
+					throw;
 				}
 
 				try
@@ -146,6 +149,7 @@ namespace Mivatix.Crs
 				catch (Exception ex)
 				{
 					Console.WriteLine(String.Format("Error in ConnectTranslatedSegments(): {0}", ex.Message));
+					throw;
 				}
 				newCoords = RemoveCusps(newCoords, false);
 			}
@@ -402,7 +406,7 @@ namespace Mivatix.Crs
 					{
 						// Remove the first two coordinates.
 						inputList.RemoveRange(0, 2);
-						refList.RemoveRange(0, 2);
+						refList.RemoveAt(0);
 
 						done = false;
 						break;
@@ -444,7 +448,7 @@ namespace Mivatix.Crs
 					{
 						// Clip final part of line.
 						inputList.RemoveRange(inputIndexLast - 1, 2);
-						refList.RemoveRange(refIndexLast - 1, 2);
+						refList.RemoveAt(refIndexLast);
 
 						done = false;
 						break;

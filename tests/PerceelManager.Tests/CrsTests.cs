@@ -36,6 +36,9 @@ namespace PerceelManager.Tests
             // the strip of the nearest central meridian: Stuttgart (9.18 E) lies in strip 3 (9 E)
             Assert.Equal(3, (int)(Convert(CoordinateType.MIVATIX_CRS_GK, 48.78, 9.18).X / 1000000));
             Near(464915.29, 5649943.86, Convert(CoordinateType.MIVATIX_CRS_UTM, 51.0, 8.5), 0.1);
+            // earth-centred WGS84 keeps the hemisphere: south and west give negative Z and Y
+            Cartesian north = Convert(CoordinateType.MIVATIX_CRS_WGS84, 51.0, 8.5), south = Convert(CoordinateType.MIVATIX_CRS_WGS84, -51.0, -8.5);
+            Assert.Equal((north.X, -north.Y, -north.Z), (south.X, south.Y, south.Z));
 
             var local = new CoordinateConverter(CoordinateType.C_2D);
             Geodetic raised = new Geodetic();
@@ -94,6 +97,9 @@ namespace PerceelManager.Tests
             Assert.Equal(grown[0], grown[grown.Length - 1]);
             Assert.All(grown, p => Assert.InRange(DistanceToLine(p, square), 10 - 1e-6, 10.61));
 
+            // a hook shorter than the offset is cut off as a whisker: the first segment's offset is left
+            Assert.Equal(CrsDefs.TranslateLineSegment(Line(0, 10, 30, 40), -15f), LineTranslocator.Translocate(Line(0, 10, 30, 40, 20, 40, 10, 40, 0, 40), -15f));
+
             Assert.Throws<ArgumentException>(() => LineTranslocator.Translocate(null, 1f));
             Assert.Throws<ArgumentException>(() => LineTranslocator.Translocate(Line(1, 1), 1f));
             Assert.Throws<ArgumentException>(() => LineTranslocator.Translocate(Line(0, 0, 10, 10, 10, 0, 0, 10), 1f));
@@ -136,6 +142,7 @@ namespace PerceelManager.Tests
             double[] crossing = CrsDefs.IntersectionTerms(Line(0, 0, 10, 10), Line(0, 10, 10, 0));
             Assert.True(CrsDefs.Intersect(crossing));
             Assert.Equal(new Cartesian(5, 5), CrsDefs.IntersectionCoord(crossing, new Cartesian(0, 0)));
+            Assert.Equal((new Cartesian(4, 6, 8), new Cartesian(2, 2, 2)), (new Cartesian(3, 4, 5) + new Cartesian(1, 2, 3), new Cartesian(3, 4, 5) - new Cartesian(1, 2, 3))); // heights kept
             Assert.False(CrsDefs.Intersect(CrsDefs.IntersectionTerms(Line(0, 0, 1, 1), Line(0, 10, 10, 0))));
             Assert.False(CrsDefs.Intersect(CrsDefs.IntersectionTerms(Line(0, 0, 10, 0), Line(0, 1, 10, 1))));
         }

@@ -504,8 +504,8 @@ namespace Mivatix.Crs
         internal static Cartesian GeodeticToCartesian(Geodetic input, double A, double f)
         {
             Cartesian output = new Cartesian();
-            double lat = input.Latitude * Constants.DEG2RAD;
-            double lon = input.Longitude * Constants.DEG2RAD;
+            double lat = input.ToRadians()[0]; // signed by the hemisphere
+            double lon = input.ToRadians()[1];
             double height = input.Height;
 
             f = 1.0 / f;

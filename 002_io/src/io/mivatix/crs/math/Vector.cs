@@ -55,6 +55,7 @@ namespace Mivatix.Crs
       Cartesian retval = new Cartesian();
       retval.X = c1.X + c2.X;
       retval.Y = c1.Y + c2.Y;
+      retval.Z = c1.Z + c2.Z;
       return retval;
     }
     /// <summary>
@@ -67,6 +68,7 @@ namespace Mivatix.Crs
       Cartesian retval = new Cartesian();
       retval.X = c1.X - c2.X;
       retval.Y = c1.Y - c2.Y;
+      retval.Z = c1.Z - c2.Z;
       return retval;
     }
 
