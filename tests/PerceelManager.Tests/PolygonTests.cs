@@ -24,6 +24,14 @@ namespace PerceelManager.Tests
             Assert.True(clockwise.IsClockwise);
             Assert.False(counterClockwise.IsSelfintersecting);
             Assert.True(bowTie.IsSelfintersecting);
+
+            // an outer ring with a hole: the step between the parts is no edge; a hole crossing the outer ring is found
+            Polygon holed = Ring(0, 0, 0, 10, 10, 10, 10, 0, 0, 0, 2, 2, 4, 2, 4, 4, 2, 4, 2, 2);
+            holed.NumParts = 2;
+            holed.Parts = new[] { 0, 5 };
+            Assert.False(holed.IsSelfintersecting);
+            holed.Points[7].X = 12;
+            Assert.True(holed.IsSelfintersecting);
         }
     }
 }

@@ -43,6 +43,9 @@ namespace PerceelManager.Tests
             ShapeFile readPolygons = Reload(folder, "polygons");
             Assert.Equal(ShapeType.Polygon, readPolygons.FileHeader.Type);
             Assert.Equal(ring.Points, readPolygons.Polygons[0].Points);
+            var lineZ = new PolylineZ(1, 2) { Points = new[] { new PointZ(0, 0, 7, 0), new PointZ(10, 10, 3, 0) } };
+            byte[] recordZ = lineZ.Write();
+            Assert.Equal((3d, 7d), (System.BitConverter.ToDouble(recordZ, 80), System.BitConverter.ToDouble(recordZ, 88))); // the Z range after the points
 
             var index = new IndexFile();
             index.Load(Path.Combine(folder, "points.shx"));

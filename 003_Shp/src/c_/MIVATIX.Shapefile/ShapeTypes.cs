@@ -387,9 +387,13 @@ namespace Mivatix.Shp
                 bool closed = n > 2 && Points[0].X == Points[n].X && Points[0].Y == Points[n].Y;
                 for (Int32 i = 0; i < n; i++)
                 {
+                    Int32 part = NumParts > 1 ? Array.IndexOf(Parts, i) : -1; // the part that starts at point i
                     for (Int32 j = i + 2; j < n; j++)
                     {
                         if (closed && i == 0 && j == n - 1)
+                            continue;
+                        // the step from one part to the next is no edge, and a ring's first and last edge meet at its closing point
+                        if (NumParts > 1 && (Array.IndexOf(Parts, i + 1) > 0 || Array.IndexOf(Parts, j + 1) > 0 || (part >= 0 && (part + 1 < NumParts ? Parts[part + 1] : NumPoints) == j + 2)))
                             continue;
                         if (EdgesCross(Points[i], Points[i + 1], Points[j], Points[j + 1]))
                             return true;
@@ -503,12 +507,17 @@ namespace Mivatix.Shp
             }
             int offset = 44 + 4 * NumParts;
             int zoffset = offset + 16 * NumPoints;
+            Double zmin = NumPoints > 0 ? Double.MaxValue : 0, zmax = NumPoints > 0 ? Double.MinValue : 0;
             for (int i = 0; i < NumPoints; i++)
             {
                 Array.Copy(BitConverter.GetBytes(Points[i].X), 0, data, offset + 2 * 8 * i, 8);
                 Array.Copy(BitConverter.GetBytes(Points[i].Y), 0, data, offset + 2 * 8 * i + 8, 8);
                 Array.Copy(BitConverter.GetBytes(Points[i].Z), 0, data, zoffset + 16 + 8 * i, 8);
+                zmin = Math.Min(zmin, Points[i].Z);
+                zmax = Math.Max(zmax, Points[i].Z);
             }
+            Array.Copy(BitConverter.GetBytes(zmin), 0, data, zoffset, 8);
+            Array.Copy(BitConverter.GetBytes(zmax), 0, data, zoffset + 8, 8);
             return data;
         }
     }
