@@ -214,8 +214,8 @@ namespace PerceelManager.Tests
             Assert.Equal(new[] { "B", "  Two" }, Rows(app));
 
             // Cancel for all: each field keeps its file, without the selected operations
-            string d = ProgramFixture.WriteField(app.PcFolder, "d.kml", "D", Created, 1f, "Three");
-            string e = ProgramFixture.WriteField(app.PcFolder, "e.kml", "E", Created, 1f, "Four");
+            ProgramFixture.WriteField(app.PcFolder, "d.kml", "D", Created, 1f, "Three");
+            ProgramFixture.WriteField(app.PcFolder, "e.kml", "E", Created, 1f, "Four");
             Press(app, "btnSourcePC");
             Select(app, "D");
             Select(app, "E");

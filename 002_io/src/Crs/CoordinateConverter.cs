@@ -504,8 +504,9 @@ namespace Mivatix.Crs
         internal static Cartesian GeodeticToCartesian(Geodetic input, double A, double f)
         {
             Cartesian output = new Cartesian();
-            double lat = input.ToRadians()[0]; // signed by the hemisphere
-            double lon = input.ToRadians()[1];
+            double[] radians = input.ToRadians(); // signed by the hemisphere
+            double lat = radians[0];
+            double lon = radians[1];
             double height = input.Height;
 
             f = 1.0 / f;

@@ -387,13 +387,17 @@ namespace Mivatix.Shp
                 bool closed = n > 2 && Points[0].X == Points[n].X && Points[0].Y == Points[n].Y;
                 for (Int32 i = 0; i < n; i++)
                 {
-                    Int32 part = NumParts > 1 ? Array.IndexOf(Parts, i) : -1; // the part that starts at point i
+                    // in a polygon of several parts the step from one part to the next is no edge
+                    if (NumParts > 1 && Array.IndexOf(Parts, i + 1) > 0)
+                        continue;
+                    // the last edge of the ring that starts at point i meets its first edge at the closing point
+                    Int32 part = NumParts > 1 ? Array.IndexOf(Parts, i) : -1;
+                    Int32 ringLastEdge = part >= 0 ? (part + 1 < NumParts ? Parts[part + 1] : NumPoints) - 2 : -1;
                     for (Int32 j = i + 2; j < n; j++)
                     {
                         if (closed && i == 0 && j == n - 1)
                             continue;
-                        // the step from one part to the next is no edge, and a ring's first and last edge meet at its closing point
-                        if (NumParts > 1 && (Array.IndexOf(Parts, i + 1) > 0 || Array.IndexOf(Parts, j + 1) > 0 || (part >= 0 && (part + 1 < NumParts ? Parts[part + 1] : NumPoints) == j + 2)))
+                        if (NumParts > 1 && (Array.IndexOf(Parts, j + 1) > 0 || j == ringLastEdge))
                             continue;
                         if (EdgesCross(Points[i], Points[i + 1], Points[j], Points[j + 1]))
                             return true;
