@@ -1,6 +1,6 @@
 /*
  * Stand-in for the four kernel32.dll calls of Dropbox.cs (PerceelManager2009.Classes.Dropbox), for Linux.
- * Mono loads it as libkernel32.so through the dllmap in 001_PerceelManager/App.config; the build compiles it
+ * Mono loads it as libkernel32.so through the dllmap in PerceelManager/App.config; the build compiles it
  * into the program's output folder. CallNamedPipe reaches \\.\PIPE\DropboxPipe_<n> as the Unix socket
  * /tmp/DropboxPipe_<n>, which stubs/dropbox/dropbox.py serves in place of the Dropbox client.
  */
