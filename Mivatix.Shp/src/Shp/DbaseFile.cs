@@ -72,7 +72,7 @@ namespace Mivatix.Shp {
       rh.signature = 3;
       rh.lastUpdate = DateTime.Now;
       rh.nRecords = NumRecords;
-      rh.nHeaderLength = (short)(32 + NumFields * 32 + 1);
+      rh.nHeaderLength = (short)(SIZE_HEADER + NumFields * SIZE_FIELDDESCR + 1);
       rh.nRecordLength = 1;
       for (var i = 0; i < NumFields; i++) {
         // Increment the actual record length.
@@ -187,7 +187,7 @@ namespace Mivatix.Shp {
           if (string.IsNullOrEmpty(v)) v = "0";
           try {
             result[i] = Fields[FieldIndex].DecimalCount > 0 ?
-              (object)Convert.ToSingle(v, (CultureInfo.InvariantCulture)) :
+              (object)Convert.ToSingle(v, CultureInfo.InvariantCulture) :
               (object)Convert.ToInt32(v);
           } catch (Exception) {
             result[i] = 0;
@@ -220,16 +220,16 @@ namespace Mivatix.Shp {
 
       public void Parse(byte[] data) {
         signature = data[0];
-        var day = Math.Max(1, (int)data[2]);
-        var month = Math.Max(1, (int)data[3]);
-        lastUpdate = new DateTime(1900 + data[1], day, month);
+        var month = Math.Max(1, (int)data[2]);
+        var day = Math.Max(1, (int)data[3]);
+        lastUpdate = new DateTime(1900 + data[1], month, day);
         nRecords = BitConverter.ToInt32(data, 4);
         nHeaderLength = BitConverter.ToInt16(data, 8);
         nRecordLength = BitConverter.ToInt16(data, 10);
       }
 
       public byte[] Write() {
-        var r = new byte[32];
+        var r = new byte[SIZE_HEADER];
         r[0] = signature;
         r[1] = (byte)(lastUpdate.Year - 1900);
         r[2] = (byte)(lastUpdate.Month);
@@ -242,9 +242,9 @@ namespace Mivatix.Shp {
 
       public int FieldCount {
         get {
-          var fhr = (nHeaderLength - 1) / 32;
-          fhr--;
-          return fhr;
+          var fieldCount = (nHeaderLength - 1) / SIZE_FIELDDESCR;
+          fieldCount--;
+          return fieldCount;
         }
       }
     }
@@ -281,7 +281,7 @@ namespace Mivatix.Shp {
       }
 
       public byte[] Write() {
-        var r = new byte[32];
+        var r = new byte[SIZE_FIELDDESCR];
 
         // Field name; not more than 10.
         var a = new ASCIIEncoding();

@@ -53,7 +53,7 @@ namespace Mivatix.Shp {
       }
 
       public byte[] Write() {
-        byte[] B = new byte[8];
+        byte[] B = new byte[SIZE_RECORD];
         Array.Copy(BitConverter.GetBytes(Offset), 0, B, 0, 4);
         Array.Reverse(B, 0, 4);
         Array.Copy(BitConverter.GetBytes(ContentLength), 0, B, 4, 4);

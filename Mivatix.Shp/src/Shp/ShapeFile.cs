@@ -292,9 +292,9 @@ namespace Mivatix.Shp
         public void Load(string file)
         {
             Int32 offset = 0;
-            var bwFile = new BinaryReader(File.OpenRead(file));
+            var brFile = new BinaryReader(File.OpenRead(file));
             var header = new Byte[SIZE_HEADER];
-            Int32 nRead = bwFile.Read(header, 0, SIZE_HEADER);
+            Int32 nRead = brFile.Read(header, 0, SIZE_HEADER);
 
             this.FileHeader = new Header();
             this.FileHeader.Parse(header);
@@ -328,22 +328,22 @@ namespace Mivatix.Shp
 
             // for i=1 to number of records
             record = new Record();
-            header = new Byte[8];
+            header = new Byte[SIZE_RECORDHEADER];
             while (offset < this.FileHeader.FileLength * 2)
             {
-                nRead = bwFile.Read(header, 0, 8);
+                nRead = brFile.Read(header, 0, SIZE_RECORDHEADER);
                 offset += nRead;
                 record.Read(header);
 
                 if (record.ContentLength < 0 ||
-                    (Int64)record.ContentLength * 2 > bwFile.BaseStream.Length - bwFile.BaseStream.Position)
+                    (Int64)record.ContentLength * 2 > brFile.BaseStream.Length - brFile.BaseStream.Position)
                 {
-                    bwFile.Close();
+                    brFile.Close();
                     throw new InvalidDataException("Record content length exceeds the remaining file size.");
                 }
 
                 record.Content = new Byte[record.ContentLength * 2];
-                nRead = bwFile.Read(record.Content, 0, record.ContentLength * 2);
+                nRead = brFile.Read(record.Content, 0, record.ContentLength * 2);
                 offset += nRead;
 
                 switch (BitConverter.ToInt32(record.Content, 0))
@@ -417,7 +417,7 @@ namespace Mivatix.Shp
                 }
             }
 
-            bwFile.Close();
+            brFile.Close();
         }
     }
 }

@@ -113,7 +113,6 @@ namespace Mivatix.Shp
             }
             else if (data.Length == 20)
             {
-                var stype = (ShapeType)BitConverter.ToInt32(data, 0);
                 X = BitConverter.ToDouble(data, 4);
                 Y = BitConverter.ToDouble(data, 12);
             }
@@ -123,7 +122,7 @@ namespace Mivatix.Shp
         public Byte[] Write()
         {
             Byte[] data = new Byte[20];
-            Array.Copy(BitConverter.GetBytes(1), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)ShapeType.Point), 0, data, 0, 4);
             Array.Copy(BitConverter.GetBytes(X), 0, data, 4, 8);
             Array.Copy(BitConverter.GetBytes(Y), 0, data, 12, 8);
             return data;
@@ -153,7 +152,6 @@ namespace Mivatix.Shp
             }
             else if (data.Length == 28)
             {
-                var stype = (ShapeType)BitConverter.ToInt32(data, 0);
                 X = BitConverter.ToDouble(data, 4);
                 Y = BitConverter.ToDouble(data, 12);
                 M = BitConverter.ToDouble(data, 20);
@@ -164,7 +162,7 @@ namespace Mivatix.Shp
         public Byte[] Write()
         {
             Byte[] data = new Byte[28];
-            Array.Copy(BitConverter.GetBytes(21), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)ShapeType.PointM), 0, data, 0, 4);
             Array.Copy(BitConverter.GetBytes(X), 0, data, 4, 8);
             Array.Copy(BitConverter.GetBytes(Y), 0, data, 12, 8);
             Array.Copy(BitConverter.GetBytes(M), 0, data, 20, 8);
@@ -203,7 +201,6 @@ namespace Mivatix.Shp
             }
             else if (data.Length == 36)
             {
-                var stype = (ShapeType)BitConverter.ToInt32(data, 0);
                 X = BitConverter.ToDouble(data, 4);
                 Y = BitConverter.ToDouble(data, 12);
                 Z = BitConverter.ToDouble(data, 20);
@@ -215,7 +212,7 @@ namespace Mivatix.Shp
         public Byte[] Write()
         {
             Byte[] data = new Byte[36];
-            Array.Copy(BitConverter.GetBytes(11), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)ShapeType.PointZ), 0, data, 0, 4);
             Array.Copy(BitConverter.GetBytes(X), 0, data, 4, 8);
             Array.Copy(BitConverter.GetBytes(Y), 0, data, 12, 8);
             Array.Copy(BitConverter.GetBytes(Z), 0, data, 20, 8);
@@ -232,8 +229,6 @@ namespace Mivatix.Shp
 
         public void Read(Byte[] data)
         {
-            var stype = (ShapeType)BitConverter.ToInt32(data, 0);
-
             Box = new Double[4];
             Box[0] = BitConverter.ToDouble(data, 4);
             Box[1] = BitConverter.ToDouble(data, 12);
@@ -256,7 +251,7 @@ namespace Mivatix.Shp
         {
             Int32 length = 40 + 16 * NumPoints;
             var data = new Byte[length];
-            Array.Copy(BitConverter.GetBytes(8), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)ShapeType.MultiPoint), 0, data, 0, 4);
             Array.Copy(BitConverter.GetBytes(Box[0]), 0, data, 4, 8);
             Array.Copy(BitConverter.GetBytes(Box[1]), 0, data, 12, 8);
             Array.Copy(BitConverter.GetBytes(Box[2]), 0, data, 20, 8);
@@ -290,7 +285,6 @@ namespace Mivatix.Shp
 
         public void Read(Byte[] data)
         {
-            var stype = (ShapeType)BitConverter.ToInt32(data, 0);
             this.Box = new Double[4];
             Box[0] = BitConverter.ToDouble(data, 4);
             Box[1] = BitConverter.ToDouble(data, 12);
@@ -320,7 +314,7 @@ namespace Mivatix.Shp
         {
             Int32 length = 44 + 4 * NumParts + 16 * NumPoints;
             Byte[] data = new Byte[length];
-            Array.Copy(BitConverter.GetBytes(3), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)ShapeType.Polyline), 0, data, 0, 4);
             Array.Copy(BitConverter.GetBytes(Box[0]), 0, data, 4, 8);
             Array.Copy(BitConverter.GetBytes(Box[1]), 0, data, 12, 8);
             Array.Copy(BitConverter.GetBytes(Box[2]), 0, data, 20, 8);
@@ -433,7 +427,7 @@ namespace Mivatix.Shp
         {
             var polyline = new Polyline { Box = Box, NumParts = NumParts, NumPoints = NumPoints, Parts = Parts, Points = Points };
             Byte[] data = polyline.Write();
-            Array.Copy(BitConverter.GetBytes(5), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)ShapeType.Polygon), 0, data, 0, 4);
             return data;
         }
     }
@@ -457,7 +451,6 @@ namespace Mivatix.Shp
 
         public void Read(Byte[] data)
         {
-            var stype = (ShapeType)BitConverter.ToInt32(data, 0);
             this.Box = new Double[4];
             Box[0] = BitConverter.ToDouble(data, 4);
             Box[1] = BitConverter.ToDouble(data, 12);
@@ -484,10 +477,7 @@ namespace Mivatix.Shp
 
             // read z values
             int zoffset = 44 + 4 * NumParts + 16 * NumPoints;
-            int moffset = zoffset + 16 + 8 * NumPoints;
 
-            double mmin = BitConverter.ToDouble(data, zoffset);
-            double mmax = BitConverter.ToDouble(data, zoffset + 8);
             for (Int32 i = 0; i < this.NumPoints; i++)
             {
                 Points[i].Z = BitConverter.ToDouble(data, zoffset + 16 + i * 8);
@@ -498,7 +488,7 @@ namespace Mivatix.Shp
         {
             Int32 length = 44 + 4 * NumParts + 16 * NumPoints + 16 + 8 * NumPoints;
             Byte[] data = new Byte[length];
-            Array.Copy(BitConverter.GetBytes(13), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)ShapeType.PolylineZ), 0, data, 0, 4);
             Array.Copy(BitConverter.GetBytes(Box[0]), 0, data, 4, 8);
             Array.Copy(BitConverter.GetBytes(Box[1]), 0, data, 12, 8);
             Array.Copy(BitConverter.GetBytes(Box[2]), 0, data, 20, 8);
