@@ -9,11 +9,11 @@ namespace Mivatix.Crs
     {
         public delegate void TangentPlaneEventHandler(object sender, TangentPlaneEventArgs ltpInfo);
 
-        private TangentPlaneEventHandler e = null;
+        private TangentPlaneEventHandler tangentPlaneUpdate = null;
         public event TangentPlaneEventHandler TangentPlaneUpdate
         {
-            add { lock (this) { e += value; } }
-            remove { lock (this) { e -= value; } }
+            add { lock (this) { tangentPlaneUpdate += value; } }
+            remove { lock (this) { tangentPlaneUpdate -= value; } }
         }
 
         #region Attributes
@@ -450,7 +450,7 @@ namespace Mivatix.Crs
             return cLOCAL;
         }
 
-        #region swatch
+        #region Datum transformations
 
         /// <summary>
         /// Helmert Tranformation
@@ -476,15 +476,15 @@ namespace Mivatix.Crs
             T1[1, 0] = T[1];
             T1[2, 0] = T[2];
             
-            M[0, 0] = System.Convert.ToDouble(D);
+            M[0, 0] = D;
             M[0, 1] = R[2];
             M[0, 2] = -R[1];
             M[1, 0] = -R[2];
-            M[1, 1] = System.Convert.ToDouble(D);
+            M[1, 1] = D;
             M[1, 2] = R[0];
             M[2, 0] = R[1];
             M[2, 1] = -R[0];
-            M[2, 2] = System.Convert.ToDouble(D);
+            M[2, 2] = D;
 
             Result = v1 + (M * v1 + T1);
 
@@ -572,21 +572,21 @@ namespace Mivatix.Crs
             if (position.LongitudeHemisphere == 'W') GpsLon = -GpsLon;
             GpsLatOrigin = GpsLat;
             Int16 GpsAlt2 = (Int16)(10 * (Int16)(GpsAlt / 10.0));
-            double tmp = 0.017453292519943295 * GpsLat;
+            double tmp = Constants.DEG2RAD * GpsLat;
             double sin_phi = Math.Sin(tmp);
             double aux = Math.Sqrt(1.0 - Constants.WGS84_e2 * sin_phi * sin_phi);
             double Rn = Constants.WGS84_a / aux;
             double Rm = Constants.WGS84_a_x_1_min_e2 / (aux*aux*aux);
             
-            GpsFLon = 0.017453292519943295 * (Rn + GpsAlt2) * Math.Cos(tmp);
-            GpsFLat = 0.017453292519943295 * (Rm + GpsAlt2);
+            GpsFLon = Constants.DEG2RAD * (Rn + GpsAlt2) * Math.Cos(tmp);
+            GpsFLat = Constants.DEG2RAD * (Rm + GpsAlt2);
 
             InvGpsFLon = 1.0 / GpsFLon;
             InvGpsFLat = 1.0 / GpsFLat;
 
             // raise the tangent plane update event
-            if (e != null)
-                e(this, new TangentPlaneEventArgs(position));
+            if (tangentPlaneUpdate != null)
+                tangentPlaneUpdate(this, new TangentPlaneEventArgs(position));
 
             return true;
         }

@@ -301,8 +301,7 @@ namespace Mivatix.Crs
 				}
 			}
 
-			Cartesian[] lineCoordinates = result.ToArray();
-			return lineCoordinates;
+			return result.ToArray();
 		}
 
 		/// <summary>

@@ -117,7 +117,7 @@ namespace Mivatix.Crs
             prevSample = pos;
             prevSampleTOW = TOW;
             
-            mean = sum / (double)length;  // length is number of objects
+            mean = sum / length;  // length is number of objects
 
         }
         
