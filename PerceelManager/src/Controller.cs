@@ -149,13 +149,13 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB)
+                if (CurrentSource == Source.USB)
                 {
-                    if ((int)mySettings.Import == (int)ImportMode.TrimbleBoundary
-                        || (int)mySettings.Import == (int)ImportMode.AmazoneBoundary
-                        || (int)mySettings.Import == (int)ImportMode.ShapefileBoundary
-                        || (int)mySettings.Import == (int)ImportMode.IsoXmlBoundary
-                        || (int)mySettings.Import == (int)ImportMode.BundesKataster)
+                    if (mySettings.Import == ImportMode.TrimbleBoundary
+                        || mySettings.Import == ImportMode.AmazoneBoundary
+                        || mySettings.Import == ImportMode.ShapefileBoundary
+                        || mySettings.Import == ImportMode.IsoXmlBoundary
+                        || mySettings.Import == ImportMode.BundesKataster)
                         return true;
                     return false;
                 }
@@ -167,7 +167,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.TrimbleSwaths)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.TrimbleSwaths)
                     return true;
                 return false;
             }
@@ -177,7 +177,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.GuidanceLines)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.GuidanceLines)
                     return true;
                 return false;
             }
@@ -187,7 +187,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.RavenIniFile)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.RavenIniFile)
                     return true;
                 return false;
             }
@@ -197,7 +197,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.JohnDeereGS2GS3)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.JohnDeereGS2GS3)
                     return true;
                 return false;
             }
@@ -207,7 +207,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.RavenABFile)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.RavenABFile)
                     return true;
                 return false;
             }
@@ -217,7 +217,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.FendtVarioGuide)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.FendtVarioGuide)
                     return true;
                 return false;
             }
@@ -227,7 +227,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.MiniGIS)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.MiniGIS)
                     return true;
                 return false;
             }
@@ -237,7 +237,7 @@ namespace PerceelManager2009
         {
             get
             {
-                if ((int)CurrentSource == (int)Source.USB && (int)mySettings.Import == (int)ImportMode.KWS)
+                if (CurrentSource == Source.USB && mySettings.Import == ImportMode.KWS)
                     return true;
                 return false;
             }
@@ -253,8 +253,8 @@ namespace PerceelManager2009
                                       "dd/MM/yyyy HH:mm:ss", "dd-MMM-yy HH:mm:ss", "dd/MMM/yy HH:mm:ss",
                                       "MM/dd/yyyy h:mm:ss"};
 
-            FileInfo logInfo = new(Path.Combine(logPath, "pm.log"));
-            if (logInfo.Exists && logInfo.Length > 100000)
+            FileInfo logInfo = new(Path.Combine(logPath, Constants.FILE_DIAGNOSTICS));
+            if (logInfo.Exists && logInfo.Length > Constants.MAX_LOG_SIZE)
                 logInfo.Delete();
             log = new StreamWriter(logInfo.FullName, true)
             {
@@ -264,7 +264,7 @@ namespace PerceelManager2009
             WriteLogMessage("----Application startup----");
             WriteLogMessage(string.Format("SBGuidance Perceel Manager {0}", Version));
             
-            string settingsPath = Path.Combine(Application.StartupPath, "settings.xml");
+            string settingsPath = Path.Combine(Application.StartupPath, Constants.FILE_SETTINGS);
             if (File.Exists(settingsPath))
             {
                 /* Upgrade from NGC to MIVATIX4 settings */
@@ -272,13 +272,13 @@ namespace PerceelManager2009
 
                 WriteLogMessage("Target location is " + logPath);
 
-                string target = Path.Combine(logPath, "settings.xml");
+                string target = Path.Combine(logPath, Constants.FILE_SETTINGS);
                 File.Copy(settingsPath, target, true);
                 File.Delete(settingsPath);
                 
                 WriteLogMessage("Move settings.xml");
 
-                settingsPath = Path.Combine(Application.StartupPath, "pm.log");
+                settingsPath = Path.Combine(Application.StartupPath, Constants.FILE_DIAGNOSTICS);
                 if (File.Exists(settingsPath))
                     File.Delete(settingsPath);
                 
@@ -288,15 +288,15 @@ namespace PerceelManager2009
             try
             {
                 Language = GetSystemLanguage();
-                MySettings = new Settings(Path.Combine(logPath, "settings.xml"));
+                MySettings = new Settings(Path.Combine(logPath, Constants.FILE_SETTINGS));
             }
             catch (Exception ex)
             {
                 string message =  string.Format("Error loading settings file: {0}", ex.Message);
                 WriteLogMessage(message);
                 new frmMessageBox(message, false, UseSelvodexLayout).ShowDialog(); // before the main window and the resources
-                File.Delete(Path.Combine(logPath, "settings.xml")); // made again with the default settings
-                MySettings = new Settings(Path.Combine(logPath, "settings.xml"));
+                File.Delete(Path.Combine(logPath, Constants.FILE_SETTINGS)); // made again with the default settings
+                MySettings = new Settings(Path.Combine(logPath, Constants.FILE_SETTINGS));
             }
 
             ResourceManager = new ResourceManager("PerceelManager2009.Resources.AssemblyResources", Assembly.GetExecutingAssembly());
@@ -395,7 +395,7 @@ namespace PerceelManager2009
             if (cancel)
             {
                 WriteLogMessage(GetResourceString("msgUSBNotFound"));
-                ShowUserMessage1("msgUSBNotFound", MessageBoxButtons.OK);
+                ShowUserMessage("msgUSBNotFound", MessageBoxButtons.OK);
                 return false;
             }
             return true;
@@ -509,7 +509,7 @@ namespace PerceelManager2009
 
         public void ErrorHandler(Exception ex)
         {
-            ShowUserMessage1("msgError", MessageBoxButtons.OK);
+            ShowUserMessage("msgError", MessageBoxButtons.OK);
             WriteLogMessage(ex.Message);
             if (ex.InnerException != null)
                 WriteLogMessage(ex.InnerException.Message);
@@ -529,7 +529,7 @@ namespace PerceelManager2009
             if (processAction == ProcessAction.Delete)
             {
                 // Confirm in advanced when deleting
-                DialogResult msgResult = ShowUserMessage1("msgConfirmDelete", MessageBoxButtons.OKCancel);
+                DialogResult msgResult = ShowUserMessage("msgConfirmDelete", MessageBoxButtons.OKCancel);
                 if (msgResult != DialogResult.OK)
                 {
                     return false;
@@ -550,12 +550,12 @@ namespace PerceelManager2009
                         break;
                 }
                 count++;
-                float percent = (float)count / (float)selection.Count;
+                float percent = (float)count / selection.Count;
                 worker.ReportProgress((int)(percent * 100));
             }
             if (processAction == ProcessAction.Copy)
             {
-                ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
+                ShowUserMessage("msgCopyFinished", MessageBoxButtons.OK);
             }
             return true;
         }
@@ -571,12 +571,12 @@ namespace PerceelManager2009
                 if (ImportFile(file))
                     written++;
                 count++;
-                float percent = (float)count / (float)selection.Count;
+                float percent = (float)count / selection.Count;
                 worker.ReportProgress((int)(percent * 100));
             }
             if (written > 0)
             {
-                ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
+                ShowUserMessage("msgCopyFinished", MessageBoxButtons.OK);
             }
             return true;
         }
@@ -673,7 +673,7 @@ namespace PerceelManager2009
                             kmlField.Area = float.Parse(areaProperty.InnerText, CultureInfo.InvariantCulture);
                             // Check if it is Ha, if not, convert to Ha.
                             if (kmlField.Area > 1000)
-                                kmlField.Area = kmlField.Area * 0.0001f;
+                                kmlField.Area = kmlField.Area * Constants.M_SQR_TO_HA;
                         }                            
                         break;
                     case "operations":
@@ -707,7 +707,7 @@ namespace PerceelManager2009
         }
 
         Forms.frmMain mainForm;
-        DialogResult ShowUserMessage1(string message, MessageBoxButtons buttons)
+        DialogResult ShowUserMessage(string message, MessageBoxButtons buttons)
         {
             var result = DialogResult.No;
             bool showCancel = buttons == MessageBoxButtons.OKCancel;
@@ -723,7 +723,7 @@ namespace PerceelManager2009
             return result;
         }
 
-        DialogResult ShowUserMessage2(string message, MessageBoxButtons buttons)
+        DialogResult ShowUserMessageApplyToAll(string message, MessageBoxButtons buttons)
         {
             var result = DialogResult.No;
             bool showCancel = buttons == MessageBoxButtons.OKCancel;
@@ -741,7 +741,7 @@ namespace PerceelManager2009
             return result;
         }
 
-        DialogResult ShowUserMessage3(string message, string button1, string button2, string button3)
+        DialogResult ShowUserMessageTextButtons(string message, string button1, string button2, string button3)
         {
             var result = DialogResult.No;
 
@@ -775,7 +775,7 @@ namespace PerceelManager2009
                 if (!ApplyToAll)
                 {
                     string message = string.Format("'{0}' {1}", kmlField.Name, GetResourceString("msgFileExists"));
-                    dialogResult = ShowUserMessage3(message, "msgOverwrite", "msgMerge", "msgCancel");
+                    dialogResult = ShowUserMessageTextButtons(message, "msgOverwrite", "msgMerge", "msgCancel");
                 }
             }
             switch (dialogResult)
@@ -835,7 +835,7 @@ namespace PerceelManager2009
                 if (!ApplyToAll)
                 {
                     string message = string.Format("'{0}' {1}", name, GetResourceString("msgFileExists"));
-                    dialogResult = ShowUserMessage3(message, "msgOverwrite", "msgCopy", "msgCancel");
+                    dialogResult = ShowUserMessageTextButtons(message, "msgOverwrite", "msgCopy", "msgCancel");
                 }
             }
             switch (dialogResult)
@@ -885,7 +885,7 @@ namespace PerceelManager2009
                 if (File.Exists(fileInfoSHP.FullName))
                 {
                     string message = string.Format("'{0}' {1}", field.Name, GetResourceString("msgFileExistsOverwrite"));
-                    msgResult = ShowUserMessage1(message, MessageBoxButtons.OKCancel);
+                    msgResult = ShowUserMessage(message, MessageBoxButtons.OKCancel);
                 }
 
                 if (msgResult == DialogResult.OK) // proceed!
@@ -905,13 +905,13 @@ namespace PerceelManager2009
                                 count++;
                             break;
                     }
-                    float percent = (float)count / (float)selection.Count;
+                    float percent = (float)count / selection.Count;
                     worker.ReportProgress((int)(percent * 100));
                 }
             }
             if (count > 0)
             {
-                ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
+                ShowUserMessage("msgCopyFinished", MessageBoxButtons.OK);
             }
             
             return true;
@@ -936,9 +936,9 @@ namespace PerceelManager2009
             dbaseFile.Fields[2] = new DbaseFile.FieldDescriptor("Area", "N", 9, 3);
 
             int recordlen = 1;
-            for (int p9 = 0; p9 < dbaseFile.Fields.Length; p9++)
+            for (int i = 0; i < dbaseFile.Fields.Length; i++)
             {
-                recordlen += dbaseFile.Fields[p9].FieldLength;
+                recordlen += dbaseFile.Fields[i].FieldLength;
             }
 
             XmlNodeList nl = doc.SelectNodes("kml/Document/Folder[name='field']/Placemark");
@@ -968,7 +968,7 @@ namespace PerceelManager2009
                             {
                                 string message = string.Format("'{0}'\r\n{1}", kmlField.Name,
                                                                GetResourceString("msgPolylinesNotConnecting"));
-                                ShowUserMessage1(message, MessageBoxButtons.OK);
+                                ShowUserMessage(message, MessageBoxButtons.OK);
                                 return false;
                             }
 
@@ -994,7 +994,7 @@ namespace PerceelManager2009
                 {
                     string message = string.Format("'{0}'\r\n{1}", kmlField.Name,
                                                    GetResourceString("msgShapeNotPolygon"));
-                    ShowUserMessage1(message, MessageBoxButtons.OK);
+                    ShowUserMessage(message, MessageBoxButtons.OK);
                     return false;
                 }
 
@@ -1045,7 +1045,7 @@ namespace PerceelManager2009
                 {
                     string message = string.Format("'{0}'\r\n{1}", kmlField.Name,
                                                    GetResourceString("msgPolygonSelfIntersecting"));
-                    ShowUserMessage1(message, MessageBoxButtons.OK);
+                    ShowUserMessage(message, MessageBoxButtons.OK);
                     return false;
                 }
 
@@ -1060,30 +1060,30 @@ namespace PerceelManager2009
                                          RecordData = new byte[recordlen]
                                      };
                 dbaseFileRecord.RecordData[0] = 32;
-                int g = 1;
-                for (int p5 = 0; p5 < dbaseFile.Fields.Length; p5++)
+                int offset = 1;
+                for (int fieldIndex = 0; fieldIndex < dbaseFile.Fields.Length; fieldIndex++)
                 {
-                    int h2 = dbaseFile.Fields[p5].FieldLength;
+                    int fieldLength = dbaseFile.Fields[fieldIndex].FieldLength;
                     string value = "";
-                    switch (p5)
+                    switch (fieldIndex)
                     {
                         case 0:
                             value = "2";
-                            value = value.PadRight(h2, ' ');
+                            value = value.PadRight(fieldLength, ' ');
                             break;
                         case 1:
                             XmlNode fieldName = doc.SelectSingleNode("kml/Document/Folder/snippet");
                             value = fieldName != null ? fieldName.InnerText.ToLower() : "";
-                            if (value.Length > h2) value = value.Substring(0, h2);
-                            value = value.PadRight(h2, ' ');
+                            if (value.Length > fieldLength) value = value.Substring(0, fieldLength);
+                            value = value.PadRight(fieldLength, ' ');
                             break;
                         case 2:
                             value = string.Format("{0:F3}", polygonArea);
-                            value = value.PadRight(h2, ' ');
+                            value = value.PadRight(fieldLength, ' ');
                             break;
                     }
-                    Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, g, h2);
-                    g += h2;
+                    Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, offset, fieldLength);
+                    offset += fieldLength;
                 }
                 dbaseFile.Records.Add(dbaseFileRecord);
 
@@ -1114,9 +1114,9 @@ namespace PerceelManager2009
             dbaseFile.Fields[3] = new DbaseFile.FieldDescriptor("Course", "N", 9, 3);
 
             int recordlen = 1;
-            for (int p3 = 0; p3 < dbaseFile.Fields.Length; p3++)
+            for (int i = 0; i < dbaseFile.Fields.Length; i++)
             {
-                recordlen += dbaseFile.Fields[p3].FieldLength;
+                recordlen += dbaseFile.Fields[i].FieldLength;
             }
 
             XmlNodeList nl = doc.SelectNodes("kml/Document/Folder/Placemark");
@@ -1176,40 +1176,40 @@ namespace PerceelManager2009
                                              RecordData = new byte[recordlen]
                                          };
                     dbaseFileRecord.RecordData[0] = 32;
-                    int j = 1;
-                    for (int k = 0; k < dbaseFile.Fields.Length; k++)
+                    int offset = 1;
+                    for (int fieldIndex = 0; fieldIndex < dbaseFile.Fields.Length; fieldIndex++)
                     {
-                        int h3 = dbaseFile.Fields[k].FieldLength;
+                        int fieldLength = dbaseFile.Fields[fieldIndex].FieldLength;
                         string value = "";
-                        switch (k)
+                        switch (fieldIndex)
                         {
                             case 0:
                             {
                                 value = id.ToString("0000");
-                                value = value.PadRight(h3, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             }
                             case 1:
                             {
-                                value = (int) polyline.NumPoints == 2 ? "AB" : "CURVE";
-                                value = value.PadRight(h3, ' ');
+                                value = polyline.NumPoints == 2 ? "AB" : "CURVE";
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             }
                             case 2:
                             {
                                 value = string.Format("{0:F3}", length);
-                                value = value.PadRight(h3, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             }
                             case 3:
                             {
                                 value = string.Format("{0:F3}", course);
-                                value = value.PadRight(h3, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             }
                         }
-                        Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, j, h3);
-                        j += h3;
+                        Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, offset, fieldLength);
+                        offset += fieldLength;
                     }
                     dbaseFile.Records.Add(dbaseFileRecord);
                 }
@@ -1238,9 +1238,9 @@ namespace PerceelManager2009
             dbaseFile.Fields[2] = new DbaseFile.FieldDescriptor("Comment", "C", 20, 0);
 
             int recordlen = 1;
-            for (int t2 = 0; t2 < dbaseFile.Fields.Length; t2++)
+            for (int i = 0; i < dbaseFile.Fields.Length; i++)
             {
-                recordlen += dbaseFile.Fields[t2].FieldLength;
+                recordlen += dbaseFile.Fields[i].FieldLength;
             }
             
             XmlNodeList nl = doc.SelectNodes("kml/Document/Folder[name=\"points\"]/Placemark");            
@@ -1276,28 +1276,28 @@ namespace PerceelManager2009
                                              RecordData = new byte[recordlen]
                                          };
                     dbaseFileRecord.RecordData[0] = 32;
-                    int v = 1;
-                    for (int x = 0; x < dbaseFile.Fields.Length; x++)
+                    int offset = 1;
+                    for (int fieldIndex = 0; fieldIndex < dbaseFile.Fields.Length; fieldIndex++)
                     {
-                        int d = dbaseFile.Fields[x].FieldLength;
+                        int fieldLength = dbaseFile.Fields[fieldIndex].FieldLength;
                         string value = "";
-                        switch (x)
+                        switch (fieldIndex)
                         {
                             case 0:
                                 value = id.ToString("00000");
-                                value = value.PadRight(d, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 1:
                                 value = name;
-                                value = value.PadRight(d, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 2:
                                 value = comment;
-                                value = value.PadRight(d, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                         }
-                        Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, v, d);
-                        v += d;
+                        Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, offset, fieldLength);
+                        offset += fieldLength;
                     }
                     dbaseFile.Records.Add(dbaseFileRecord);
                 }
@@ -1324,27 +1324,27 @@ namespace PerceelManager2009
             foreach (KMLField field in selection)
             {
                 string root = "MIVATIX Export";
-                string str1 = MivatixEnvironment.GetCleanFileName(field.Creator);
-                string str2 = MivatixEnvironment.GetCleanFileName(field.Name);
-                string src = Path.Combine(destination, root);
-                src = Path.Combine(src, str1);
-                src = Path.Combine(src, str2);
-                if (!Directory.Exists(src))
-                    Directory.CreateDirectory(src);
+                string creator = MivatixEnvironment.GetCleanFileName(field.Creator);
+                string fieldName = MivatixEnvironment.GetCleanFileName(field.Name);
+                string fieldFolder = Path.Combine(destination, root);
+                fieldFolder = Path.Combine(fieldFolder, creator);
+                fieldFolder = Path.Combine(fieldFolder, fieldName);
+                if (!Directory.Exists(fieldFolder))
+                    Directory.CreateDirectory(fieldFolder);
 
                 XmlDocument kmlFile = new() { XmlResolver = null };
                 kmlFile.Load(field.Path);
 
-                GeneratePosFile(kmlFile, src);
-                GenerateSwathsFile(kmlFile, src);
-                GenerateBoundaryFile(kmlFile, src);
+                GeneratePosFile(kmlFile, fieldFolder);
+                GenerateSwathsFile(kmlFile, fieldFolder);
+                GenerateBoundaryFile(kmlFile, fieldFolder);
 
-                float percent = (float)count++ / (float)selection.Count;
+                float percent = (float)count++ / selection.Count;
                 worker.ReportProgress(Math.Min(100, (int)(percent * 100)));
             }
             if (count > 0)
             {
-                ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
+                ShowUserMessage("msgCopyFinished", MessageBoxButtons.OK);
             }
         }
 
@@ -1407,8 +1407,8 @@ namespace PerceelManager2009
                 {
                     if (node["name"] == null)
                         continue;
-                    string str6 = node["name"].InnerText.ToLower();
-                    if (str6.IndexOf("reference line") <= -1 && str6.IndexOf("ab-line") <= -1 && str6.IndexOf("guidance line") <= -1)
+                    string nodename = node["name"].InnerText.ToLower();
+                    if (nodename.IndexOf("reference line") <= -1 && nodename.IndexOf("ab-line") <= -1 && nodename.IndexOf("guidance line") <= -1)
                         continue;
                     XmlNode cdata = node.SelectSingleNode("LineString/coordinates");
                     if (cdata == null)
@@ -1446,58 +1446,58 @@ namespace PerceelManager2009
                                              RecordData = new byte[recordLen]
                                          };
                     dbaseFileRecord.RecordData[0] = 32;
-                    int r = 1;
-                    for (int q = 0; q < dbaseFile.Fields.Length; q++)
+                    int offset = 1;
+                    for (int fieldIndex = 0; fieldIndex < dbaseFile.Fields.Length; fieldIndex++)
                     {
-                        int i7 = dbaseFile.Fields[q].FieldLength;
+                        int fieldLength = dbaseFile.Fields[fieldIndex].FieldLength;
                         string value = "";
-                        switch (q)
+                        switch (fieldIndex)
                         {
                             case 0:
                                 value = lastModified.ToString("yyyyMMdd");
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 1:
                                 value = lastModified.ToString("hh:mm:ss tt");
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 2:
                                 value = "8.5";
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 3:
-                                value = (int) polyline.NumPoints == 2 ? "0" : "1";
-                                value = value.PadRight(i7, ' ');
+                                value = polyline.NumPoints == 2 ? "0" : "1";
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 4:
-                                value = (int) polyline.NumPoints == 2
+                                value = polyline.NumPoints == 2
                                             ? string.Format("AB{0:D2}", ++abSwath)
                                             : string.Format("CURVE{0:D2}", ++cSwath);
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 5:
                                 value = string.Format("{0:F4}", CalculatePolylineLength(polyline));
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 6:
                                 value = string.Format("{0:F4}", 0);
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 7:
                                 value = string.Format("{0:F4}", 0);
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 8:
                                 value = string.Format("{0:F4}", 0);
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                             case 9:
                                 value = "";
-                                value = value.PadRight(i7, ' ');
+                                value = value.PadRight(fieldLength, ' ');
                                 break;
                         }
-                        Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, r, i7);
-                        r += i7;
+                        Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, offset, fieldLength);
+                        offset += fieldLength;
                     }
                     dbaseFile.Records.Add(dbaseFileRecord);
                 }                
@@ -1634,12 +1634,12 @@ namespace PerceelManager2009
                                          RecordData = new byte[recordLen]
                                      };
                 dbaseFileRecord.RecordData[0] = 32;
-                int p13 = 1;
-                for (int p12 = 0; p12 < dbaseFile.Fields.Length; p12++)
+                int offset = 1;
+                for (int fieldIndex = 0; fieldIndex < dbaseFile.Fields.Length; fieldIndex++)
                 {
-                    int fieldLength = dbaseFile.Fields[p12].FieldLength;
+                    int fieldLength = dbaseFile.Fields[fieldIndex].FieldLength;
                     string value = "";
-                    switch (p12)
+                    switch (fieldIndex)
                     {
                         case 0:
                             value = lastModified.ToString("yyyyMMdd");
@@ -1678,9 +1678,9 @@ namespace PerceelManager2009
                             value = value.PadRight(fieldLength, ' ');
                             break;
                     }
-                    Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, p13,
+                    Array.Copy(ascEncoding.GetBytes(value), 0, dbaseFileRecord.RecordData, offset,
                                fieldLength);
-                    p13 += fieldLength;
+                    offset += fieldLength;
                 }
                 dbaseFile.Records.Add(dbaseFileRecord);
 
@@ -1724,26 +1724,26 @@ namespace PerceelManager2009
             foreach (KMLField field in selection)
             {
                 string root = "MIVATIX Export";
-                string str1 = MivatixEnvironment.GetCleanFileName(field.Creator);
-                string str2 = MivatixEnvironment.GetCleanFileName(field.Name);
-                string src = Path.Combine(destination, root);
-                src = Path.Combine(src, str1);
-                src = Path.Combine(src, str2);
-                if (!Directory.Exists(src))
-                    Directory.CreateDirectory(src);
+                string creator = MivatixEnvironment.GetCleanFileName(field.Creator);
+                string fieldName = MivatixEnvironment.GetCleanFileName(field.Name);
+                string fieldFolder = Path.Combine(destination, root);
+                fieldFolder = Path.Combine(fieldFolder, creator);
+                fieldFolder = Path.Combine(fieldFolder, fieldName);
+                if (!Directory.Exists(fieldFolder))
+                    Directory.CreateDirectory(fieldFolder);
 
                 XmlDocument kmlFile = new() { XmlResolver = null };
                 kmlFile.Load(field.Path);
                 for (int j = 0; j < field.RefLineCount; j++)
                 {
-                    GenerateRavenFiles(kmlFile, src, field.Name);
+                    GenerateRavenFiles(kmlFile, fieldFolder, field.Name);
                 }
-                float percent = (float)count++ / (float)selection.Count;
+                float percent = (float)count++ / selection.Count;
                 worker.ReportProgress(Math.Min(100, (int)(percent * 100)));
             }
             if (count > 0)
             {
-                ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
+                ShowUserMessage("msgCopyFinished", MessageBoxButtons.OK);
             }
         }
 
@@ -1768,12 +1768,12 @@ namespace PerceelManager2009
                 {
                     GenerateRavenFiles(kmlFile, destination, field.Name);
                 }
-                float percent = (float)count++ / (float)selection.Count;
+                float percent = (float)count++ / selection.Count;
                 worker.ReportProgress(Math.Min(100, (int)(percent * 100)));
             }
             if (count > 0)
             {
-                ShowUserMessage1("msgCopyFinished", MessageBoxButtons.OK);
+                ShowUserMessage("msgCopyFinished", MessageBoxButtons.OK);
             }
         }
 
@@ -1832,9 +1832,9 @@ namespace PerceelManager2009
                                                 };
                     for (int i = 0; i < polyline.Points.Length; i++)
                     {
-                        Geodetic node2 = new Geodetic();
-                        node2.FromDegrees(polyline.Points[i].Y, polyline.Points[i].X, 0);
-                        newABLine.Coords.Add(node2);
+                        Geodetic coordinate = new Geodetic();
+                        coordinate.FromDegrees(polyline.Points[i].Y, polyline.Points[i].X, 0);
+                        newABLine.Coords.Add(coordinate);
                     }
 
                     string filename;
@@ -1860,17 +1860,17 @@ namespace PerceelManager2009
             ltpGeodetic = new Geodetic();
             double latitude = polygon.Box[1] + (polygon.Box[3] - polygon.Box[1]) / 2;
             double longitude = polygon.Box[0] + (polygon.Box[2] - polygon.Box[0]) / 2;
-            ltpGeodetic.FromRadians((latitude * 0.017453292519943295), (longitude * 0.017453292519943295), 0);
+            ltpGeodetic.FromRadians(latitude * Constants.DEG2RAD, longitude * Constants.DEG2RAD, 0);
             CoordinateConverter conv = new CoordinateConverter(CoordinateType.C_2D);
             conv.UpdateTangentPlane(ltpGeodetic);
             Cartesian[] poly = new Cartesian[polygon.NumPoints];
             for (int i = 0; i < polygon.NumPoints; i++)
             {                
-                ltpGeodetic.FromRadians((polygon.Points[i].Y * 0.017453292519943295), (polygon.Points[i].X * 0.017453292519943295), 0);
+                ltpGeodetic.FromRadians(polygon.Points[i].Y * Constants.DEG2RAD, polygon.Points[i].X * Constants.DEG2RAD, 0);
                 poly[i] = conv.Convert(ltpGeodetic);
             }            
             perimeter = CrsDefs.LineLength(poly);
-            area = Math.Abs(CrsDefs.SignedPolygonArea(poly)) * 0.0001f; // ha
+            area = Math.Abs(CrsDefs.SignedPolygonArea(poly)) * Constants.M_SQR_TO_HA; // ha
         }
 
         static float CalculatePolylineLength(Polyline polyline)
@@ -1879,13 +1879,13 @@ namespace PerceelManager2009
             ltpGeodetic = new Geodetic();
             double latitude = polyline.Box[1] + (polyline.Box[3] - polyline.Box[1]) / 2;
             double longitude = polyline.Box[0] + (polyline.Box[2] - polyline.Box[0]) / 2;
-            ltpGeodetic.FromRadians((latitude * 0.017453292519943295), (longitude * 0.017453292519943295), 0);
+            ltpGeodetic.FromRadians(latitude * Constants.DEG2RAD, longitude * Constants.DEG2RAD, 0);
             CoordinateConverter conv = new CoordinateConverter(CoordinateType.C_2D);
             conv.UpdateTangentPlane(ltpGeodetic);
             Cartesian[] poly = new Cartesian[polyline.NumPoints];
             for (int i = 0; i < polyline.NumPoints; i++)
             {
-                ltpGeodetic.FromRadians((polyline.Points[i].Y * 0.017453292519943295), (polyline.Points[i].X * 0.017453292519943295), 0);
+                ltpGeodetic.FromRadians(polyline.Points[i].Y * Constants.DEG2RAD, polyline.Points[i].X * Constants.DEG2RAD, 0);
                 poly[i] = conv.Convert(ltpGeodetic);
             }
             return (float)CrsDefs.LineLength(poly);
@@ -1893,22 +1893,22 @@ namespace PerceelManager2009
 
         static float CalculatePolylineCourse(Polyline polyline)
         {
-            if ((int)polyline.NumPoints != 2)
+            if (polyline.NumPoints != 2)
                 return 0f;
             Geodetic ltpGeodetic;
             ltpGeodetic = new Geodetic();
             double latitude = polyline.Box[1] + (polyline.Box[3] - polyline.Box[1]) / 2;
             double longitude = polyline.Box[0] + (polyline.Box[2] - polyline.Box[0]) / 2;
-            ltpGeodetic.FromRadians((latitude * 0.017453292519943295), (longitude * 0.017453292519943295), 0);
+            ltpGeodetic.FromRadians(latitude * Constants.DEG2RAD, longitude * Constants.DEG2RAD, 0);
             CoordinateConverter conv = new CoordinateConverter(CoordinateType.C_2D);
             conv.UpdateTangentPlane(ltpGeodetic);
             Cartesian[] poly = new Cartesian[polyline.NumPoints];
             for (int i = 0; i < polyline.NumPoints; i++)
             {
-                ltpGeodetic.FromRadians((polyline.Points[i].Y * 0.017453292519943295), (polyline.Points[i].X * 0.017453292519943295), 0);
+                ltpGeodetic.FromRadians(polyline.Points[i].Y * Constants.DEG2RAD, polyline.Points[i].X * Constants.DEG2RAD, 0);
                 poly[i] = conv.Convert(ltpGeodetic);
             }
-            return (float)(CrsDefs.LineHeading(poly[0], poly[1]) * 57.29577951308232);
+            return (float)(CrsDefs.LineHeading(poly[0], poly[1]) * Constants.RAD2DEG);
         }
 
         public bool UpdateKMLFile(Guid guid, bool select)
@@ -2108,13 +2108,13 @@ namespace PerceelManager2009
             {
                 string field = node.SelectSingleNode("name").InnerText;
                 bool remove = false;
-                XmlNode remove2 = null;
-                foreach (XmlNode node2 in destNl)
+                XmlNode existing = null;
+                foreach (XmlNode destNode in destNl)
                 {
-                    string tmp = node2.SelectSingleNode("name").InnerText;
+                    string tmp = destNode.SelectSingleNode("name").InnerText;
                     if (field == tmp)
                     {
-                        remove2 = node2;
+                        existing = destNode;
                         DateTime sourceDate = DateTime.Parse(sourceDocument.SelectSingleNode("kml/Document/Folder[name='field']/TimeStamp/when").InnerText);
                         DateTime destDate = DateTime.Parse(destDocument.SelectSingleNode("kml/Document/Folder[name='field']/TimeStamp/when").InnerText);
                         remove |= sourceDate <= destDate;
@@ -2139,13 +2139,13 @@ namespace PerceelManager2009
                 else
                 {
                     XmlNode importNode = destDocument.ImportNode(node, true);
-                    if (remove2 == null)
+                    if (existing == null)
                     {
                         root.AppendChild(importNode);
                     }
                     else
                     {
-                        root.ReplaceChild(importNode, remove2);
+                        root.ReplaceChild(importNode, existing);
                     }
                 }
             }
@@ -2165,11 +2165,11 @@ namespace PerceelManager2009
             foreach (XmlNode node in sourceNl)
             {
                 XmlNode remove = null;
-                foreach (XmlNode node2 in destNl)
+                foreach (XmlNode destNode in destNl)
                 {
-                    if (node.Attributes["id"].InnerText != node2.Attributes["id"].InnerText)
+                    if (node.Attributes["id"].InnerText != destNode.Attributes["id"].InnerText)
                         continue;
-                    remove = node2;
+                    remove = destNode;
                 }
                 XmlNode root = destDocument.SelectSingleNode("kml/Document/Folder[name='points']");
                 if (root == null)
@@ -2207,14 +2207,14 @@ namespace PerceelManager2009
             foreach (XmlNode node in sourceNl)
             {
                 bool remove = false;
-                XmlNode remove2 = null;
-                foreach (XmlNode node2 in destNl)
+                XmlNode existing = null;
+                foreach (XmlNode destNode in destNl)
                 {
-                    if (node.Attributes["id"].InnerText != node2.Attributes["id"].InnerText)
+                    if (node.Attributes["id"].InnerText != destNode.Attributes["id"].InnerText)
                         continue;
-                    remove2 = node2;
+                    existing = destNode;
                     DateTime sourceDate = DateTime.Parse(node.SelectSingleNode("TimeStamp/when").InnerText);
-                    DateTime destDate = DateTime.Parse(node2.SelectSingleNode("TimeStamp/when").InnerText);
+                    DateTime destDate = DateTime.Parse(destNode.SelectSingleNode("TimeStamp/when").InnerText);
                     remove |= sourceDate <= destDate;
                     break;
                 }
@@ -2235,13 +2235,13 @@ namespace PerceelManager2009
                 else
                 {
                     XmlNode importNode = destDocument.ImportNode(node, true);
-                    if (remove2 == null)
+                    if (existing == null)
                     {
                         root.AppendChild(importNode);
                     }
                     else
                     {
-                        root.ReplaceChild(importNode, remove2);
+                        root.ReplaceChild(importNode, existing);
                     }
                 }
             }
@@ -2256,14 +2256,14 @@ namespace PerceelManager2009
             foreach (KMLOperation op in field.Operations.FindAll(IsSelected))
             {
                 bool remove = false;
-                XmlNode remove2 = null;
-                foreach (XmlNode node2 in destNl)
+                XmlNode existing = null;
+                foreach (XmlNode destNode in destNl)
                 {
-                    string opName = node2.SelectSingleNode("name").InnerText;
+                    string opName = destNode.SelectSingleNode("name").InnerText;
                     if (op.Name != opName)
                         continue;
-                    remove2 = node2;
-                    DateTime tmpDate = DateTime.Parse(node2.SelectSingleNode("TimeStamp/when").InnerText);
+                    existing = destNode;
+                    DateTime tmpDate = DateTime.Parse(destNode.SelectSingleNode("TimeStamp/when").InnerText);
                     remove |= op.CreationDate <= tmpDate;
                     break;
                 }
@@ -2285,13 +2285,13 @@ namespace PerceelManager2009
                 else
                 {
                     XmlNode importNode = destDocument.ImportNode(node, true);
-                    if (remove2 == null)
+                    if (existing == null)
                     {
                         root.AppendChild(importNode);
                     }
                     else
                     {
-                        root.ReplaceChild(importNode, remove2);
+                        root.ReplaceChild(importNode, existing);
                     }
                 }
             }
@@ -2420,14 +2420,14 @@ namespace PerceelManager2009
             foreach (XmlNode node in sourceNl)
             {
                 bool remove = false;
-                XmlNode remove2 = null;
-                foreach (XmlNode node2 in destNl)
+                XmlNode existing = null;
+                foreach (XmlNode destNode in destNl)
                 {
-                    if (node.Attributes["id"].InnerText != node2.Attributes["id"].InnerText)
+                    if (node.Attributes["id"].InnerText != destNode.Attributes["id"].InnerText)
                         continue;
-                    remove2 = node2;
+                    existing = destNode;
                     DateTime sourceDate = DateTime.Parse(node.SelectSingleNode("updated").InnerText);
-                    DateTime destDate = DateTime.Parse(node2.SelectSingleNode("updated").InnerText);
+                    DateTime destDate = DateTime.Parse(destNode.SelectSingleNode("updated").InnerText);
                     remove |= sourceDate <= destDate;
                 }
                 if (!remove)
@@ -2447,13 +2447,13 @@ namespace PerceelManager2009
                     else
                     {
                         XmlNode importNode = destDocument.ImportNode(node, true);
-                        if (remove2 == null)
+                        if (existing == null)
                         {
                             root.AppendChild(importNode);
                         }
                         else
                         {
-                            root.ReplaceChild(importNode, remove2);
+                            root.ReplaceChild(importNode, existing);
                         }
                     }
                 }
@@ -2531,7 +2531,7 @@ namespace PerceelManager2009
                     if (field.Operations.FindAll(IsSelected).Count == field.Operations.Count)
                     {
                         string message = string.Format(GetResourceString("msgDeleteField"), field.Name);
-                        dialogResult = ShowUserMessage2(message, MessageBoxButtons.OKCancel);
+                        dialogResult = ShowUserMessageApplyToAll(message, MessageBoxButtons.OKCancel);
                         delete = dialogResult == DialogResult.OK;
                     }
                 }
@@ -2586,7 +2586,7 @@ namespace PerceelManager2009
                 return;
             string source, dest;
             string filename = node.SelectSingleNode("snippet").InnerText;
-            if ((int)CurrentSource == (int)Source.PC)
+            if (CurrentSource == Source.PC)
             {
                 source = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap), filename);
                 dest = Path.Combine(Path.Combine(TargetFolder, "Overlap"), filename);
@@ -2597,20 +2597,20 @@ namespace PerceelManager2009
                 dest = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap), filename);
             }
 
-            FileInfo inputFileInfo = new(dest);
+            FileInfo destFileInfo = new(dest);
             FileInfo copyFromFile = new(source);
             if (!copyFromFile.Exists)
             {
                 WriteLogMessage(string.Format("Overlap data file not found: {0}", copyFromFile));
                 return;
             }
-            if (!Directory.Exists(inputFileInfo.Directory.ToString()))
+            if (!Directory.Exists(destFileInfo.Directory.ToString()))
             {
                 WriteLogMessage("Created 'Overlap' folder on target");
-                Directory.CreateDirectory(inputFileInfo.Directory.ToString());
+                Directory.CreateDirectory(destFileInfo.Directory.ToString());
             }
-            WriteLogMessage("Copy file to " + inputFileInfo);
-            File.Copy(copyFromFile.ToString(), inputFileInfo.ToString(), true);
+            WriteLogMessage("Copy file to " + destFileInfo);
+            File.Copy(copyFromFile.ToString(), destFileInfo.ToString(), true);
 
             // Create KML-report
             if (CurrentSource != Source.PC) return;
@@ -2636,24 +2636,24 @@ namespace PerceelManager2009
             string dest = Path.Combine(Path.Combine(TargetFolder, "Coverage"), filename);
             for (int i = 0; i < 4; i++)
             {
-                FileInfo inputFileInfo;
+                FileInfo destFileInfo;
                 FileInfo copyFromFile;                
                 switch (i)
                 {
                     case 1:
-                        inputFileInfo = new FileInfo(dest + ".shp");
+                        destFileInfo = new FileInfo(dest + ".shp");
                         copyFromFile = new FileInfo(source + ".shp");
                         break;
                     case 2:
-                        inputFileInfo = new FileInfo(dest + ".shx");
+                        destFileInfo = new FileInfo(dest + ".shx");
                         copyFromFile = new FileInfo(source + ".shx");
                         break;
                     case 3:
-                        inputFileInfo = new FileInfo(dest + ".dbf");
+                        destFileInfo = new FileInfo(dest + ".dbf");
                         copyFromFile = new FileInfo(source + ".dbf");
                         break;
                     default:
-                        inputFileInfo = new FileInfo(dest + ".xml");
+                        destFileInfo = new FileInfo(dest + ".xml");
                         copyFromFile = new FileInfo(source + ".xml");
                         break;
                 }
@@ -2662,13 +2662,13 @@ namespace PerceelManager2009
                     WriteLogMessage(string.Format("Coverage data file not found: {0}", copyFromFile));
                     return;
                 }
-                if (!Directory.Exists(inputFileInfo.Directory.ToString()))
+                if (!Directory.Exists(destFileInfo.Directory.ToString()))
                 {
-                    WriteLogMessage("Create folder " + inputFileInfo.Directory);
-                    Directory.CreateDirectory(inputFileInfo.Directory.ToString());
+                    WriteLogMessage("Create folder " + destFileInfo.Directory);
+                    Directory.CreateDirectory(destFileInfo.Directory.ToString());
                 }
-                WriteLogMessage("Copy file to " + inputFileInfo);
-                File.Copy(copyFromFile.ToString(), inputFileInfo.ToString(), true);
+                WriteLogMessage("Copy file to " + destFileInfo);
+                File.Copy(copyFromFile.ToString(), destFileInfo.ToString(), true);
             }
         }
 
@@ -2689,7 +2689,7 @@ namespace PerceelManager2009
                     int year = when.Year;
                     string source;
                     string dest;
-                    if ((int)CurrentSource == (int)Source.PC)
+                    if (CurrentSource == Source.PC)
                     {
                         source = MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData);
                         source = Path.Combine(source, year.ToString());
@@ -2750,7 +2750,7 @@ namespace PerceelManager2009
                 if (DateTime.TryParseExact(tmpDate, dateTimeFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out when))
                 {
                     int year = when.Year;
-                    string rootFolder = (int)CurrentSource == (int)Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData) : Path.Combine(SourceFolder, "TaskData");
+                    string rootFolder = CurrentSource == Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.TaskData) : Path.Combine(SourceFolder, "TaskData");
                     string folder = Path.Combine(rootFolder, year.ToString());
                     string id = node.Attributes["id"].InnerText;
                     if (Directory.Exists(folder))
@@ -2792,7 +2792,7 @@ namespace PerceelManager2009
             if (node == null)
                 return;
             string filename = node.InnerText;
-            string file = Path.Combine((int)CurrentSource == (int)Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap) : Path.Combine(SourceFolder, "Overlap"), filename);
+            string file = Path.Combine(CurrentSource == Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap) : Path.Combine(SourceFolder, "Overlap"), filename);
             if (File.Exists(file))
             {
                 WriteLogMessage("Delete " + file);
@@ -2809,7 +2809,7 @@ namespace PerceelManager2009
             if (node == null)
                 return;
             string filename = node.InnerText;
-            string folder = (int)CurrentSource == (int)Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage) : Path.Combine(SourceFolder, "Coverage");
+            string folder = CurrentSource == Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Coverage) : Path.Combine(SourceFolder, "Coverage");
             string xmlFile = Path.Combine(folder, filename + ".xml");
             string dbfFile = Path.Combine(folder, filename + ".dbf");
             string shapeFile = Path.Combine(folder, filename + ".shp");
@@ -2836,7 +2836,7 @@ namespace PerceelManager2009
             }
         }
         #endregion
-        #region Private methods (gethandles)
+        #region Private methods (selection predicates)
         static bool IsSelected(KMLField kmlField)
         {
             return kmlField.Selected;
@@ -2894,7 +2894,7 @@ namespace PerceelManager2009
 
                     if (File.Exists(newFilePath))
                     {
-                        ShowUserMessage1("msgRenameFieldExist", MessageBoxButtons.OK);
+                        ShowUserMessage("msgRenameFieldExist", MessageBoxButtons.OK);
                     }
                     else
                     {
