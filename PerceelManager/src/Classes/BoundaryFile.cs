@@ -134,7 +134,7 @@ namespace PerceelManager2009.Classes
             thePolygon.Features.Add(FolderField);
 
             // Create Kml object
-            var geOceanKml = new geKML(thePolygon);
+            var kml = new geKML(thePolygon);
 
             //Create unique filename based upon Name
             var idx = 0;
@@ -157,7 +157,7 @@ namespace PerceelManager2009.Classes
 
             if (saveKmlFile)
             {
-                var rawKml = geOceanKml.ToKML();
+                var rawKml = kml.ToKML();
                 FileStream kmlStream = File.Create(kmlFile);
                 kmlStream.Write(rawKml, 0, rawKml.Length);
                 kmlStream.Close();
@@ -271,13 +271,13 @@ namespace PerceelManager2009.Classes
 
                     // Pak eerste record maar daar zit maar 1 record in, als er wat is .. hoofd_loc
                     var field = new string[dbfFile.FieldCount];
-                    var teststring = new ASCIIEncoding();
+                    var ascii = new ASCIIEncoding();
                     var record = dbfFile.Records[0];
                     var index = 1;
                     for (var j = 0; j < dbfFile.FieldCount; j++)
                     {
                         int length = dbfFile.Fields[j].FieldLength;
-                        field[j] = teststring.GetString(record.RecordData, index, length);
+                        field[j] = ascii.GetString(record.RecordData, index, length);
                         index += length;
 
                         if (dbfFile.Fields[j].FieldName == "Area")
@@ -461,26 +461,26 @@ namespace PerceelManager2009.Classes
 
         private Geodetic CalculateReference()
         {
-            var latLongHigh = new double[] { 90, 180, 2000000 };
-            var latLongLow = new double[] { -90, -180, -2000000 };
+            var latLongMin = new double[] { 90, 180, 2000000 };
+            var latLongMax = new double[] { -90, -180, -2000000 };
 
             foreach (var p in Polygon)
             {
                 var tmp = p.ToDegrees();
-                latLongHigh[0] = Math.Min(latLongHigh[0], tmp[0]);
-                latLongHigh[1] = Math.Min(latLongHigh[1], tmp[1]);
-                latLongHigh[2] = Math.Min(latLongHigh[2], tmp[2]);
+                latLongMin[0] = Math.Min(latLongMin[0], tmp[0]);
+                latLongMin[1] = Math.Min(latLongMin[1], tmp[1]);
+                latLongMin[2] = Math.Min(latLongMin[2], tmp[2]);
 
-                latLongLow[0] = Math.Max(latLongLow[0], tmp[0]);
-                latLongLow[1] = Math.Max(latLongLow[1], tmp[1]);
-                latLongLow[2] = Math.Max(latLongLow[2], tmp[2]);
+                latLongMax[0] = Math.Max(latLongMax[0], tmp[0]);
+                latLongMax[1] = Math.Max(latLongMax[1], tmp[1]);
+                latLongMax[2] = Math.Max(latLongMax[2], tmp[2]);
             }
 
             var corner = new Geodetic();
             var corners = new double[3];
-            corners[0] = latLongHigh[0] + (latLongLow[0] - latLongHigh[0]) / 2;
-            corners[1] = latLongHigh[1] + (latLongLow[1] - latLongHigh[1]) / 2;
-            corners[2] = latLongHigh[2] + (latLongLow[2] - latLongHigh[2]) / 2;
+            corners[0] = latLongMin[0] + (latLongMax[0] - latLongMin[0]) / 2;
+            corners[1] = latLongMin[1] + (latLongMax[1] - latLongMin[1]) / 2;
+            corners[2] = latLongMin[2] + (latLongMax[2] - latLongMin[2]) / 2;
             corner.FromDegrees(corners[0], corners[1], corners[2]);
             return corner;
         }

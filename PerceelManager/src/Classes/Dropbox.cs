@@ -42,7 +42,7 @@ namespace PerceelManager2009.Classes
     {
       var thisProcessId = GetCurrentProcessId();
       var threadId = GetCurrentThreadId();
-      var b = ProcessIdToSessionId(thisProcessId, out var sessionId);
+      ProcessIdToSessionId(thisProcessId, out var sessionId);
 
       var protocolVersion = BitConverter.GetBytes(VERSION);
       var procId = BitConverter.GetBytes(thisProcessId);
@@ -62,10 +62,10 @@ namespace PerceelManager2009.Classes
       encodedDir.CopyTo(inBuffer, msgSize.Length + 12);
 
       var outBuffer = new byte[16382];
-      var result2 = CallNamedPipe(pipeName, inBuffer, (uint)inBuffer.Length, outBuffer, (uint)outBuffer.Length, out var bytesRead, TIME_OUT);
+      var pipeAnswered = CallNamedPipe(pipeName, inBuffer, (uint)inBuffer.Length, outBuffer, (uint)outBuffer.Length, out var bytesRead, TIME_OUT);
       var status = outBuffer[4];
 
-      if (!result2)
+      if (!pipeAnswered)
       {
         Status = DropboxStatus.NotRunning;
         if (DropboxStatusChanged != null && Status != previousStatus)

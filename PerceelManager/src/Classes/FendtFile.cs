@@ -271,8 +271,8 @@ namespace PerceelManager2009.Classes
         {
 
 
-            double north = 90;
-            double south = -90;
+            double south = 90;
+            double north = -90;
             double west = 180;
             double east = -180;
 
@@ -281,11 +281,11 @@ namespace PerceelManager2009.Classes
                 foreach (Geodetic coord in coords)
                 {
                     double lat = coord.Latitude;
-                    if (lat < north)
-                        north = lat;
-
-                    if (lat > south)
+                    if (lat < south)
                         south = lat;
+
+                    if (lat > north)
+                        north = lat;
 
                     double lng = coord.Longitude;
 
@@ -297,7 +297,7 @@ namespace PerceelManager2009.Classes
 
                 }
             }
-            double lats = north + (south - north) / 2;
+            double lats = south + (north - south) / 2;
             double lngs = west + (east - west) / 2;
 
             return convertToKmlCoordinate(new Geodetic() { Latitude = lats, Longitude = lngs });
@@ -306,11 +306,11 @@ namespace PerceelManager2009.Classes
 
         private static geCoordinates convertToKmlCoordinate(Geodetic coordinate)
         {
-            double[] test = coordinate.ToRadians();
+            double[] radians = coordinate.ToRadians();
 
             geCoordinates geCoord = new geCoordinates(
-                new geAngle90(test[0] * 180.0 / Math.PI),
-                new geAngle180(test[1] * 180.0 / Math.PI));
+                new geAngle90(radians[0] * 180.0 / Math.PI),
+                new geAngle180(radians[1] * 180.0 / Math.PI));
 
 
             return geCoord;

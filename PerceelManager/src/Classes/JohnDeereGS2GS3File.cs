@@ -210,11 +210,11 @@ namespace PerceelManager2009.Classes
         private geCoordinates getReferenceCoordinate()
         {
 
-            double north = 90;
-            double south = -90;
+            double south = 90;
+            double north = -90;
             double west = 180;
             double east = -180;
-            double checker;
+            double latitude;
 
             using (StreamReader st = new StreamReader(MyFileInfo.FullName, Encoding.GetEncoding("ISO-8859-1")))
             {
@@ -230,44 +230,44 @@ namespace PerceelManager2009.Classes
 
                                 reader.ReadToFollowing("rcdscbase:APoint");
                                 reader.MoveToAttribute(0);
-                                checker = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
+                                latitude = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
 
-                                if (checker < north)
-                                    north = checker;
+                                if (latitude < south)
+                                    south = latitude;
 
-                                if (checker > south)
-                                    south = checker;
+                                if (latitude > north)
+                                    north = latitude;
 
 
                                 reader.MoveToAttribute(1);
-                                double CheckThis = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
+                                double longitude = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
 
-                                if (CheckThis < west)
-                                    west = CheckThis;
+                                if (longitude < west)
+                                    west = longitude;
 
-                                if (CheckThis > east)
-                                    east = CheckThis;
+                                if (longitude > east)
+                                    east = longitude;
 
                                 //Second point
                                 reader.ReadToFollowing("rcdscbase:BPoint");
                                 reader.MoveToAttribute(0);
-                                checker = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
+                                latitude = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
 
-                                if (checker < north)
-                                    north = checker;
+                                if (latitude < south)
+                                    south = latitude;
 
-                                if (checker > south)
-                                    south = checker;
+                                if (latitude > north)
+                                    north = latitude;
 
 
                                 reader.MoveToAttribute(1);
-                                CheckThis = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
+                                longitude = Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture);
 
-                                if (CheckThis < west)
-                                    west = CheckThis;
+                                if (longitude < west)
+                                    west = longitude;
 
-                                if (CheckThis > east)
-                                    east = CheckThis;
+                                if (longitude > east)
+                                    east = longitude;
 
                             }
                             catch { /*Not able to parse coordinates*/ }
@@ -278,7 +278,7 @@ namespace PerceelManager2009.Classes
                     reader.MoveToElement();
                 }
             }
-            double lats = north + (south - north) / 2;
+            double lats = south + (north - south) / 2;
             double lngs = west + (east - west) / 2;
 
             return convertToKmlCoordinate(new Geodetic() { Latitude = lats, Longitude = lngs });
@@ -288,11 +288,11 @@ namespace PerceelManager2009.Classes
 
         private static geCoordinates convertToKmlCoordinate(Geodetic coordinate)
         {
-            double[] test = coordinate.ToRadians();
+            double[] radians = coordinate.ToRadians();
 
             geCoordinates geCoord = new geCoordinates(
-                new geAngle90(test[0] * 180.0 / Math.PI),
-                new geAngle180(test[1] * 180.0 / Math.PI));
+                new geAngle90(radians[0] * 180.0 / Math.PI),
+                new geAngle180(radians[1] * 180.0 / Math.PI));
 
 
             return geCoord;

@@ -51,8 +51,8 @@ namespace PerceelManager2009.Classes
 		{
 			get
 			{
-				string p = System.IO.Path.GetFileName(Folder);
-				return MivatixEnvironment.GetCleanFileName(p);
+				string folderName = System.IO.Path.GetFileName(Folder);
+				return MivatixEnvironment.GetCleanFileName(folderName);
 			}
 		}
 
@@ -60,14 +60,14 @@ namespace PerceelManager2009.Classes
 		{
 			get
 			{
-				string s1 = System.IO.Path.GetFileName(Folder);
-				string s = MivatixEnvironment.GetCleanFileName(s1);
+				string folderName = System.IO.Path.GetFileName(Folder);
+				string fieldName = MivatixEnvironment.GetCleanFileName(folderName);
 				DirectoryInfo dir = System.IO.Directory.GetParent(Folder);
-				string p1 = dir.FullName;
-				string p = MivatixEnvironment.GetCleanFileName(System.IO.Path.GetFileName(p1));
-				dir = System.IO.Directory.GetParent(p1);
-				string x = MivatixEnvironment.GetCleanFileName(System.IO.Path.GetFileName(dir.FullName));
-				return string.Format("{0}_{1}_{2}", x, p, s);
+				string parentPath = dir.FullName;
+				string parentName = MivatixEnvironment.GetCleanFileName(System.IO.Path.GetFileName(parentPath));
+				dir = System.IO.Directory.GetParent(parentPath);
+				string grandparentName = MivatixEnvironment.GetCleanFileName(System.IO.Path.GetFileName(dir.FullName));
+				return string.Format("{0}_{1}_{2}", grandparentName, parentName, fieldName);
 			}
 		}
 
@@ -451,15 +451,15 @@ namespace PerceelManager2009.Classes
 
 			switch (lfType)
 			{
-				case 1100:
+				case (int)LineFeatureType.Boundary:
 					return LineFeatureType.Boundary;
-				case 1101:
+				case (int)LineFeatureType.GuidanceLine:
 					return LineFeatureType.GuidanceLine;
-				case 1102:
+				case (int)LineFeatureType.Alley:
 					return LineFeatureType.Alley;
-				case 1103:
+				case (int)LineFeatureType.TreatmentLine:
 					return LineFeatureType.TreatmentLine;
-				case 1104:
+				case (int)LineFeatureType.IntersectionLine:
 					return LineFeatureType.IntersectionLine;
 			}
 

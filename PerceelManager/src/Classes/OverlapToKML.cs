@@ -116,23 +116,23 @@ namespace PerceelManager2009.Classes
             if (root == null)
                 return;
 
-            XmlElement kmlPlacemark = document.CreateElement("Document");
+            XmlElement kmlDocument = document.CreateElement("Document");
 
             XmlElement el = document.CreateElement("name");
             el.InnerText = field.Name;
-            kmlPlacemark.AppendChild(el);
+            kmlDocument.AppendChild(el);
 
             el = document.CreateElement("snippet");
             el.InnerText = "Overlap Data SBGuidance";
-            kmlPlacemark.AppendChild(el);
+            kmlDocument.AppendChild(el);
 
-            kmlPlacemark.AppendChild(createStyleElement(document));
-            kmlPlacemark.AppendChild(copyField(document));
-            kmlPlacemark.AppendChild(createMultiGeometry(document));
-            kmlPlacemark.AppendChild(createLogo(document));
+            kmlDocument.AppendChild(createStyleElement(document));
+            kmlDocument.AppendChild(copyField(document));
+            kmlDocument.AppendChild(createMultiGeometry(document));
+            kmlDocument.AppendChild(createLogo(document));
 
 
-            root.AppendChild(kmlPlacemark);
+            root.AppendChild(kmlDocument);
 
             document.Save(destFileName);
         }

@@ -78,11 +78,11 @@ namespace PerceelManager2009.Classes
                         List<Geodetic> points = new List<Geodetic>();
                         for (int l = 0; l < shp.Polylines[i].Points.Length; l++)
                         {
-                            double x = shp.Polylines[i].Points[l].Y * Constants.DEG2RAD;
-                            double y = shp.Polylines[i].Points[l].X * Constants.DEG2RAD;
+                            double latitude = shp.Polylines[i].Points[l].Y * Constants.DEG2RAD;
+                            double longitude = shp.Polylines[i].Points[l].X * Constants.DEG2RAD;
 
                             Geodetic point = new Geodetic();
-                            point.FromRadians(x, y, 0);
+                            point.FromRadians(latitude, longitude, 0);
 
                             points.Add(point);
                         }
@@ -167,7 +167,7 @@ namespace PerceelManager2009.Classes
             document.Features.Add(operationsFolder);
             document.Features.Add(pathFolder);
 
-            geKML xml = new geKML(document);
+            geKML kml = new geKML(document);
             int addSuffix = 0;
 
             string outputLocation = Path.Combine(storageLocation, Name + ".kml");
@@ -191,7 +191,7 @@ namespace PerceelManager2009.Classes
 
             if (saveFile)
             {
-                byte[] buffer = xml.ToKML();
+                byte[] buffer = kml.ToKML();
 
                 FileStream metafile = File.Create(outputLocation);
                 metafile.Write(buffer, 0, buffer.Length);

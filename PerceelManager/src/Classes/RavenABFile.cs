@@ -128,25 +128,25 @@ namespace PerceelManager2009.Classes
             fieldFld.Description += string.Format("<b>{0}:</b> {1}<br>", Controller.GetResourceString("lblCreatedBy"), fieldFld.Creator);
 
             //--------------- REFERENCE POINT --------------
-            geCoordinates rPCoord = convertToKmlCoordinate(Reference);
-            gePlacemark rPPM = new gePlacemark
+            geCoordinates referencePoint = convertToKmlCoordinate(Reference);
+            gePlacemark referencePointPlacemark = new gePlacemark
                                    {
                                        ID = "0", 
                                        Name = "Reference point", 
-                                       Geometry = new gePoint(rPCoord)
+                                       Geometry = new gePoint(referencePoint)
                                    };
-            fieldFld.Features.Add(rPPM);
+            fieldFld.Features.Add(referencePointPlacemark);
 
             //------------- TRACKED LINE -------------
             List<geLineString> lines = convertToLineStrings();
-            gePlacemark rLPm = new gePlacemark
+            gePlacemark referenceLinePlacemark = new gePlacemark
                                    {
                                        ID = "1", 
                                        Name = "Reference line 1", 
                                        Geometry = lines[0],
                                        Description = CoordsCount == 2 ? "AB-line" : "Curve"
                                    };
-            fieldFld.Features.Add(rLPm);
+            fieldFld.Features.Add(referenceLinePlacemark);
 
             kmlDocument.Features.Add(fieldFld);
 

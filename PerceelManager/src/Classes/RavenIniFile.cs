@@ -97,23 +97,23 @@ namespace PerceelManager2009.Classes
                 fieldFld.Creator);
 
             //--------------- REFERENCE POINT --------------
-            gePlacemark rPPM = new gePlacemark
+            gePlacemark referencePointPlacemark = new gePlacemark
             {
                 ID = "0",
                 Name = "Reference point",
                 Geometry = new gePoint(getReferenceCoordinate())
             };
-            fieldFld.Features.Add(rPPM);
+            fieldFld.Features.Add(referencePointPlacemark);
 
             //------------- TRACKED LINE -------------
-            gePlacemark rLPm = new gePlacemark
+            gePlacemark referenceLinePlacemark = new gePlacemark
             {
                 ID = "1",
                 Name = "Reference line 1",
                 Description = "AB-line",
                 Geometry = getABLine()
             };
-            fieldFld.Features.Add(rLPm);
+            fieldFld.Features.Add(referenceLinePlacemark);
 
             kmlDocument.Features.Add(fieldFld);
 
@@ -161,8 +161,8 @@ namespace PerceelManager2009.Classes
             double[] localGPSCoordinate = geodetic.ToRadians();
 
             geCoordinates geoCo = new geCoordinates(
-                new geAngle90(localGPSCoordinate[0] * 57.29577951308232),
-                new geAngle180(localGPSCoordinate[1] * 57.29577951308232));
+                new geAngle90(localGPSCoordinate[0] * Constants.RAD2DEG),
+                new geAngle180(localGPSCoordinate[1] * Constants.RAD2DEG));
 
             return geoCo;
         }

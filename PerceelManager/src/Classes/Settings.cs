@@ -64,51 +64,51 @@ namespace PerceelManager2009.Classes
             //create a emty xml file here
             FileStream fs;
             fs = File.Create(fileName);
-            XmlDocument settingsFile = new XmlDocument();
+            XmlDocument settingsDocument = new XmlDocument();
             //create doc and xml-declaration	
-            settingsFile.AppendChild(settingsFile.CreateXmlDeclaration("1.0", "utf-8", null));
+            settingsDocument.AppendChild(settingsDocument.CreateXmlDeclaration("1.0", "utf-8", null));
 
             //create root element here
-            settingsFile.AppendChild(settingsFile.CreateElement("settings"));
-            settingsFile.Save(fs);
+            settingsDocument.AppendChild(settingsDocument.CreateElement("settings"));
+            settingsDocument.Save(fs);
             fs.Close();
             //save created XML-file before continuing for now.
 
             XmlTextReader xtr = new XmlTextReader(fileName);
             xtr.WhitespaceHandling = WhitespaceHandling.None;
-            settingsFile.Load(xtr);
+            settingsDocument.Load(xtr);
             xtr.Close();
 
             //get root element (you can use XmlDocument.DocumentElement or XmlDocument.FirstChild)
-            XmlElement root = settingsFile.DocumentElement;
+            XmlElement root = settingsDocument.DocumentElement;
             if (root != null)
             {
                 //create new element <user> and save it as XmlElement object
-                XmlElement child = settingsFile.CreateElement("user");
+                XmlElement child = settingsDocument.CreateElement("user");
 
-                XmlElement elem = settingsFile.CreateElement("language");
+                XmlElement elem = settingsDocument.CreateElement("language");
                 elem.InnerText = "EN";
                 child.AppendChild(elem);
 
-                elem = settingsFile.CreateElement("sortMethod");
+                elem = settingsDocument.CreateElement("sortMethod");
                 elem.InnerText = ((int)SortMode.Name).ToString("D");
                 child.AppendChild(elem);
 
-                elem = settingsFile.CreateElement("exportMethod");
+                elem = settingsDocument.CreateElement("exportMethod");
                 elem.InnerText = ((int)ExportMode.SBGuidanceKml).ToString("D");
                 child.AppendChild(elem);
 
-                elem = settingsFile.CreateElement("importMethod");
+                elem = settingsDocument.CreateElement("importMethod");
                 elem.InnerText = ((int)ImportMode.SBGuidanceKml).ToString("D");
                 child.AppendChild(elem);
 
-                elem = settingsFile.CreateElement("includeRegistrationFiles");
+                elem = settingsDocument.CreateElement("includeRegistrationFiles");
                 elem.InnerText = false.ToString();
                 child.AppendChild(elem);
                 root.AppendChild(child);
             }
             //let's save what we have now into xml file
-            settingsFile.Save(fileName);
+            settingsDocument.Save(fileName);
         } //End of Settings.Create
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace PerceelManager2009.Classes
         public void Save()
         {
             //get the single root element called "settings" using the prototype of the XMlNode class 
-            XmlNode nilOldSettingsNode = (XmlNode)doc.SelectSingleNode("settings");
+            XmlNode nilOldSettingsNode = doc.SelectSingleNode("settings");
             //create a new node called "settings" using the prototype of the XmlElement class
             XmlElement xelNewSettingsNode = doc.CreateElement("settings");
             XmlElement xel_record = doc.CreateElement("user");

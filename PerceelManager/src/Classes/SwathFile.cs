@@ -96,9 +96,9 @@ namespace PerceelManager2009.Classes
                     int fromByte = 1;
                     for (int i = 0; i < dbf.FieldCount; i++)
                     {
-                        int toByte = dbf.Fields[i].FieldLength;
-                        fieldData[i] = enc.GetString(Record.RecordData, fromByte, toByte);
-                        fromByte = fromByte + toByte;
+                        int fieldLength = dbf.Fields[i].FieldLength;
+                        fieldData[i] = enc.GetString(Record.RecordData, fromByte, fieldLength);
+                        fromByte = fromByte + fieldLength;
                         //Now check if it's one of the known fields.
                         if (dbf.Fields[i].FieldName == "Date")
                         {
@@ -242,7 +242,7 @@ namespace PerceelManager2009.Classes
                 swathId++;
             }
             document.Features.Add(swathsFolder);
-            geKML boundaryRoot = new geKML(document);
+            geKML kml = new geKML(document);
 
             // Check to see if filename exists.
             int filenameAppender = 0;
@@ -266,10 +266,10 @@ namespace PerceelManager2009.Classes
             if (proceed)
             {
                 // Write .kml file.
-                byte[] kmlBoundary;
-                kmlBoundary = boundaryRoot.ToKML();
+                byte[] kmlSwaths;
+                kmlSwaths = kml.ToKML();
                 FileStream outputFile = File.Create(pathedFilename);
-                outputFile.Write(kmlBoundary, 0, kmlBoundary.Length);
+                outputFile.Write(kmlSwaths, 0, kmlSwaths.Length);
                 outputFile.Close();
                 return true;
             }

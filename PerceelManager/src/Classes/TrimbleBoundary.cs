@@ -54,7 +54,7 @@ namespace PerceelManager2009.Classes
                         if (dbFile.Fields[idxField].FieldName == "Area")
                         {
                             // convert size to hectares (metric system)
-                            Area = float.Parse(fieldText[idxField], System.Globalization.CultureInfo.InvariantCulture) * 0.0001f;
+                            Area = float.Parse(fieldText[idxField], System.Globalization.CultureInfo.InvariantCulture) * Constants.M_SQR_TO_HA;
                         }
                         if (dbFile.Fields[idxField].FieldName == "Date")
                         {
@@ -108,8 +108,8 @@ namespace PerceelManager2009.Classes
                     ValidBoundary = true;
 
                     // calculate the center of the boundary box
-                    double centerLat = (mShpFile.Polygons[0].Box[1] + ((mShpFile.Polygons[0].Box[3] - mShpFile.Polygons[0].Box[1]) / 2)) * 0.017453292519943295;
-                    double centerLon = (mShpFile.Polygons[0].Box[0] + ((mShpFile.Polygons[0].Box[2] - mShpFile.Polygons[0].Box[0]) / 2)) * 0.017453292519943295;
+                    double centerLat = (mShpFile.Polygons[0].Box[1] + ((mShpFile.Polygons[0].Box[3] - mShpFile.Polygons[0].Box[1]) / 2)) * Constants.DEG2RAD;
+                    double centerLon = (mShpFile.Polygons[0].Box[0] + ((mShpFile.Polygons[0].Box[2] - mShpFile.Polygons[0].Box[0]) / 2)) * Constants.DEG2RAD;
 
                     // make it the reference
                     Reference = new Geodetic();
@@ -120,8 +120,8 @@ namespace PerceelManager2009.Classes
 
                     for (int i = 0; i < mShpFile.Polygons[0].Points.Length; i++)
                     {
-                        double lat = mShpFile.Polygons[0].Points[i].Y * 0.017453292519943295;
-                        double lon = mShpFile.Polygons[0].Points[i].X * 0.017453292519943295;
+                        double lat = mShpFile.Polygons[0].Points[i].Y * Constants.DEG2RAD;
+                        double lon = mShpFile.Polygons[0].Points[i].X * Constants.DEG2RAD;
 
                         Geodetic newItem = new Geodetic();
                         newItem.FromRadians(lat, lon, 0);

@@ -58,7 +58,7 @@ namespace PerceelManager2009.Forms
         /// <summary>
         /// The blue (red for Selvodex) gradient of the panels of every window
         /// </summary>
-        internal static void PaintGradient(Control panel1, PaintEventArgs e, bool selvodexLayout)
+        internal static void PaintGradient(Control panel, PaintEventArgs e, bool selvodexLayout)
         {
             Color dark = Color.MidnightBlue;
             Color light = Color.DodgerBlue;
@@ -71,12 +71,12 @@ namespace PerceelManager2009.Forms
 
             System.Drawing.Drawing2D.LinearGradientBrush b =
                 new System.Drawing.Drawing2D.LinearGradientBrush(
-                new System.Drawing.RectangleF(0,0, panel1.Width, panel1.Height),
+                new System.Drawing.RectangleF(0,0, panel.Width, panel.Height),
                 light,
                 dark,
                 System.Drawing.Drawing2D.LinearGradientMode.Vertical);
 
-            e.Graphics.FillRectangle(b, new System.Drawing.RectangleF(0, 0, panel1.Width, panel1.Height));
+            e.Graphics.FillRectangle(b, new System.Drawing.RectangleF(0, 0, panel.Width, panel.Height));
         }    
 
         private void frmSetup_Load(object sender, EventArgs e)
