@@ -1027,16 +1027,16 @@ namespace PerceelManager2009
 
                 // calculate bounding box
                 polygon.Box = new double[] {2000000, 2000000, -2000000, -2000000};
-                foreach (Point point2 in polygon.Points)
+                foreach (Point vertex in polygon.Points)
                 {
                     // left
-                    polygon.Box[0] = Math.Min(polygon.Box[0], point2.X);
+                    polygon.Box[0] = Math.Min(polygon.Box[0], vertex.X);
                     // bottom
-                    polygon.Box[1] = Math.Min(polygon.Box[1], point2.Y);
+                    polygon.Box[1] = Math.Min(polygon.Box[1], vertex.Y);
                     // right
-                    polygon.Box[2] = Math.Max(polygon.Box[2], point2.X);
+                    polygon.Box[2] = Math.Max(polygon.Box[2], vertex.X);
                     // top
-                    polygon.Box[3] = Math.Max(polygon.Box[3], point2.Y);
+                    polygon.Box[3] = Math.Max(polygon.Box[3], vertex.Y);
                 }
 
                 // WORKAROUND: check for crossing (for exotic shapes)
@@ -1780,8 +1780,8 @@ namespace PerceelManager2009
 
         void GenerateRavenFiles(XmlDocument doc, string destination, string fieldName)
         {            
-            int k = 0;
-            int c = 0;
+            int curveCount = 0;
+            int abCount = 0;
             Geodetic ltpGeodetic;
             ltpGeodetic = new Geodetic();
             XmlNode start = doc.SelectSingleNode("kml/Document/Folder[name='field']/Placemark[@id=0]");
@@ -1840,13 +1840,13 @@ namespace PerceelManager2009
                     string filename;
                     if (newABLine.Coords.Count == 2)
                     {
-                        ++c;
-                        filename = string.Format("{0}_ab{1}", fieldName, c);
+                        ++abCount;
+                        filename = string.Format("{0}_ab{1}", fieldName, abCount);
                     }
                     else
                     {
-                        ++k;
-                        filename = string.Format("{0}_curve{1}", fieldName, k);
+                        ++curveCount;
+                        filename = string.Format("{0}_curve{1}", fieldName, curveCount);
                     }
 
                     newABLine.ToRavenFile(destination, filename);

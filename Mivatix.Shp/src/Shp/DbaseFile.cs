@@ -21,30 +21,30 @@ namespace Mivatix.Shp {
     }
 
     public void Load(string file) {
-      BinaryReader R = new BinaryReader(File.OpenRead(file));
+      BinaryReader reader = new BinaryReader(File.OpenRead(file));
 
       // Read header.
       byte[] header = new byte[SIZE_HEADER];
-      int count = R.Read(header, 0, SIZE_HEADER);
+      int count = reader.Read(header, 0, SIZE_HEADER);
       Header = new RecordHeader();
       Header.Parse(header);
 
       // Read field descriptors.
       Fields = new FieldDescriptor[Header.FieldCount];
       for (int i = 0; i < Header.FieldCount; i++) {
-        count += R.Read(header, 0, SIZE_FIELDDESCR);
+        count += reader.Read(header, 0, SIZE_FIELDDESCR);
         Fields[i].Parse(header);
       }
 
       // Probably 0x0D; CR.
-      count += R.Read(header, 0, 1);
+      count += reader.Read(header, 0, 1);
 
       // Now the records; never more than the file can hold.
       if (Header.nRecordLength < 0) {
-        R.Close();
+        reader.Close();
         throw new InvalidDataException("Invalid record length in dBase header.");
       }
-      long remaining = R.BaseStream.Length - R.BaseStream.Position;
+      long remaining = reader.BaseStream.Length - reader.BaseStream.Position;
       long maxRecords = Math.Max(0, remaining) /
           Math.Max(1, (int)Header.nRecordLength);
       if (Header.nRecords < 0) {
@@ -55,11 +55,11 @@ namespace Mivatix.Shp {
       for (int i = 0; i < Header.nRecords; i++) {
         Record r;
         r.RecordData = new byte[Header.nRecordLength];
-        count += R.Read(r.RecordData, 0, Header.nRecordLength);
+        count += reader.Read(r.RecordData, 0, Header.nRecordLength);
         Records.Add(r);
       }
 
-      R.Close();
+      reader.Close();
     }
 
     public void Save(string path, string filename) {
@@ -84,23 +84,23 @@ namespace Mivatix.Shp {
       if (File.Exists(file)) {
         File.Delete(file);
       }
-      BinaryWriter W = new BinaryWriter(File.Open(file, FileMode.Create));
+      BinaryWriter writer = new BinaryWriter(File.Open(file, FileMode.Create));
 
       // Write the header.
-      W.Write(rh.Write());
+      writer.Write(rh.Write());
       for (var i = 0; i < NumFields; i++) {
-        W.Write(Fields[i].Write());
+        writer.Write(Fields[i].Write());
       }
-      W.Write((byte)0x0D);
+      writer.Write((byte)0x0D);
 
       // Write the records one by one.
       for (var i = 0; i < NumRecords; i++) {
         Record r = Records[i];
-        W.Write(r.RecordData);
+        writer.Write(r.RecordData);
       }
 
       // Clean house.
-      W.Close();
+      writer.Close();
     }
 
     public void Dummy() {

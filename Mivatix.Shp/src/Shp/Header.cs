@@ -43,22 +43,22 @@ namespace Mivatix.Shp {
     }
 
     public byte[] Write() {
-      byte[] D = new byte[100];
-      Array.Copy(BitConverter.GetBytes(FileCode), 0, D, 0, 4);
-      Array.Reverse(D, 0, 4);
-      Array.Copy(BitConverter.GetBytes(FileLength), 0, D, 24, 4);
-      Array.Reverse(D, 24, 4);
-      Array.Copy(BitConverter.GetBytes(Version), 0, D, 28, 4);
-      Array.Copy(BitConverter.GetBytes((int)Type), 0, D, 32, 4);
-      Array.Copy(BitConverter.GetBytes(Xmin), 0, D, 36, 8);
-      Array.Copy(BitConverter.GetBytes(Ymin), 0, D, 44, 8);
-      Array.Copy(BitConverter.GetBytes(Xmax), 0, D, 52, 8);
-      Array.Copy(BitConverter.GetBytes(Ymax), 0, D, 60, 8);
-      Array.Copy(BitConverter.GetBytes(Zmin), 0, D, 68, 8);
-      Array.Copy(BitConverter.GetBytes(Zmax), 0, D, 76, 8);
-      Array.Copy(BitConverter.GetBytes(Mmin), 0, D, 84, 8);
-      Array.Copy(BitConverter.GetBytes(Mmax), 0, D, 92, 8);
-      return D;
+      byte[] data = new byte[100];
+      Array.Copy(BitConverter.GetBytes(FileCode), 0, data, 0, 4);
+      Array.Reverse(data, 0, 4);
+      Array.Copy(BitConverter.GetBytes(FileLength), 0, data, 24, 4);
+      Array.Reverse(data, 24, 4);
+      Array.Copy(BitConverter.GetBytes(Version), 0, data, 28, 4);
+      Array.Copy(BitConverter.GetBytes((int)Type), 0, data, 32, 4);
+      Array.Copy(BitConverter.GetBytes(Xmin), 0, data, 36, 8);
+      Array.Copy(BitConverter.GetBytes(Ymin), 0, data, 44, 8);
+      Array.Copy(BitConverter.GetBytes(Xmax), 0, data, 52, 8);
+      Array.Copy(BitConverter.GetBytes(Ymax), 0, data, 60, 8);
+      Array.Copy(BitConverter.GetBytes(Zmin), 0, data, 68, 8);
+      Array.Copy(BitConverter.GetBytes(Zmax), 0, data, 76, 8);
+      Array.Copy(BitConverter.GetBytes(Mmin), 0, data, 84, 8);
+      Array.Copy(BitConverter.GetBytes(Mmax), 0, data, 92, 8);
+      return data;
     }
   }
 }

@@ -15,11 +15,11 @@ namespace Mivatix.Shp {
 
     public void Load(string file) {
       Int32 total = 0;
-      BinaryReader R = new BinaryReader(File.OpenRead(file));
+      BinaryReader reader = new BinaryReader(File.OpenRead(file));
 
       // Read header.
       byte[] data = new byte[SIZE_HEADER];
-      Int32 read = R.Read(data, 0, SIZE_HEADER);
+      Int32 read = reader.Read(data, 0, SIZE_HEADER);
       FileHeader = new Header();
       FileHeader.Parse(data);
       total += read;
@@ -27,18 +27,18 @@ namespace Mivatix.Shp {
       // Now read index records until done.
       long declaredCount = ((long)FileHeader.FileLength * 2 - SIZE_HEADER) /
         SIZE_RECORD;
-      long availableCount = (R.BaseStream.Length - SIZE_HEADER) / SIZE_RECORD;
+      long availableCount = (reader.BaseStream.Length - SIZE_HEADER) / SIZE_RECORD;
       Int32 recordsCount = (Int32)Math.Max(0,
         Math.Min(declaredCount, availableCount));
       FileRecords = new Record[recordsCount];
       data = new byte[SIZE_RECORD];
       for (var r = 0; r < recordsCount; r++) {
-        read = R.Read(data, 0, SIZE_RECORD);
+        read = reader.Read(data, 0, SIZE_RECORD);
         FileRecords[r].Parse(data);
         total += read;
       }
 
-      R.Close();
+      reader.Close();
     }
 
     public struct Record {

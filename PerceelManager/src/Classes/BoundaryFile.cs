@@ -62,7 +62,7 @@ namespace PerceelManager2009.Classes
         // Convert polygon to a Kml file
         public bool ConvertToKmlFile(Controller app, string storageLocation)
         {
-            geDocument thePolygon = new geDocument();
+            geDocument document = new geDocument();
             geDateTime now = new geDateTime() { dateTime = DateTime.UtcNow, useUTC = true };
 
             if (string.IsNullOrEmpty(Creator))
@@ -131,10 +131,10 @@ namespace PerceelManager2009.Classes
                 i++;
             }
 
-            thePolygon.Features.Add(FolderField);
+            document.Features.Add(FolderField);
 
             // Create Kml object
-            var kml = new geKML(thePolygon);
+            var kml = new geKML(document);
 
             //Create unique filename based upon Name
             var idx = 0;
@@ -476,13 +476,13 @@ namespace PerceelManager2009.Classes
                 latLongMax[2] = Math.Max(latLongMax[2], tmp[2]);
             }
 
-            var corner = new Geodetic();
-            var corners = new double[3];
-            corners[0] = latLongMin[0] + (latLongMax[0] - latLongMin[0]) / 2;
-            corners[1] = latLongMin[1] + (latLongMax[1] - latLongMin[1]) / 2;
-            corners[2] = latLongMin[2] + (latLongMax[2] - latLongMin[2]) / 2;
-            corner.FromDegrees(corners[0], corners[1], corners[2]);
-            return corner;
+            var center = new Geodetic();
+            var centerDegrees = new double[3];
+            centerDegrees[0] = latLongMin[0] + (latLongMax[0] - latLongMin[0]) / 2;
+            centerDegrees[1] = latLongMin[1] + (latLongMax[1] - latLongMin[1]) / 2;
+            centerDegrees[2] = latLongMin[2] + (latLongMax[2] - latLongMin[2]) / 2;
+            center.FromDegrees(centerDegrees[0], centerDegrees[1], centerDegrees[2]);
+            return center;
         }
 
         public override string Name

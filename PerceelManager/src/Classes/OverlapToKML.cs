@@ -51,20 +51,20 @@ namespace PerceelManager2009.Classes
 
         private bool parseOverlapDataFile()
         {
-            XmlDocument Xml = new XmlDocument();
-            Xml.XmlResolver = null;
-            Xml.Load(sourceFile);
+            XmlDocument overlapDocument = new XmlDocument();
+            overlapDocument.XmlResolver = null;
+            overlapDocument.Load(sourceFile);
 
-            area = Math.Round(Convert.ToDouble(Xml.SelectSingleNode("//scu/overlapArea").InnerText, CultureInfo.InvariantCulture) / 10000, 3).ToString();
+            area = Math.Round(Convert.ToDouble(overlapDocument.SelectSingleNode("//scu/overlapArea").InnerText, CultureInfo.InvariantCulture) / 10000, 3).ToString();
 
-            XmlNodeList Polygons = Xml.SelectNodes("//scu/polygon");
+            XmlNodeList polygonNodes = overlapDocument.SelectNodes("//scu/polygon");
 
-            polygons = new PolygonData[Polygons.Count];
+            polygons = new PolygonData[polygonNodes.Count];
 
-            for (int i = 0; i < Polygons.Count; ++i)
+            for (int i = 0; i < polygonNodes.Count; ++i)
             {
-                string coordsLeft = Polygons[i].SelectSingleNode("coordsLeft").InnerText;
-                string coordsRight = Polygons[i].SelectSingleNode("coordsRight").InnerText;
+                string coordsLeft = polygonNodes[i].SelectSingleNode("coordsLeft").InnerText;
+                string coordsRight = polygonNodes[i].SelectSingleNode("coordsRight").InnerText;
 
                 string[] partsLeft = coordsLeft.Split(' ');
                 string[] partsRight = coordsRight.Split(' ');

@@ -198,17 +198,17 @@ namespace PerceelManager2009.Forms
 
         private void SetFonts()
         {
-            System.Drawing.Font ff = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 12F, System.Drawing.FontStyle.Bold);
+            System.Drawing.Font font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 12F, System.Drawing.FontStyle.Bold);
 
-            cmbSortMethod.Font = ff;
-            cmbImportMethod.Font = ff;
-            cmbExportMethod.Font = ff;
+            cmbSortMethod.Font = font;
+            cmbImportMethod.Font = font;
+            cmbExportMethod.Font = font;
 
-            ff = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 12F, System.Drawing.FontStyle.Regular);
+            font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 12F, System.Drawing.FontStyle.Regular);
 
-            lblSortMessage.Font = ff;
-            lblImport.Font = ff;
-            lblExport.Font = ff;
+            lblSortMessage.Font = font;
+            lblImport.Font = font;
+            lblExport.Font = font;
         }
 
         private void FillCombos()
