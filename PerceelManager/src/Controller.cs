@@ -2792,7 +2792,7 @@ namespace PerceelManager2009
             if (node == null)
                 return;
             string filename = node.InnerText;
-            string file = Path.Combine(CurrentSource == Source.PC ? MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.Overlap) : Path.Combine(SourceFolder, "Overlap"), filename);
+            string file = Path.Combine(OverlapFolder(SourceFolder), filename);
             if (File.Exists(file))
             {
                 WriteLogMessage("Delete " + file);
