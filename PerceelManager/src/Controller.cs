@@ -602,7 +602,7 @@ namespace PerceelManager2009
                     return ravenIni.ConvertToKmlFile(this, TargetFolder);
                 case RavenABFile ravenAB:
                     ravenAB.ParseData();
-                    return ravenAB.ToKmlFile(this, TargetFolder);
+                    return ravenAB.Coords != null ? ravenAB.ToKmlFile(this, TargetFolder) : SkipImportFile(ravenAB.JobName);
                 case FendtFile fendt:
                     fendt.ParseData();
                     return fendt.ConvertToKmlFile(this, TargetFolder);

@@ -158,7 +158,7 @@ namespace PerceelManager2009.Classes
             if (saveKmlFile)
             {
                 var rawKml = kml.ToKML();
-                FileStream kmlStream = File.Create(kmlFile);
+                using FileStream kmlStream = File.Create(kmlFile);
                 kmlStream.Write(rawKml, 0, rawKml.Length);
                 kmlStream.Close();
 

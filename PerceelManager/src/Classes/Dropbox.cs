@@ -25,7 +25,16 @@ namespace PerceelManager2009.Classes
 
     void pollingTimer_Elapsed(object sender, ElapsedEventArgs e)
     {
-      GetDropboxStatus();
+      // The pipe may take longer than the polling period: skip while the previous poll still runs
+      if (!System.Threading.Monitor.TryEnter(pollingTimer)) return;
+      try
+      {
+        GetDropboxStatus();
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(pollingTimer);
+      }
     }
 
     public void Start(string path)

@@ -109,7 +109,7 @@ namespace PerceelManager2009.Classes
             if (bContinue)
             {
                 byte[] kml = myKML.ToKML();
-                FileStream fs = System.IO.File.Create(destFile);
+                using FileStream fs = System.IO.File.Create(destFile);
                 fs.Write(kml, 0, kml.Length);
                 fs.Close();
                 return true;

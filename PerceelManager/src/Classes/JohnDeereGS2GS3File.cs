@@ -113,7 +113,7 @@ namespace PerceelManager2009.Classes
 
 
             }
-            if (field.Features.Count == 0) return false;
+            if (countRef == 1) return false; // no valid reference line
 
             doc.Features.Add(field);
 
@@ -142,7 +142,7 @@ namespace PerceelManager2009.Classes
             if (bContinue)
             {
                 byte[] kml = myKML.ToKML();
-                FileStream fs = System.IO.File.Create(destFile);
+                using FileStream fs = System.IO.File.Create(destFile);
                 fs.Write(kml, 0, kml.Length);
                 fs.Close();
                 return true;

@@ -321,7 +321,7 @@ namespace PerceelManager2009.Classes
 			//Save Main KML-file
 			string kmlPath = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.documentation), string.Format("{0}.kml", SaveAsFileName));
 			byte[] buffer = kml.ToKML();
-			FileStream fs = File.Create(kmlPath);
+			using FileStream fs = File.Create(kmlPath);
 			fs.Write(buffer, 0, buffer.Length);
 			fs.Close();
 		}
@@ -418,7 +418,7 @@ namespace PerceelManager2009.Classes
 			//Save supporting KML-file
 			string kmlPath = Path.Combine(MivatixEnvironment.GetFolderPath(MivatixEnvironment.DataFolder.documentation), string.Format("{0}_alleys.kml", SaveAsFileName));
 			byte[] buffer = kml.ToKML();
-			FileStream fs = File.Create(kmlPath);
+			using FileStream fs = File.Create(kmlPath);
 			fs.Write(buffer, 0, buffer.Length);
 			fs.Close();
 		}

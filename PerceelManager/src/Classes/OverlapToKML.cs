@@ -92,7 +92,7 @@ namespace PerceelManager2009.Classes
         private void createGoogleEarthFile()
         {
             //maak het bestand aan
-            FileStream fs = File.Create(destFileName);
+            using FileStream fs = File.Create(destFileName);
 
             //sla het bestand op
             XmlDocument document = new XmlDocument();

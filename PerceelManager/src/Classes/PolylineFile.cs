@@ -193,7 +193,7 @@ namespace PerceelManager2009.Classes
             {
                 byte[] buffer = kml.ToKML();
 
-                FileStream metafile = File.Create(outputLocation);
+                using FileStream metafile = File.Create(outputLocation);
                 metafile.Write(buffer, 0, buffer.Length);
                 metafile.Close();
 

@@ -106,6 +106,7 @@ namespace PerceelManager2009.Classes
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                Coords = null; // not read whole: no field to convert
             }
         }
 
@@ -179,7 +180,7 @@ namespace PerceelManager2009.Classes
             if (writeToFile)
             {
                 byte[] data = kmlFile.ToKML();
-                FileStream file = File.Create(kmlPath);
+                using FileStream file = File.Create(kmlPath);
                 file.Write(data, 0, data.Length);
                 file.Close();
                 return true;

@@ -146,7 +146,7 @@ namespace PerceelManager2009.Classes
             if (writeToFile)
             {
                 byte[] data = kmlFile.ToKML();
-                FileStream file = File.Create(kmlPath);
+                using FileStream file = File.Create(kmlPath);
                 file.Write(data, 0, data.Length);
                 file.Close();
                 return true;

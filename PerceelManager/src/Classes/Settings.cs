@@ -131,6 +131,9 @@ namespace PerceelManager2009.Classes
             xel_temp = doc.CreateElement("importMethod");
             xel_temp.InnerText = ((int)Import).ToString("D");
             xel_record.AppendChild(xel_temp);
+            //Keep the other entries of the user node (language, includeRegistrationFiles)
+            foreach (XmlNode xel_old in nilOldSettingsNode.SelectNodes("user/*"))
+                if (xel_record[xel_old.Name] == null) xel_record.AppendChild(xel_old.CloneNode(true));
 
             //Place the instance xel_record created above in the settings XML node
             xelNewSettingsNode.AppendChild(xel_record);

@@ -113,8 +113,10 @@ namespace PerceelManager2009.Classes
                             int Hour = int.Parse(fieldData[i].Substring(0, 2));
                             int Minute = int.Parse(fieldData[i].Substring(3, 2));
                             int Second = int.Parse(fieldData[i].Substring(6, 2));
-                            if (fieldData[i].Substring(8, 2) == "pm")
+                            if (fieldData[i].Substring(8, 2) == "pm" && Hour < 12)
                                 Hour = Hour + 12;
+                            else if (fieldData[i].Substring(8, 2) == "am" && Hour == 12)
+                                Hour = 0;
                             Created = Created.AddHours(Hour);
                             Created = Created.AddMinutes(Minute);
                             Created = Created.AddSeconds(Second);
@@ -268,7 +270,7 @@ namespace PerceelManager2009.Classes
                 // Write .kml file.
                 byte[] kmlSwaths;
                 kmlSwaths = kml.ToKML();
-                FileStream outputFile = File.Create(pathedFilename);
+                using FileStream outputFile = File.Create(pathedFilename);
                 outputFile.Write(kmlSwaths, 0, kmlSwaths.Length);
                 outputFile.Close();
                 return true;

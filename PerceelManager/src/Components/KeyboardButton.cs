@@ -15,6 +15,7 @@ namespace PerceelManager2009.Components
         readonly Image backgroundImageMouseUp;
         readonly Image backgroundImageMouseDown;
         private IContainer components = null;
+        private static readonly Font keyFont = new Font(FontFamily.GenericSansSerif, 14.25F, FontStyle.Regular); // one font for all buttons
 
         public KeyboardButton()
         {
@@ -61,7 +62,7 @@ namespace PerceelManager2009.Components
             this.ForeColor = Color.White;
             this.Margin = new Padding(0);
 
-            Font = new Font(FontFamily.GenericSansSerif, 14.25F, FontStyle.Regular);
+            Font = keyFont;
             Text = text;
             Width = width;
             Height = height;

@@ -69,7 +69,7 @@ namespace PerceelManager2009.Forms
                 light = Color.Red;
             }
 
-            System.Drawing.Drawing2D.LinearGradientBrush b =
+            using System.Drawing.Drawing2D.LinearGradientBrush b =
                 new System.Drawing.Drawing2D.LinearGradientBrush(
                 new System.Drawing.RectangleF(0,0, panel.Width, panel.Height),
                 light,
