@@ -21,7 +21,7 @@ namespace Mivatix.Shp {
     }
 
     public void Load(string file) {
-      BinaryReader reader = new BinaryReader(File.OpenRead(file));
+      using BinaryReader reader = new BinaryReader(File.OpenRead(file));
 
       // Read header.
       byte[] header = new byte[SIZE_HEADER];

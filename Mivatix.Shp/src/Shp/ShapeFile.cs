@@ -292,7 +292,7 @@ namespace Mivatix.Shp
         public void Load(string file)
         {
             Int32 offset = 0;
-            var brFile = new BinaryReader(File.OpenRead(file));
+            using var brFile = new BinaryReader(File.OpenRead(file));
             var header = new Byte[SIZE_HEADER];
             Int32 nRead = brFile.Read(header, 0, SIZE_HEADER);
 
