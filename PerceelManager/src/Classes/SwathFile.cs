@@ -113,9 +113,10 @@ namespace PerceelManager2009.Classes
                             int Hour = int.Parse(fieldData[i].Substring(0, 2));
                             int Minute = int.Parse(fieldData[i].Substring(3, 2));
                             int Second = int.Parse(fieldData[i].Substring(6, 2));
-                            if (fieldData[i].Substring(8, 2) == "pm" && Hour < 12)
+                            string meridiem = fieldData[i].Substring(8, 2);
+                            if (meridiem == "pm" && Hour < 12)
                                 Hour = Hour + 12;
-                            else if (fieldData[i].Substring(8, 2) == "am" && Hour == 12)
+                            else if (meridiem == "am" && Hour == 12)
                                 Hour = 0;
                             Created = Created.AddHours(Hour);
                             Created = Created.AddMinutes(Minute);
